@@ -1,0 +1,10 @@
+/*
+ * Contract for asking whether the barcode service is available.
+ */
+namespace CorePCL
+{
+    public interface IBarcodeService
+    {
+        bool IsAvailable();
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Contract for any object that holds the page adapter it belongs to.
+ */
+using FENDANIA.DataModel;
+using FENDANIA.DataModule;
+
+namespace FENDANIA
+{
+    public interface IFormAdapter
+    {
+        FormPageAdapter PageAdapter { get; set; }
+    }
+}

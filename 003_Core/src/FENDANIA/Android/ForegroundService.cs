@@ -1,0 +1,78 @@
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Android.Runtime;
+using Android.Widget;
+using Plugin.CurrentActivity;
+using FENDANIA.Core.Crosscutting;
+
+namespace FENDANIA.Android
+{
+    [Service(Exported = true)]
+    public class ForegroundService : Service
+    {
+        /// <summary>
+        /// Resolved when the service is constructed, so Xamarin.Forms Application.Current must
+        /// already be the App with a live QISession.
+        /// </summary>
+        public LocalizationManager Localization = (Xamarin.Forms.Application.Current as FENDANIA.App).QISession.LocalizationManager;
+
+        public override IBinder OnBind(Intent intent)
+        {
+            // Returning null means the service is started only, never bound.
+            return null;
+        }
+
+        public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
+        {
+            RegisterForegroundService();
+
+            // Sticky asks the system to recreate the service after it is killed; OnStartCommand
+            // may then receive a null intent, which is never read here.
+            return StartCommandResult.Sticky;
+        }
+
+        private void CreateNotificationChannel()
+        {
+            // Notification channels exist only from API 26; below that the builder's channel id is
+            // ignored.
+            if ((int)global::Android.OS.Build.VERSION.SdkInt < 26)
+            {
+                return;
+            }
+
+            var channel = new NotificationChannel("qimobile", Localization.GetText("AppName"), NotificationImportance.Default)
+            {
+                Description = Localization.GetText("AboutText")
+            };
+
+            var notificationManager = (NotificationManager)GetSystemService(NotificationService);
+            notificationManager.CreateNotificationChannel(channel);
+        }
+
+        private void RegisterForegroundService()
+        {
+            CreateNotificationChannel();
+            var notification = new Notification.Builder(this, "qimobile")
+                                    .SetContentTitle(Localization.GetText("AppName"))
+                                    .SetContentText(Localization.GetText("AboutText"))
+                                    .SetSmallIcon(Resource.Drawable.icon)
+                                    .SetContentIntent(BuildIntentToShowMainActivity())
+                                    .SetOngoing(true)
+                                    .Build();
+            // StartForeground must follow building a notification on the "qimobile" channel; on
+            // API 26+ that channel has to exist first, which is why line 50 runs before the
+            // builder.
+            StartForeground(1000, notification);
+        }
+
+        private PendingIntent BuildIntentToShowMainActivity()
+        {
+            var notificationIntent = new Intent(this, typeof(MainActivity));
+
+            // Request code 0 with UpdateCurrent reuses one pending intent across restarts,
+            // replacing its extras.
+            return PendingIntent.GetActivity(this, 0, notificationIntent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Mutable);
+        }
+    }
+}

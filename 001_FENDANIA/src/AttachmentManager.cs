@@ -14,7 +14,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using CorePCL;
-using QI.DataModel;
+using FENDANIA.DataModel;
 
 namespace FENDANIA
 {

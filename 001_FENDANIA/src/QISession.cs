@@ -67,6 +67,8 @@ namespace FENDANIA
         {
             public ResultStatusEnum Status { get; set; }
             public Exception Exception { get; set; }
+
+            public bool IsOK() => Status == ResultStatusEnum.OK;
         }
 
         public class FormResult: Result
@@ -147,7 +149,7 @@ namespace FENDANIA
         /// Auto-login reuses the credentials saved by the last successful login. With isAutologin
         /// true, a cache purge below turns a successful login into InvalidCredentials.
         /// </summary>
-        public async Task<Result> LoginAsync(IOperationProgress operationProgress,string Params)
+        public async Task<Result> LoginAsync(IOperationProgress operationProgress = null,string Params = null)
         {
             return await LoginAsync(Configuration.SessionUserName,Configuration.SessionPassword, null, Params, true, operationProgress);
         }
@@ -396,7 +398,7 @@ namespace FENDANIA
         /// Sends only the data module with originalRecord, not the whole form, and returns the
         /// server's form for the selection list.
         /// </summary>
-        public async Task<FormResult> GetSelectFunctionAsync(string DSPFID,string fieldName,DataModel.Form form,DataModel.Record originalRecord,string dataFilter,string activeFilter)
+        public async Task<FormResult> GetSelectFunctionAsync(string DSPFID,string fieldName,DataModel.Form form,DataModel.Record originalRecord,string dataFilter,string activeFilter = null)
         {
             var result = new FormResult();
             try
@@ -554,7 +556,7 @@ namespace FENDANIA
         /// The two flags pick whether the definition, the data or both come back. The two zero
         /// arguments are always passed as zero here.
         /// </summary>
-        public async Task<FormResult> GetFormAsync(string functionID, string masterID, bool getDefinition, bool getData, string textFilter, string activeFilter)
+        public async Task<FormResult> GetFormAsync(string functionID, string masterID, bool getDefinition, bool getData, string textFilter = null, string activeFilter = null)
         {
             var result = new FormResult();
             try

@@ -107,7 +107,8 @@ namespace FENDANIA.DataModel
         /// Brings the source's datasets into the target. Without mergeRecords each dataset's records
         /// are replaced by the source's (a reload). With mergeRecords the source records update the
         /// target records with the same RecID, or else the records inserted on the client in their
-        /// order, and the rest are added (a server reply to posted records). Returns whether
+        /// order, and the rest are added (a server reply to posted records); a change the server
+        /// marks on a record stays to be saved. Returns whether
         /// anything in the target changed.
         /// </summary>
         public static bool MergeDataModules(DataModule target, DataModule source, bool mergeRecords = false)
@@ -171,6 +172,10 @@ namespace FENDANIA.DataModel
                 record.MasterIDParent = sourceRecord.MasterIDParent;
                 record.Update = sourceRecord.Update;
                 record.Delete = sourceRecord.Delete;
+                if (record.Event == Record.RecordEventEnum.None)
+                {
+                    record.Event = sourceRecord.Event;
+                }
                 foreach (var value in sourceRecord.FieldValues)
                 {
                     record.FieldValues.RemoveAll(v => v.Name == value.Name);

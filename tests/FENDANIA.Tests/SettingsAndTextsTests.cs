@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
-namespace FENDANIA.Core.Tests
+namespace FENDANIA.Tests
 {
     public class SettingsAndTextsTests
     {

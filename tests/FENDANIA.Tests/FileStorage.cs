@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CorePCL;
 
-namespace FENDANIA.Core.Tests
+namespace FENDANIA.Tests
 {
     /// <summary>
     /// Isolated storage over a fresh temporary folder, registered as the app's storage.

@@ -4,7 +4,7 @@ using FENDANIA.Utils;
 using Xunit;
 using Record = FENDANIA.DataModel.Record;
 
-namespace FENDANIA.Core.Tests
+namespace FENDANIA.Tests
 {
     public class CurrencyManagerTests
     {

@@ -20,11 +20,11 @@ namespace Fenrivo.WebForms
 
         private static MarkdownPipeline _markdownPipeline;
 
-        FENDANIA.Controller _controller;
+        QI.Controller _controller;
         AIWebformsBridge _bridge;
         AIChatEngine _engine;
 
-        public AIChatData(FENDANIA.Controller controller)
+        public AIChatData(QI.Controller controller)
         {
             _controller = controller;
 

@@ -29,7 +29,7 @@ namespace Fenrivo.WebForms
 
         private static string GetFileName(string userId)
         {
-            var dir = Controller.RootDir + "/FavouriteItems/";
+            var dir = Controller.RootDir + "FavouriteItems/";
             var dirInfo = new DirectoryInfo(HostingEnvironment.MapPath(dir));
             if (!dirInfo.Exists) dirInfo.Create();
             var fileName = dirInfo.FullName + userId + ".config";

@@ -1,8 +1,8 @@
 using Fenrivo.WebForms.Common.DTO;
 using Fenrivo.WebForms.QI;
 using Dingo.Authentication.Nia;
-using global::QI.AppServerService;
-using global::QI.DataModel;
+using static FENDANIA.AppServerService;
+using FENDANIA.DataModel;
 using HtmlAgilityPack;
 using Newtonsoft.Json;
 using QRCoder;

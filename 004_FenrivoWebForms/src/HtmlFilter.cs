@@ -41,7 +41,7 @@ namespace Fenrivo.WebForms
             initialize();
             // The configured filter type overrides the Remove default only when a configuration is
             // present.
-            var config = FENDANIA.Controller.Current?.Config?.HtmlFilter;
+            var config = QI.Controller.Current?.Config?.HtmlFilter;
             if (config != null)
             {
                 FontFilterType = (HtmlFontFilterType)config.FontFilterType;
@@ -54,7 +54,7 @@ namespace Fenrivo.WebForms
             {
                 lock (_syncLock)
                 {
-                    var filterConfig = FENDANIA.Controller.Current?.Config?.HtmlFilter;
+                    var filterConfig = QI.Controller.Current?.Config?.HtmlFilter;
                     if (filterConfig != null)
                     {
                         foreach (var remove in filterConfig.Remove)

@@ -19,7 +19,7 @@ namespace Fenrivo.WebForms
 			public string Password { get; set; }
 		}
 
-		public static NiaAuthResult NiaAuthResult => FENDANIA.Controller.Current.NiaAuthentication as NiaAuthResult;
+		public static NiaAuthResult NiaAuthResult => QI.Controller.Current.NiaAuthentication as NiaAuthResult;
 
 		protected override void OnLoad(EventArgs e)
 		{
@@ -63,7 +63,7 @@ namespace Fenrivo.WebForms
 						RegisterAsyncTask(new PageAsyncTask(LoginNia));
 						ExecuteRegisteredAsyncTasks();
 
-						FENDANIA.Controller.Current.NiaAuthentication = _niaAuthResult;
+						QI.Controller.Current.NiaAuthentication = _niaAuthResult;
 
 						Response.Redirect("~/", false);
 					}
@@ -92,26 +92,26 @@ namespace Fenrivo.WebForms
 		{
 			string loginToken = Request.Form["LoginToken"];
 
-			var key = SecurityTools.CreateKey(FENDANIA.Controller.Current.Config.ExtAppId);
+			var key = SecurityTools.CreateKey(QI.Controller.Current.Config.ExtAppId);
 			var encrypted = Convert.FromBase64String(loginToken);
 			var decrypted = Encoding.UTF8.GetString(SafeEncryptor.Decrypt(key, encrypted));
 
 			var data = Newtonsoft.Json.JsonConvert.DeserializeObject<LoginInfo>(decrypted);
 
-			FENDANIA.Controller.Current.PortalLogin = data.Login;
-			FENDANIA.Controller.Current.PortalPwd = data.Password;
+			QI.Controller.Current.PortalLogin = data.Login;
+			QI.Controller.Current.PortalPwd = data.Password;
 
-			_loginResult = await FENDANIA.Controller.Current.Login(data.Login, data.Password).ConfigureAwait(true);
+			_loginResult = await QI.Controller.Current.Login(data.Login, data.Password).ConfigureAwait(true);
 
 			Log($"Controller.Current.Login called, isOk: {_loginResult.Item1}, exception: {_loginResult.Item2?.Message}");
 		}
 
 		async Task LoginNia()
 		{
-			var wsLogin = FENDANIA.Controller.Current.Config.RegistrationLogin;
-			var wsPwd = FENDANIA.Controller.Current.Config.RegistrationPassword;
+			var wsLogin = QI.Controller.Current.Config.RegistrationLogin;
+			var wsPwd = QI.Controller.Current.Config.RegistrationPassword;
 
-			_loginResult = await FENDANIA.Controller.Current.LoginNia(wsLogin, wsPwd, _niaAuthResult.PersonalId, _niaAuthResult.Saml2Token);
+			_loginResult = await QI.Controller.Current.LoginNia(wsLogin, wsPwd, _niaAuthResult.PersonalId, _niaAuthResult.Saml2Token);
 
 			Log($"Controller.Current.LoginNia called, isOk: {_loginResult.Item1}, exception: {_loginResult.Item2?.Message}\n");
 		}

@@ -44,11 +44,11 @@ namespace Fenrivo.WebForms
 			{
 				aduSigningUrl = Nia.ADUStart(eHash, "Podpis žádosti", "Ověření autenticity podpisu žádosti.",
 					NiaAuth.NiaAuthResult, out var actAsToken);
-				FENDANIA.Controller.Current.NiaActAsToken = actAsToken;
+				QI.Controller.Current.NiaActAsToken = actAsToken;
 			}
 			catch (Exception ex)
 			{
-				FENDANIA.Controller.WriteToLog(ex.Message + "\n" + ex.StackTrace);
+				QI.Controller.WriteToLog(ex.Message + "\n" + ex.StackTrace);
 				throw;
 			}
 

@@ -66,7 +66,7 @@ namespace FENDANIA.DataModel
     /// One control of a container. DSPFID and FieldName bind it to a field of a dataset; an item
     /// without DSPFID is static. Action names a special behaviour ("QIMobile.*").
     /// </summary>
-    public abstract class ContainerItem
+    public class ContainerItem
     {
         public enum ControlTypeEnum
         {
@@ -100,6 +100,10 @@ namespace FENDANIA.DataModel
 
         [XmlAttribute]
         public ControlTypeEnum Type { get; set; }
+
+        /// <summary>The kind of control (Edit, Grid, …) for JSON clients; XML names it by element.</summary>
+        [XmlIgnore]
+        public string Kind => GetType().Name;
     }
 
     public class Edit : ContainerItem

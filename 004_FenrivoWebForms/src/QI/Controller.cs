@@ -1,8 +1,8 @@
 using Fenrivo.WebForms.Common.DTO;
 using CorePCL;
 using FENDANIA;
-using QI.AppServerService;
-using QI.DataModel;
+using static FENDANIA.AppServerService;
+using FENDANIA.DataModel;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -95,7 +95,7 @@ namespace Fenrivo.WebForms.QI {
 			IIsolatedStorage isostore = CreateIsolatedStorage();
 #pragma warning disable CS0618
 			ServiceLocator.Instance.Register(isostore);
-			var systemInfoService = new FENDANIA.SystemInfo();
+			var systemInfoService = new SystemInfo();
 			ServiceLocator.Instance.Register<ISystemInfoService>(systemInfoService);
 			Log.Instance.Init(new SystemDiagnosticsDebugLogger());
 #pragma warning restore CS0618
@@ -218,7 +218,7 @@ namespace Fenrivo.WebForms.QI {
 		public string PrepareLoginParams() {
 			string version = _config?.Version;
 			if (!string.IsNullOrEmpty(version)) version = $"ClientVersion={version};";
-			var ctx = HttpContext.Current;
+			var ctx = HttpContextAccessor.HttpContext;
 			if (ctx == null) Controller.WriteToLog("PrepareLoginParams: ctx is null");
 			else
 			if (ctx.Request == null) Controller.WriteToLog("PrepareLoginParams: ctx.Request is null");
@@ -233,7 +233,7 @@ namespace Fenrivo.WebForms.QI {
 			return $"ClientGUID={_clientGuid};ClientType=2;{version}WFClientURL="+ wfclienturl;
 		}
 
-		public async Task<(bool, Exception)> Login(string username, string password) {
+		public async Task<(bool result, Exception exception)> Login(string username, string password) {
 			if (RunningInPortal && string.IsNullOrEmpty(this.Config.Server)) {
 				this.Config = Controller.LoadConfig();
 				_session.SetUrl(this.Config.Server);
@@ -245,6 +245,7 @@ namespace Fenrivo.WebForms.QI {
 				if (_session.IsLogged) await Logout(true);
 				var loginParams = PrepareLoginParams();
 				QISession.Result loginResult = await _session.LoginAsync(username, password, extAppId, loginParams, false, null).ConfigureAwait(true);
+				SetCurrentContext(ctx);
 				bool isOK = loginResult.Status == QISession.ResultStatusEnum.OK;
 				if (isOK) {
 					LoginType = LoginType.UserPassword;
@@ -311,7 +312,7 @@ namespace Fenrivo.WebForms.QI {
 			}
 		}
 
-		public async Task<(bool, int, string)> LoginPasswordCheck(string wsLogin, string wsPwd, string email) {
+		public async Task<(bool result, int code, string message)> LoginPasswordCheck(string wsLogin, string wsPwd, string email) {
 			var ctx = HttpContext.Current;
 			try {
 				QISession.PasswordCheckResult regResult = await _session.LoginPasswordCheckRequest(wsLogin, wsPwd, email, null).ConfigureAwait(true);
@@ -321,7 +322,7 @@ namespace Fenrivo.WebForms.QI {
 			}
 		}
 
-		public async Task<(bool, int, string, Exception)> LoginPasswordNew(string wsLogin, string wsPwd, string email, string newPassword) {
+		public async Task<(bool result, int code, string message, Exception exception)> LoginPasswordNew(string wsLogin, string wsPwd, string email, string newPassword) {
 			var ctx = HttpContext.Current;
 			try {
 				QISession.PasswordNewResult regResult = await _session.LoginPasswordNewRequest(wsLogin, wsPwd, email, newPassword, null).ConfigureAwait(true);
@@ -331,7 +332,7 @@ namespace Fenrivo.WebForms.QI {
 			}
 		}
 
-		public async Task<(bool, int, string, Exception)> LoginPasswordRecovery(string wsLogin, string wsPwd, string email, string contractNumber) {
+		public async Task<(bool result, int code, string message, Exception exception)> LoginPasswordRecovery(string wsLogin, string wsPwd, string email, string contractNumber) {
 			var ctx = HttpContext.Current;
 			try {
 				QISession.PasswordRecoveryResult regResult = await _session.LoginPasswordRecoveryRequest(wsLogin, wsPwd, email, contractNumber, null).ConfigureAwait(true);
@@ -398,7 +399,7 @@ namespace Fenrivo.WebForms.QI {
 						FormHelper.MergeDataModules(result.DataModule, formDataResult.Form.DataModule, false);
 					}
 				} else {
-					if (formDataResult.Status == QISession.ResultStatusEnum.ReLoginNeeded) {
+					if (formDataResult.Status == QISession.ResultStatusEnum.TickedExpired) {
 						await LoginInternal();
 						SetCurrentContext(ctx);
 						result = await GetForm(pfpfid, masterId, filter);
@@ -432,7 +433,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					result = formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.ReLoginNeeded) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					result = await GetFormPart(pfpfid, masterid, definition, textFilter, activeFilter).ConfigureAwait(true);
@@ -454,7 +455,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					result = formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.ReLoginNeeded) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					result = await GetSelectFunctionAsync(DSPFID, fieldName, form, originalRecord, dataFilter, activeFilter).ConfigureAwait(true);
@@ -475,7 +476,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					return formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.ReLoginNeeded) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					Form result = await ExecuteSelectFunctionAsync(DSPFID, fieldName, formData, selectionForm, currentDSPFID, currentSelectionRecord, originalRecord);
@@ -497,7 +498,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					return formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.ReLoginNeeded) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					return await ExecuteFunctionAsync(PFPFID, formData, DSPFID, record);
@@ -517,7 +518,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					return formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.ReLoginNeeded) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					return await SetData(formData, silent);
@@ -537,7 +538,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					return formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.ReLoginNeeded) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					return await ProcessData(formData);
@@ -586,6 +587,7 @@ namespace Fenrivo.WebForms.QI {
 		public Task<List<FavouriteItem>> RemoveFavouriteItem(FavouriteItem item) {
 			var storage = _favouriteItems;
 			storage.Items.RemoveAll(i => i.FormID == item.FormID && i.MasterID == item.MasterID);
+			storage.Save();
 			return Task.FromResult(storage.Items);
 		}
 
@@ -723,8 +725,8 @@ namespace Fenrivo.WebForms.QI {
 		}
 
 		private static ICryptoTransform _encryptor;
-		internal static ICryptoTransform GetEncryptor(Config config, bool forceNew = false) {
-			if (forceNew && config != null) return CreateCryptoAlg(config).CreateEncryptor();
+		internal static ICryptoTransform GetEncryptor(Config config, bool isEncrypted = false) {
+			if (isEncrypted && config != null) return CreateCryptoAlg(config).CreateEncryptor();
 			var result = _encryptor;
 			if (result == null && config != null) {
 				result = CreateCryptoAlg(config).CreateEncryptor();
@@ -733,8 +735,8 @@ namespace Fenrivo.WebForms.QI {
 			return result;
 		}
 		private static ICryptoTransform _decryptor;
-		internal static ICryptoTransform GetDecryptor(Config config, bool forceNew = false) {
-			if (forceNew && config != null) return CreateCryptoAlg(config).CreateDecryptor();
+		internal static ICryptoTransform GetDecryptor(Config config, bool isEncrypted = false) {
+			if (isEncrypted && config != null) return CreateCryptoAlg(config).CreateDecryptor();
 			var result = _decryptor;
 			if (result == null && config != null) {
 				result = CreateCryptoAlg(config).CreateDecryptor();

@@ -117,7 +117,7 @@ namespace Fenrivo.WebForms.QI
                     var context = HttpContextAccessor.HttpContext;
                     if (data != null)
                     {
-                        Controller.WriteToLog("Session loaded from " + instance.AspNetSessionId + ".sav, user: \"" + data.SessionUserName + "\"", logTimeStamps: false);
+                        Controller.WriteToLog("Session loaded from " + instance.AspNetSessionId + ".sav, user: \"" + data.SessionUserName + "\"", isException: false);
 
                         // read current session timeout from session first
                         var expiration = 20;
@@ -351,7 +351,7 @@ namespace Fenrivo.WebForms.QI
                             ?? Controller.GetEncryptor(Controller.LoadConfig(), isEncrypted: false);
 
                         controllerData.SaveToFile(path, encryptor);
-                        Controller.WriteToLog("Session for user \"" + ctrl.SessionUserName + "\" saved to file " + ctrl.AspNetSessionId + ".sav", logTimeStamps: false);
+                        Controller.WriteToLog("Session for user \"" + ctrl.SessionUserName + "\" saved to file " + ctrl.AspNetSessionId + ".sav", isException: false);
                     }
 
                 }

@@ -1,8 +1,9 @@
 using System.Collections.Generic;
 using CorePCL;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Button = Xamarin.Forms.Button;
 
 namespace FENDANIA
 {

@@ -1,6 +1,6 @@
 using System;
 using CorePCL;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
 
 namespace FENDANIA

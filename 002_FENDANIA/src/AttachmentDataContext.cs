@@ -4,8 +4,7 @@ using System.IO;
 using System.Linq;
 using FFImageLoading;
 using FFImageLoading.Transformations;
-using QI.DataModel;
-using QI.View;
+using FENDANIA.DataModel;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using CorePCL;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
+using Button = Xamarin.Forms.Button;
 
 namespace FENDANIA
 {

@@ -1,6 +1,5 @@
 using System;
-using QI.DataModel;
-using QI.View;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
 
 namespace FENDANIA

@@ -1,5 +1,5 @@
 using Xamarin.Forms;
-using QISession;
+using static FENDANIA.QISession;
 using CorePCL;
 
 namespace FENDANIA

@@ -1,5 +1,5 @@
 using System.Globalization;
-using QI.DataModel;
+using FENDANIA.DataModel;
 
 namespace FENDANIA
 {

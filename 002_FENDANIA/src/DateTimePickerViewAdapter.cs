@@ -2,6 +2,7 @@ using FENDANIA.DataModel;
 using Xamarin.Forms;
 using FENDANIA.BindingConverter;
 using CorePCL;
+using Grid = Xamarin.Forms.Grid;
 
 namespace FENDANIA
 {

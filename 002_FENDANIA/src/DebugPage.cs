@@ -1,4 +1,4 @@
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
 
 namespace FENDANIA

@@ -353,7 +353,7 @@ namespace FENDANIA
             visited.Add(key);
 
             QISession.FormResult dataResult;
-            while ((dataResult = await ((App)Application.Current).QISession.GetFormAsync(functionId, masterId, false, true, null)).Status == QISession.ResultStatusEnum.NotConnected)
+            while ((dataResult = await ((App)Application.Current).QISession.GetFormAsync(functionId, masterId, false, true, null)).Status == QISession.ResultStatusEnum.NoInternetConnection)
             {
                 await Task.Delay(5000);
             }
@@ -366,7 +366,7 @@ namespace FENDANIA
                 if (form == null)
                 {
                     QISession.FormResult result;
-                    while ((result = await ((App)Application.Current).QISession.GetFormAsync(dataResult.Form.PFPFID != null ? dataResult.Form.PFPFID : dataResult.Form.PFID, masterId, true, false, null)).Status == QISession.ResultStatusEnum.NotConnected)
+                    while ((result = await ((App)Application.Current).QISession.GetFormAsync(dataResult.Form.PFPFID != null ? dataResult.Form.PFPFID : dataResult.Form.PFID, masterId, true, false, null)).Status == QISession.ResultStatusEnum.NoInternetConnection)
                     {
                         await Task.Delay(5000);
                     }
@@ -436,7 +436,7 @@ namespace FENDANIA
             var adapter = new FormPageAdapter(navigationPage, null, new DefaultFormProvider(functionId, masterId, navigationPage.NavigationContext));
 
             navigationPage.BeginLongOperation(parentAdapter.OperationProgress, Localization.GetText("LoadingText"));
-            var loaded = await adapter.LoadPage();
+            var loaded = await adapter.LoadPage(null);
             navigationPage.EndLongOperation(parentAdapter.OperationProgress);
 
             if (!loaded)

@@ -2,6 +2,7 @@ using FENDANIA.DataModel;
 using Xamarin.Forms;
 using System.Collections.Generic;
 using CorePCL;
+using Button = Xamarin.Forms.Button;
 
 namespace FENDANIA
 {

@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using FENDANIA.BindingConverter;
 using Plugin.NFC;
 using CorePCL;
+using Button = Xamarin.Forms.Button;
+using Grid = Xamarin.Forms.Grid;
 
 namespace FENDANIA
 {

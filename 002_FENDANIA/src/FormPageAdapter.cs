@@ -1,5 +1,5 @@
 using FENDANIA.DataModel;
-using QISession;
+using static FENDANIA.QISession;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -9,6 +9,8 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using ZXing.Net.Mobile.Forms;
+using Container = FENDANIA.DataModel.Container;
+using Grid = Xamarin.Forms.Grid;
 
 namespace FENDANIA
 {
@@ -135,7 +137,7 @@ namespace FENDANIA
 
         private async void OfflineModeChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(NavigationContext.OfflineMode))
+            if (e.PropertyName == nameof(MasterNavigationDataContext.OfflineMode))
             {
                 await RefreshOfflineMode();
             }
@@ -848,7 +850,7 @@ namespace FENDANIA
                     }
                     while (action == ResultStatusActionEnum.Retry);
                     MainNavigationPage.EndLongOperation(OperationProgress);
-                    if (action == ResultStatusActionEnum.Success)
+                    if (action == ResultStatusActionEnum.Ok)
                     {
                         var anyChanges = FormHelper.MergeDataModules(Form.DataModule, resultData.Form.DataModule, true);
                         FormHelper.CommitDataModule(Form.DataModule);

@@ -1,5 +1,6 @@
 using Xamarin.Forms;
 using System.Collections.Generic;
+using Xamarin.Forms.Internals;
 
 namespace FENDANIA
 {

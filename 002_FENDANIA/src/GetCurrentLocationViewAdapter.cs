@@ -7,6 +7,8 @@ using FENDANIA.DataModel;
 using Xamarin.Essentials;
 
 using CorePCL;
+using Label = Xamarin.Forms.Label;
+using Button = Xamarin.Forms.Button;
 
 namespace FENDANIA
 {

@@ -8,6 +8,8 @@ using FFImageLoading.Transformations;
 
 using CorePCL;
 using FENDANIA.DataModel;
+using Image = Xamarin.Forms.Image;
+using Label = Xamarin.Forms.Label;
 
 namespace FENDANIA
 {
@@ -481,7 +483,7 @@ namespace FENDANIA
 
             if (dataItem.Action == "QIMobile.DownloadFile")
             {
-                var adapter = new DownloadFileViewAdapter(PageAdapter, dataItem);
+                IViewAdapter adapter = new DownloadFileViewAdapter(PageAdapter, dataItem);
                 adapters.Add(adapter);
 
                 return adapter.GetOrCreateContent();
@@ -489,7 +491,7 @@ namespace FENDANIA
 
             if (dataItem.Action == "QIMobile.PrintFile")
             {
-                var adapter = new PrintFileViewAdapter(PageAdapter, dataItem);
+                IViewAdapter adapter = new PrintFileViewAdapter(PageAdapter, dataItem);
                 adapters.Add(adapter);
 
                 return adapter.GetOrCreateContent();

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using P4WS;
 using FENDANIA.DataModel;
 using Xamarin.Forms;
 using CorePCL;
 using FENDANIA.BindingConverter;
 using System.Linq;
+using Label = Xamarin.Forms.Label;
 
 namespace FENDANIA
 {

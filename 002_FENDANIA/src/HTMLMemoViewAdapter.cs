@@ -1,4 +1,3 @@
-using P4WS;
 using FENDANIA.DataModel;
 using Xamarin.Forms;
 

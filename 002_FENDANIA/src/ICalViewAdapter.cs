@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using P4WS;
 using FENDANIA.DataModel;
 using Xamarin.Forms;
 using CorePCL;
+using Button = Xamarin.Forms.Button;
 
 namespace FENDANIA
 {

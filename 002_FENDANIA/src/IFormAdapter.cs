@@ -2,7 +2,6 @@
  * Contract for any object that holds the page adapter it belongs to.
  */
 using FENDANIA.DataModel;
-using FENDANIA.DataModule;
 
 namespace FENDANIA
 {

@@ -8,7 +8,6 @@ using Xamarin.Forms;
 
 using FFImageLoading;
 using FFImageLoading.Transformations;
-using FFImageLoading.Forms;
 using System.Collections.Generic;
 using FFImageLoading.Work;
 using Syncfusion.SfImageEditor.XForms;

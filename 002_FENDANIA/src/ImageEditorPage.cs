@@ -1,6 +1,8 @@
 using Syncfusion.SfImageEditor.XForms;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
+using ToolbarItem = Xamarin.Forms.ToolbarItem;
 
 namespace FENDANIA
 {
@@ -13,7 +15,7 @@ namespace FENDANIA
 
         public ImageEditorPage(string title)
         {
-            Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<PlatformConfiguration.iOS>(), true);
+            Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<Xamarin.Forms.PlatformConfiguration.iOS>(), true);
             this.Title = title;
             ImageEditorResourceManager.Manager = new System.Resources.ResourceManager("FENDANIA.Resources.Syncfusion.SfImageEditor.XForms", GetType().Assembly);
             this.Content = Editor;

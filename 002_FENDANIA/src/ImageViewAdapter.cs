@@ -1,13 +1,12 @@
 using FENDANIA.DataContext.FormViewDataContexts;
 using FENDANIA.DataModel;
 using CorePCL;
-using FFImageLoading.Forms;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Syncfusion.XForms.ImageEditor;
+using Button = Xamarin.Forms.Button;
 
 namespace FENDANIA
 {

@@ -1,4 +1,4 @@
-using QI.DataModel;
+using FENDANIA.DataModel;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -45,7 +45,7 @@ namespace FENDANIA
                         converter = new GridColumnAdapter.RecordTextToEnumValueConvertor(FieldDef);
                         break;
 
-                    case FieldType.Date:
+                    case FieldType.TimeStamp:
                         converter = new GridColumnAdapter.RecordTextToDateTimeValueConvertor(FieldDef, "g");
                         break;
 

@@ -14,7 +14,7 @@ using Xamarin.Forms;
 
 namespace FENDANIA
 {
-    public class LoginPageDataContext : DataContext
+    public class LoginPageDataContext : Core.PCL.DataContext
     {
         public Connection Connection { get; set; }
         public LocalizationManager Localization = ((App)Xamarin.Forms.Application.Current).QISession.LocalizationManager;
@@ -104,7 +104,7 @@ namespace FENDANIA
                 {
                     // Every flag is cleared first so that exactly one connection ends up marked
                     // current.
-                    Configuration.Connections.ForEach(c =>
+                    Configuration.Connections.ToList().ForEach(c =>
                     {
                         c.IsCurrent = false;
                     });
@@ -143,7 +143,7 @@ namespace FENDANIA
                     Localization.GetText("AcceptButton"));
                 return false;
             }
-            else if (result.Status == QISession.ResultStatusEnum.AuthenticationError)
+            else if (result.Status == QISession.ResultStatusEnum.InvalidCredentials)
             {
                 await page.DisplayAlert(Localization.GetText("AppTitle"), 
                     Localization.GetText("LoginFailedPassword"),
@@ -191,7 +191,7 @@ namespace FENDANIA
 
             // The session URL must be set first, because the login goes to whichever server the
             // session points at.
-            var result = await ((App)Application.Current).QISession.LoginAsync(username, password, null, false, loginTabAdapter.OperationProgress);
+            var result = await ((App)Application.Current).QISession.LoginAsync(username, password, null, null, false, loginTabAdapter.OperationProgress);
 
             if (await CheckResult(result))
             {

@@ -1,3 +1,4 @@
+using System.Linq;
 using CorePCL;
 using System;
 using System.Collections.Generic;
@@ -125,7 +126,7 @@ namespace FENDANIA
             page.Title = Localization.GetText("LoginPage");
 
             //fill RG choose list bind RG list
-            ((App)Application.Current).QISession.Configuration.Connections.ForEach(i =>
+            ((App)Application.Current).QISession.Configuration.Connections.ToList().ForEach(i =>
             {
                 picker.Items.Add(i.Name);
             });

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using CorePCL;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
+using Button = Xamarin.Forms.Button;
+using Label = Xamarin.Forms.Label;
 
 namespace FENDANIA
 {

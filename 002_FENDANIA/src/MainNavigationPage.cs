@@ -3,15 +3,16 @@ using System.Collections.Generic;
 using Xamarin.Essentials;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using FENDANIA.Common.Models;
-using FENDANIA.ProgressView;
 using System.Diagnostics;
 using CorePCL;
 using Xamarin.Forms.Internals;
-using FENDANIA.PlatformServices;
 using FENDANIA.DataModel;
-using FENDANIA.Common.Controls;
 using FENDANIA.BindingConverter;
+using Grid = Xamarin.Forms.Grid;
+using Button = Xamarin.Forms.Button;
+using Image = Xamarin.Forms.Image;
+using Label = Xamarin.Forms.Label;
+using Switch = Xamarin.Forms.Switch;
 
 namespace FENDANIA
 {
@@ -112,19 +113,19 @@ namespace FENDANIA
 
         public async Task<QISession.ResultStatusActionEnum> CheckResult(QISession.Result result, IOperationProgress operationProgress)
         {
-            if (result.Status == QISession.ResultStatusEnum.UnauthenticatedSession)
+            if (result.Status == QISession.ResultStatusEnum.TickedExpired)
             {
                 bool retry;
                 do
                 {
                     retry = false;
                     result = await ((App)App.Current).QISession.LoginAsync(operationProgress);
-                    if (result.Status == QISession.ResultStatusEnum.Success)
+                    if (result.Status == QISession.ResultStatusEnum.OK)
                     {
                         await NavigationContext?.RaiseRefreshData();
-                        return QISession.ResultStatusActionEnum.Continue;
+                        return QISession.ResultStatusActionEnum.Retry;
                     }
-                    else if (result.Status == QISession.ResultStatusEnum.ExceptionNoMessage)
+                    else if (result.Status == QISession.ResultStatusEnum.InvalidCredentials)
                     {
                         await ((App)App.Current).PostForegroundAction(async () =>
                         {
@@ -144,71 +145,71 @@ namespace FENDANIA
                     }
                 } while (retry);
             }
-            else if (result.Status == QISession.ResultStatusEnum.ExceptionNoMessage)
+            else if (result.Status == QISession.ResultStatusEnum.InvalidCredentials)
             {
                 await ((App)App.Current).PostForegroundAction(async () => await DisplayAlert(Localization.GetText("AppTitle"), Localization.GetText("LoginFailedPassword"), Localization.GetText("AcceptButton")));
                 await ((App)App.Current).ShowLoginForm();
                 return QISession.ResultStatusActionEnum.Cancel;
             }
-            else if (result.Status == QISession.ResultStatusEnum.ExceptionShowPopup)
+            else if (result.Status == QISession.ResultStatusEnum.SoapError)
             {
                 if (await DisplayAlert(Localization.GetText("AppTitle"), result.Exception.Message, Localization.GetText("RetryButton"), Localization.GetText("CancelButton")))
                 {
-                    return QISession.ResultStatusActionEnum.Continue;
+                    return QISession.ResultStatusActionEnum.Retry;
                 }
             }
-            else if (result.Status == QISession.ResultStatusEnum.ExceptionShowMessage)
+            else if (result.Status == QISession.ResultStatusEnum.InternalError)
             {
                 if (await DisplayAlert(Localization.GetText("AppTitle"), result.Exception.Message, Localization.GetText("AcceptButton"), Localization.GetText("CancelButton")))
                 {
-                    return QISession.ResultStatusActionEnum.Continue;
+                    return QISession.ResultStatusActionEnum.Retry;
                 }
             }
-            else if (result.Status == QISession.ResultStatusEnum.GatewayTimeout)
+            else if (result.Status == QISession.ResultStatusEnum.WaitAndRetry)
             {
                 // auto retry three times with a 2 second delay between attempts, then ask user
                 if (autoRetryAttempts-- > 0)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(2));
-                    return QISession.ResultStatusActionEnum.Continue;
+                    return QISession.ResultStatusActionEnum.Retry;
                 }
                 if (await DisplayAlert(Localization.GetText("AppTitle"), Localization.GetText("WaitAndRetryMessage"), Localization.GetText("RetryButton"), Localization.GetText("CancelButton")))
                 {
-                    return QISession.ResultStatusActionEnum.Continue;
+                    return QISession.ResultStatusActionEnum.Retry;
                 }
             }
-            else if (result.Status == QISession.ResultStatusEnum.ExceptionNoInternetConnection)
+            else if (result.Status == QISession.ResultStatusEnum.NoInternetConnection)
             {
                 // auto retry three times with a 2 second delay between attempts, then ask user
                 if (autoRetryAttempts-- > 0)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(2));
-                    return QISession.ResultStatusActionEnum.Continue;
+                    return QISession.ResultStatusActionEnum.Retry;
                 }
                 if (await DisplayAlert(Localization.GetText("AppTitle"), Localization.GetText("NoInternetConnectionMessage"), Localization.GetText("RetryButton"), Localization.GetText("OfflineButton")))
                 {
-                    return QISession.ResultStatusActionEnum.Continue;
+                    return QISession.ResultStatusActionEnum.Retry;
                 }
                 NavigationContext.OfflineMode = true;
             }
-            else if (result.Status == QISession.ResultStatusEnum.ExceptionTimeoutMessage)
+            else if (result.Status == QISession.ResultStatusEnum.Timeout)
             {
                 // auto retry three times with a 2 second delay between attempts, then ask user
                 if (autoRetryAttempts-- > 0)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(2));
-                    return QISession.ResultStatusActionEnum.Continue;
+                    return QISession.ResultStatusActionEnum.Retry;
                 }
                 if (await DisplayAlert(Localization.GetText("AppTitle"), Localization.GetText("ConnectionTimeout"), Localization.GetText("RetryButton"), Localization.GetText("CancelButton")))
                 {
-                    return QISession.ResultStatusActionEnum.Continue;
+                    return QISession.ResultStatusActionEnum.Retry;
                 }
             }
-            if (result.Status == QISession.ResultStatusEnum.Success)
+            if (result.Status == QISession.ResultStatusEnum.OK)
             {
                 autoRetryAttempts = DEFAULT_AUTO_RETRY_ATTEMPTS;
             }
-            return result.Status == QISession.ResultStatusEnum.Success ? QISession.ResultStatusActionEnum.Continue : QISession.ResultStatusActionEnum.Cancel;
+            return result.Status == QISession.ResultStatusEnum.OK ? QISession.ResultStatusActionEnum.Ok : QISession.ResultStatusActionEnum.Cancel;
         }
 
         public void BeginLongOperation(IOperationProgress operationProgress, string message)

@@ -16,7 +16,7 @@ using Newtonsoft.Json;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Xamarin.Essentials;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using CorePCL;
 
 namespace FENDANIA

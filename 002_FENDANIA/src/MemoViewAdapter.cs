@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using CorePCL;
-using FFImageLoading.Forms;
 using FENDANIA.BindingConverter;
-using QI.DataModel;
-using QI.Platform;
-using QI.Utils;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
+using Button = Xamarin.Forms.Button;
+using Grid = Xamarin.Forms.Grid;
 
 namespace FENDANIA
 {

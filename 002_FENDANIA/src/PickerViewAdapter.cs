@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using CorePCL;
 using FENDANIA.BindingConverter;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
+using Button = Xamarin.Forms.Button;
+using Grid = Xamarin.Forms.Grid;
+using Label = Xamarin.Forms.Label;
 
 namespace FENDANIA
 {

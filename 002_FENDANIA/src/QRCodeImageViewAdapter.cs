@@ -1,6 +1,5 @@
 using CorePCL;
-using FFImageLoading.Forms;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
 
 namespace FENDANIA

@@ -5,7 +5,7 @@
 using System;
 using System.Text;
 using System.Threading.Tasks;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Encoding = System.Text.Encoding;
 
 namespace FENDANIA

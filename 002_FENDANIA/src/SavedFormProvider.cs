@@ -1,5 +1,5 @@
 using CorePCL;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

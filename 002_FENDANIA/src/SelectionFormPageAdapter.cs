@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
 
 namespace FENDANIA
@@ -58,7 +58,7 @@ namespace FENDANIA
 					DSPFID, record, selectionFormProvider.OriginalRecord);
 				error = await MainNavigationPage.CheckResult(resultData, OperationProgress);
 
-			} while (error == QISession.ResultStatusActionEnum.Again);
+			} while (error == QISession.ResultStatusActionEnum.Retry);
 
 			MainNavigationPage.EndLongOperation(OperationProgress);
 

@@ -1,4 +1,4 @@
-using QI.DataModel;
+using FENDANIA.DataModel;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -48,9 +48,9 @@ namespace FENDANIA {
 		public async override Task<Form> LoadForm(MainNavigationPage mainNavigationPage, string overridenFunctionId, string overridenMasterId, string dataFilter, IOperationProgress progress)
 		{
 			// Fetch
-			QISession.ResultStatusActionEnum action = QISession.ResultStatusActionEnum.Reload;
+			QISession.ResultStatusActionEnum action = QISession.ResultStatusActionEnum.Retry;
 			QISession.FormResult selectionDataResult = null;
-			while (action == QISession.ResultStatusActionEnum.Reload)
+			while (action == QISession.ResultStatusActionEnum.Retry)
 			{
 				if (progress != null)
 				{
@@ -70,9 +70,9 @@ namespace FENDANIA {
 			if(form == null)
 			{
 				// Get design form
-				action = QISession.ResultStatusActionEnum.Reload;
+				action = QISession.ResultStatusActionEnum.Retry;
 				QISession.FormResult resultDesign = null;
-				while (action == QISession.ResultStatusActionEnum.Reload)
+				while (action == QISession.ResultStatusActionEnum.Retry)
 				{
 					if (progress != null)
 					{

@@ -4,7 +4,7 @@ using Core.PCL;
 
 namespace FENDANIA
 {
-    public abstract class TabAdapter : DataContext, IDisposable
+    public abstract class TabAdapter : Core.PCL.DataContext, IDisposable
     {
         public LocalizationManager Localization = ((App)Application.Current).QISession.LocalizationManager;
         public IOperationProgress OperationProgress { get; set; }

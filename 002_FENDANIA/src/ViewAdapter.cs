@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Text;
 using Xamarin.Forms;
 using FENDANIA.DataModel;
-using FENDANIA.DataModule;
 using FENDANIA.DataContext.FormViewDataContexts;
 using CorePCL;
 

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
-using QI.DataModel;
+using FENDANIA.DataModel;
 using Xamarin.Forms;
 using CorePCL;
+using Button = Xamarin.Forms.Button;
 
 namespace FENDANIA
 {

@@ -7,7 +7,6 @@ using Xamarin.Forms;
 using FENDANIA.DataModel;
 using System.Threading.Tasks;
 using FENDANIA.BindingConverter;
-using FENDANIA.DataModule;
 
 namespace FENDANIA.DataContext.FormViewDataContexts
 {

@@ -82,20 +82,26 @@ namespace FENDANIA.Tests
             return started;
         }
 
+        /// <summary>
+        /// Waits until the address answers, and not with a gateway's error.
+        /// </summary>
         public static void WaitFor(string url)
         {
             using var client = new HttpClient();
-            for (int i = 0; i < 200; i++)
+            for (int i = 0; i < 300; i++)
             {
                 try
                 {
-                    client.GetAsync(url).Result.Dispose();
-                    return;
+                    using var response = client.GetAsync(url).Result;
+                    if ((int)response.StatusCode < 502)
+                    {
+                        return;
+                    }
                 }
                 catch (AggregateException)
                 {
-                    Thread.Sleep(100);
                 }
+                Thread.Sleep(100);
             }
             throw new TimeoutException(url + " did not answer");
         }

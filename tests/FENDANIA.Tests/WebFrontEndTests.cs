@@ -90,7 +90,8 @@ namespace FENDANIA.Tests
         public async Task LoginChecksTheSessionIdAndLogoutEndsTheSession()
         {
             var browser = Browser();
-            Assert.Null(await browser.Call("Login", new[] { "demo", "wrong" }));
+            var refused = await browser.Call("Login", new[] { "demo", "wrong" });
+            Assert.True(refused == null, refused?.ToJsonString());
             Assert.Equal(HttpStatusCode.Unauthorized, browser.LastResponse.StatusCode);
             Assert.Equal("password", browser.LastResponse.Headers.GetValues("X-WF-LoginError").Single());
 

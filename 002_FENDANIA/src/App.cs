@@ -29,11 +29,11 @@ namespace FENDANIA
         public async Task Run()
         {
             await QISession.InitConfiguration();
-            await PostForegroundAction(async () =>
+            MainNavigationPage = await PostForegroundAction(async () =>
             {
-                MainNavigationPage = new MainNavigationPage();
-                MainPage = MainNavigationPage;
-                await MainNavigationPage.Init();
+                var page = new MainNavigationPage();
+                await page.Init();
+                return page;
             });
             if (QISession.IsLogged)
             {
@@ -43,6 +43,12 @@ namespace FENDANIA
             {
                 await ShowLoginForm();
             }
+            // A flyout page takes its place only with its detail page set.
+            await PostForegroundAction(() =>
+            {
+                MainPage = MainNavigationPage;
+                return Task.CompletedTask;
+            });
         }
 
         public Task ShowLoginForm() => PostForegroundAction(() => MainNavigationPage.ShowLoginPage());

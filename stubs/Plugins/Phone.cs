@@ -66,6 +66,21 @@ namespace Stubs
         public static event Action<bool> ConnectivityChanged;
 
         /// <summary>
+        /// Raised when the phone does something outside the app at the app's request (starts
+        /// another app, shows a chooser or a notification, fills the clipboard, prints), with a
+        /// line saying what; the host shows it.
+        /// </summary>
+        public static event Action<string> Shown;
+
+        /// <summary>
+        /// The phone does something outside the app: the host is told what.
+        /// </summary>
+        public static void Show(string what)
+        {
+            Shown?.Invoke(what);
+        }
+
+        /// <summary>
         /// The request waiting for an answer, or null when none is.
         /// </summary>
         public static PhoneRequest Pending

@@ -6,6 +6,8 @@ using FENDANIA;
 using Xamarin.Forms.Platform.Android;
 using ZXing.Mobile;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(FENDANIA.BarcodeView), typeof(FENDANIA.BarcodeRenderer))]
+
 namespace FENDANIA
 {
     public class BarcodeRenderer : ViewRenderer<BarcodeView, ImageView>
@@ -42,7 +44,7 @@ namespace FENDANIA
                 try
                 {
                     BarcodeWriter writer = new BarcodeWriter();
-                    writer.Format = Element.BarcodeType;
+                    writer.Format = (ZXing.BarcodeFormat)Element.BarcodeType;
 
                     if(Element.Width > 0 && Element.Height > 0)
                     {

@@ -6,6 +6,8 @@ using CorePCL;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(CorePCL.TintImage), typeof(Core.Android.TintImageRenderer))]
+
 namespace Core.Android
 {
     public class TintImageRenderer : ImageRenderer

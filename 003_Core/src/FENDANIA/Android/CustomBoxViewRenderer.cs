@@ -2,6 +2,8 @@ using Android.Content;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(BoxView), typeof(FENDANIA.Android.CustomBoxViewRenderer))]
+
 namespace FENDANIA.Android
 {
 	public class CustomBoxViewRenderer : BoxRenderer

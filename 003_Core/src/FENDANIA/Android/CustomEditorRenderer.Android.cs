@@ -3,6 +3,8 @@ using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Editor), typeof(FENDANIA.Android.CustomEditorRenderer))]
+
 namespace FENDANIA.Android
 {
     /// <summary>

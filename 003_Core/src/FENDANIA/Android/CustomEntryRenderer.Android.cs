@@ -5,6 +5,8 @@ using System.ComponentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Entry), typeof(FENDANIA.Android.CustomEntryRenderer))]
+
 namespace FENDANIA.Android
 {
     /// <summary>

@@ -10,6 +10,8 @@ using CorePCL;
 using Android.OS;
 using Android.Content;
 
+[assembly: ExportRenderer(typeof(FENDANIA.CustomImageButton), typeof(FENDANIA.Android.CustomImageButtonRenderer))]
+
 namespace FENDANIA.Android
 {
     public class CustomImageButtonRenderer : ViewRenderer<CustomImageButton, global::Android.Widget.FrameLayout>

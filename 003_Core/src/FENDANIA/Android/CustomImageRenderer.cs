@@ -3,6 +3,8 @@ using Android.Graphics.Drawables;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Image), typeof(FENDANIA.Android.CustomImageRenderer))]
+
 namespace FENDANIA.Android
 {
     /// <summary>

@@ -3,6 +3,8 @@ using System.ComponentModel;
 using Android.Util;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
+[assembly: ExportRenderer(typeof(SearchBar), typeof(FENDANIA.Android.CustomSearchBarRenderer))]
+
 namespace FENDANIA.Android
 {
 	public class CustomSearchBarRenderer : SearchBarRenderer

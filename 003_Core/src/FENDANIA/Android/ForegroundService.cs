@@ -4,7 +4,6 @@ using Android.OS;
 using Android.Runtime;
 using Android.Widget;
 using Plugin.CurrentActivity;
-using FENDANIA.Core.Crosscutting;
 
 namespace FENDANIA.Android
 {

@@ -24,7 +24,7 @@ namespace FENDANIA
         public MainNavigationPage MainNavigationPage { get; private set; }
 
         /// <summary>
-        /// Loads the settings and shows the first page.
+        /// Loads the settings and shows the login page, then the main form when a session is kept.
         /// </summary>
         public async Task Run()
         {
@@ -35,20 +35,17 @@ namespace FENDANIA
                 await page.Init();
                 return page;
             });
-            if (QISession.IsLogged)
-            {
-                await ShowMainForm(null);
-            }
-            else
-            {
-                await ShowLoginForm();
-            }
+            await ShowLoginForm();
             // A flyout page takes its place only with its detail page set.
             await PostForegroundAction(() =>
             {
                 MainPage = MainNavigationPage;
                 return Task.CompletedTask;
             });
+            if (QISession.IsLogged)
+            {
+                await ShowMainForm(null);
+            }
         }
 
         public Task ShowLoginForm() => PostForegroundAction(() => MainNavigationPage.ShowLoginPage());

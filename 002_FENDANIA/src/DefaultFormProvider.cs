@@ -394,7 +394,7 @@ namespace FENDANIA
                 var function = form.Functions[i];
                 if (function.FunctionType != FormFunctionType.Unknown)
                 {
-                    return;
+                    continue;
                 }
 
                 if (string.IsNullOrEmpty(function.DSPFID))

@@ -192,7 +192,7 @@ namespace QIServer
         {
             var configuration = new Configuration
             {
-                Version = "1.0",
+                Version = user.Version ?? "1.0",
                 Language = user.Language,
                 OrganizationName = user.Organization,
                 UserName = user.Name,

@@ -36,6 +36,8 @@ namespace QIServer
         [XmlAttribute] public string ClientID { get; set; }
         [XmlAttribute] public string LoginID { get; set; }
         [XmlAttribute] public string MainMenuID { get; set; }
+        /// <summary>Version of the QI application the user's configuration reports (default 1.0).</summary>
+        [XmlAttribute] public string Version { get; set; }
         /// <summary>Identity at the national identity provider (NIA login).</summary>
         [XmlAttribute] public string PersonalId { get; set; }
         [XmlAttribute] public string ContractNumber { get; set; }

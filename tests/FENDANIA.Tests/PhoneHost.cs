@@ -15,10 +15,11 @@ namespace FENDANIA.Tests
         readonly Process process;
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 
-        public PhoneHost(QIServerFixture server, string arguments = "")
+        /// <param name="home">The phone's home folder of an earlier start, to start the phone again.</param>
+        public PhoneHost(QIServerFixture server, string arguments = "", string home = null)
         {
             Server = server;
-            Home = Directory.CreateTempSubdirectory("phone").FullName;
+            Home = home ?? Directory.CreateTempSubdirectory("phone").FullName;
             Directory.CreateDirectory(Path.Combine(Home, "Documents"));
             var info = new ProcessStartInfo("dotnet", $"\"{QIServerFixture.Built("stubs/AndroidHost", "AndroidHost.dll")}\" {arguments}")
             {

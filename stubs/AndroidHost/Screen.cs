@@ -418,6 +418,11 @@ namespace AndroidHost
             lines.Add("(" + name + ")" + Flags(button.IsEnabled, false));
             var target = NewTarget(TargetKind.Button, name, button, button.IsEnabled);
             target.Names.Add(name);
+            if (lastFieldCaption != null)
+            {
+                // The field's own buttons also answer to "Caption/text" (tap Currency/more).
+                target.Names.Add(lastFieldCaption + "/" + name);
+            }
             caption = null;
         }
 

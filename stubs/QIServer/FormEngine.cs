@@ -89,6 +89,11 @@ namespace QIServer
                 // insert on open: only the records the form inserted, named by the master id
                 var ids = (masterID ?? string.Empty).Split(';');
                 rows = rows.Where(r => ids.Contains(r.RecID));
+                if (!rows.Any() && !string.IsNullOrEmpty(def.MasterField))
+                {
+                    // opened from its master record: new records are linked to it
+                    dataset.MasterIDParent = masterID;
+                }
             }
             else if (def.MasterField == "RecID")
             {

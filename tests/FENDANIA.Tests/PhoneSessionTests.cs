@@ -65,7 +65,7 @@ namespace FENDANIA.Tests
                 phone.Do("type Password wrong");
                 Assert.Contains("ALERT FENDANIA: Wrong user name or password.", phone.Do("tap Log in"));
                 Assert.StartsWith("== Login ==", phone.Do("answer OK"));
-                phone.Do("type \"User name\" \"\"");
+                phone.Do("type \"User name\"");
                 Assert.Contains("ALERT FENDANIA: Wrong user name or password.", phone.Do("tap Log in"));
                 phone.Do("answer OK");
                 phone.Do("type \"User name\" legacy");

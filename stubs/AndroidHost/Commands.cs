@@ -7,7 +7,8 @@
  * starting with "!" (the stack trace goes to standard error), and the screen follows.
  *
  *   tap TEXT            a button, toolbar item, tab, list row (also a side-menu entry), view with a
- *                       tap gesture (by its printed text) or switch (by its caption, toggles it)
+ *                       tap gesture (by its printed text) or switch (by its caption, toggles it);
+ *                       a button also as LABEL/TEXT, LABEL being the last label above it
  *   type FIELD TEXT     sets the text of an entry, editor or search bar found by its placeholder
  *                       or caption (the label just before it), then "presses enter" (Completed,
  *                       a search bar's search button); for a signature pad draws TEXT ("x,y x,y;…")
@@ -19,8 +20,9 @@
  *                       answers false), else closes the side menu, else goes back a page (the top
  *                       modal page, or the page's own back handling, which pops its navigation)
  *   menu                opens the side menu
- *   scan TEXT, nfc TEXT, photo PATH, video PATH, file PATH
- *                       answers the phone's question of that kind
+ *   scan TEXT, nfc TEXT, photo PATH, video PATH, file PATH, result TEXT
+ *                       answers the phone's question of that kind (result: another app started
+ *                       for a result gives back TEXT)
  *   gps LAT LON | gps off, online, offline
  *                       the phone's position and network
  *   intent URL          a new ACTION_VIEW intent for the running activity
@@ -123,6 +125,7 @@ namespace AndroidHost
                         break;
                     case "scan":
                     case "nfc":
+                    case "result":
                         problem = Need(rest, verb + " TEXT") ?? AnswerPhone(verb, rest);
                         break;
                     case "photo":
@@ -165,7 +168,7 @@ namespace AndroidHost
                         Output.Lines(tree.Count > 0 ? tree : new List<string> { "(no page)" });
                         return true;
                     case "help":
-                        Output.Line("commands: tap TEXT | type FIELD TEXT | pick PICKER ITEM | answer BUTTON | back | menu | scan TEXT | nfc TEXT | photo PATH | video PATH | file PATH | gps LAT LON | gps off | online | offline | intent URL | keys TEXT | screen | wait [SECONDS] | tree | quit");
+                        Output.Line("commands: tap TEXT | type FIELD TEXT | pick PICKER ITEM | answer BUTTON | back | menu | scan TEXT | nfc TEXT | result TEXT | photo PATH | video PATH | file PATH | gps LAT LON | gps off | online | offline | intent URL | keys TEXT | screen | wait [SECONDS] | tree | quit");
                         return true;
                     default:
                         problem = "unknown command \"" + verb + "\" (help lists the commands)";

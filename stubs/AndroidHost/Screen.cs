@@ -123,6 +123,7 @@ namespace AndroidHost
         readonly bool listItems;
         string caption;
         string lastFieldCaption;
+        string lastLabel;
 
         Screen(bool listItems)
         {
@@ -405,6 +406,7 @@ namespace AndroidHost
             if (oneLine.Length > 0 && oneLine != "*")
             {
                 caption = oneLine;
+                lastLabel = oneLine;
             }
         }
 
@@ -418,10 +420,11 @@ namespace AndroidHost
             lines.Add("(" + name + ")" + Flags(button.IsEnabled, false));
             var target = NewTarget(TargetKind.Button, name, button, button.IsEnabled);
             target.Names.Add(name);
-            if (lastFieldCaption != null)
+            if (lastLabel != null)
             {
-                // The field's own buttons also answer to "Caption/text" (tap Currency/more).
-                target.Names.Add(lastFieldCaption + "/" + name);
+                // A button also answers to "Label/text", after the last label above it
+                // (tap Currency/more).
+                target.Names.Add(lastLabel + "/" + name);
             }
             caption = null;
         }

@@ -28,7 +28,7 @@ namespace Stubs
 
         /// <summary>
         /// What the app asks for: "scan" (a barcode text), "nfc" (a tag), "photo", "video" or
-        /// "file" (a file path).
+        /// "file" (a file path), "result" (the answer of another app).
         /// </summary>
         public string Kind { get; }
 

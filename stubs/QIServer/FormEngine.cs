@@ -1,10 +1,13 @@
 /*
  * The form work of the QI server replacement: forms with their definition and data, saving the
  * posted records into the tables, the server functions (macros), recalculation of dependent
- * fields, lookups and the chunked attachment upload.
+ * fields, lookups and the chunked attachment upload. A macro can prepare a card payment for the
+ * phone's Nexo payment button, addressed to the terminal stand-in at this server's own address.
  */
 using System.Globalization;
 using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using FENDANIA.DataModel;
 
@@ -21,10 +24,13 @@ namespace QIServer
         static readonly int[] searchableTypes = { 1, 2, 4, 5, 6, 7, 8, 9 };
 
         readonly Store store;
+        readonly Uri terminal;
 
-        public FormEngine(Store store)
+        /// <param name="terminal">The address of the payment terminal.</param>
+        public FormEngine(Store store, Uri terminal)
         {
             this.store = store;
+            this.terminal = terminal;
         }
 
         /// <summary>
@@ -407,14 +413,26 @@ namespace QIServer
             return FormHelper.Serialize(posted);
         }
 
-        /// <summary>A value of a rule: "=now", "=today", "=field" or literal text.</summary>
-        static string Evaluate(string value, Record row) => value switch
+        /// <summary>A value of a rule: "=now", "=today", "=cardpayment", "=field" or literal text.</summary>
+        string Evaluate(string value, Record row) => value switch
         {
+            "=cardpayment" => CardPayment(row),
             "=now" => DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
             "=today" => DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             _ when value.StartsWith("=") => row.GetFieldValue(value.Substring(1)),
             _ => value,
         };
+
+        /// <summary>
+        /// The request of a card payment of the record's total, as the phone's Nexo payment field
+        /// reads it: REQUEST|id|terminal host|port|user|password|the Nexo request in Base64.
+        /// </summary>
+        string CardPayment(Record row)
+        {
+            var amount = decimal.Parse(row.GetFieldValue("total") ?? "0", CultureInfo.InvariantCulture);
+            var request = JsonSerializer.Serialize(new { SaleToPOIRequest = new { PaymentRequest = new { SaleData = new { SaleTransactionID = row.RecID }, PaymentTransaction = new { AmountsReq = new { Currency = "EUR", RequestedAmount = amount } } } } });
+            return $"REQUEST|{row.RecID}|{terminal.Host}|{terminal.Port}|nexo|nexo|{Convert.ToBase64String(Encoding.UTF8.GetBytes(request))}";
+        }
 
         /// <summary>
         /// Arithmetic over numbers and field values: + - * / and parentheses.

@@ -18,7 +18,7 @@ namespace FENDANIA.Tests
         }
 
         /// <summary>Adds a connection to the QI replacement in Settings and goes back to the login page.</summary>
-        static void AddLocalConnection(PhoneHost phone)
+        internal static void AddLocalConnection(PhoneHost phone)
         {
             phone.Do("menu");
             phone.Do("tap Settings");

@@ -1,9 +1,13 @@
 /*
  * Stands in for the runtime permissions of Xamarin.Essentials (Permissions, PermissionStatus); the
  * served 1.8.1 reference build throws off a phone. 002's FormPageAdapter.ScanBarcode checks and
- * requests the camera permission. The user of this phone grants every permission.
+ * requests the camera permission. A permission is denied until it is requested; the user of this
+ * phone grants every permission asked for, and the phone shows "permission NAME granted".
  */
+using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
+using Stubs;
 
 namespace Xamarin.Essentials
 {
@@ -12,23 +16,33 @@ namespace Xamarin.Essentials
     /// </summary>
     public static class Permissions
     {
+        static readonly HashSet<Type> granted = new HashSet<Type>();
+
         /// <summary>
-        /// The state of a permission; here always granted.
+        /// The state of a permission: granted once requested, else denied.
         /// </summary>
         /// <typeparam name="TPermission">The permission, e.g. <see cref="Camera"/>.</typeparam>
         public static Task<PermissionStatus> CheckStatusAsync<TPermission>()
             where TPermission : BasePermission, new()
         {
-            return Task.FromResult(PermissionStatus.Granted);
+            lock (granted)
+            {
+                return Task.FromResult(granted.Contains(typeof(TPermission)) ? PermissionStatus.Granted : PermissionStatus.Denied);
+            }
         }
 
         /// <summary>
-        /// Asks the user for a permission; here always granted.
+        /// Asks the user for a permission, who grants it.
         /// </summary>
         /// <typeparam name="TPermission">The permission, e.g. <see cref="Camera"/>.</typeparam>
         public static Task<PermissionStatus> RequestAsync<TPermission>()
             where TPermission : BasePermission, new()
         {
+            lock (granted)
+            {
+                granted.Add(typeof(TPermission));
+            }
+            Phone.Show("permission " + typeof(TPermission).Name + " granted");
             return Task.FromResult(PermissionStatus.Granted);
         }
 

@@ -1,21 +1,24 @@
 /*
  * Stands in for Syncfusion's SfImageEditor control (package Syncfusion.Xamarin.SfImageEditor,
  * commercial and not served here). 002's ImageEditorPage shows one and ImageDataContext gives it the
- * image (Source) and takes the saved image from its ImageSaving event. This stand-in offers no
- * editing: it shows the image and a "Save" button; tapping Save reads the image bytes from the
- * source it was given (a stream or a file) and raises ImageSaving with them. When no handler
- * cancels, the real control would store the image in the phone's gallery; this one keeps nothing.
+ * image (Source) and takes the saved image from its ImageSaving event. Of the editing this
+ * stand-in offers rotation only: it shows the image, a "Rotate" button that turns it a quarter
+ * clockwise (through the SkiaSharp helpers of the FFImageLoading stand-in) and a "Save" button;
+ * tapping Save reads the image bytes from the source (a stream or a file) and raises ImageSaving
+ * with them. When no handler cancels, the real control would store the image in the phone's
+ * gallery; this one keeps nothing.
  */
 using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using FFImageLoading;
 using Xamarin.Forms;
 
 namespace Syncfusion.SfImageEditor.XForms
 {
     /// <summary>
-    /// An image editor view: the image and a Save button.
+    /// An image editor view: the image, a Rotate and a Save button.
     /// </summary>
     public class SfImageEditor : ContentView
     {
@@ -49,10 +52,17 @@ namespace Syncfusion.SfImageEditor.XForms
             };
             saveButton.Clicked += OnSaveClicked;
 
+            var rotateButton = new Button
+            {
+                Text = "Rotate",
+                HorizontalOptions = LayoutOptions.Center
+            };
+            rotateButton.Clicked += OnRotateClicked;
+
             Content = new StackLayout
             {
                 Orientation = StackOrientation.Vertical,
-                Children = { image, saveButton }
+                Children = { image, rotateButton, saveButton }
             };
         }
 
@@ -69,6 +79,21 @@ namespace Syncfusion.SfImageEditor.XForms
         {
             get { return (ImageSource)GetValue(SourceProperty); }
             set { SetValue(SourceProperty, value); }
+        }
+
+        async void OnRotateClicked(object sender, EventArgs e)
+        {
+            byte[] bytes = await ReadSourceAsync(Source);
+            if (bytes == null)
+            {
+                return;
+            }
+            using (var bitmap = SkiaImageWork.Decode(new MemoryStream(bytes, false)))
+            using (var rotated = SkiaImageWork.Rotate(bitmap, 90))
+            {
+                byte[] png = SkiaImageWork.EncodePng(rotated).ToArray();
+                Source = ImageSource.FromStream(() => new MemoryStream(png, false));
+            }
         }
 
         async void OnSaveClicked(object sender, EventArgs e)

@@ -55,15 +55,17 @@ namespace Android.App
 
         /// <summary>
         /// Starts another activity whose result comes back to <see cref="OnActivityResult"/> with
-        /// <paramref name="requestCode"/>. The host is told "start activity for result ", the
-        /// request code, a space and the intent as text; it answers with
-        /// <see cref="PerformActivityResult"/>.
+        /// <paramref name="requestCode"/>. The other activity is played by the host: the phone
+        /// asks it (kind "result") with the intent as text; its answer comes back as
+        /// <see cref="Result.Ok"/> with the answer in the extra <see cref="Intent.ExtraText"/>, and
+        /// a dropped question as <see cref="Result.Canceled"/>.
         /// </summary>
         /// <param name="intent">What to start.</param>
         /// <param name="requestCode">Comes back with the result.</param>
-        public void StartActivityForResult(Intent intent, int requestCode)
+        public async void StartActivityForResult(Intent intent, int requestCode)
         {
-            Stubs.Phone.Show("start activity for result " + requestCode.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + intent);
+            string answer = await Stubs.Phone.Ask("result", intent.ToString());
+            OnActivityResult(requestCode, answer == null ? Result.Canceled : Result.Ok, answer == null ? null : new Intent().PutExtra(Intent.ExtraText, answer));
         }
 
         /// <summary>
@@ -210,18 +212,6 @@ namespace Android.App
         public void PerformNewIntent(Intent intent)
         {
             OnNewIntent(intent);
-        }
-
-        /// <summary>
-        /// For the host: delivers the result of an activity started with
-        /// <see cref="StartActivityForResult"/> (calls <see cref="OnActivityResult"/>).
-        /// </summary>
-        /// <param name="requestCode">The request code it was started with.</param>
-        /// <param name="resultCode">Its result.</param>
-        /// <param name="data">Its result data (e.g. extras), or null.</param>
-        public void PerformActivityResult(int requestCode, Result resultCode, Intent data)
-        {
-            OnActivityResult(requestCode, resultCode, data);
         }
 
         /// <summary>

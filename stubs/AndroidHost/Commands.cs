@@ -28,7 +28,9 @@
  *   screen              prints the screen with each picker's items
  *   wait [SECONDS]      lets time pass (default 1 s), then prints the screen
  *   tree                prints the shown page's element tree with each element's type, bounds
- *                       and visibility (to see why something does not show)
+ *                       and visibility (to see why something does not show), and after " => "
+ *                       its renderer and what that set on its native views
+ *                       ("=> CustomEntryRenderer > FormsEditText gravity End, input NumberFlagSigned")
  *   help, quit
  * FIELD and PICKER may be written in double quotes when they contain spaces
  * (type "User name" demo); otherwise they are the first word. Matching is without regard to case,

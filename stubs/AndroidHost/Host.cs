@@ -1,7 +1,8 @@
 /*
  * The phone host's state and Android's part: the UI thread, the page lifecycle (Pages), the dialogs,
  * the app's MainActivity and its lifecycle calls (create, start and resume at launch; pause, stop
- * and destroy at the end), waiting for the app to settle and printing the screen.
+ * and destroy at the end), waiting for the app to settle and printing the screen (after creating
+ * the renderers of the page shown, see Renderers).
  */
 using System;
 using System.Reflection;
@@ -159,6 +160,7 @@ namespace AndroidHost
                 screen = OnUi(() =>
                 {
                     Pages.Sync();
+                    Renderers.Create(Pages.Visible, Activity, ReportCrash);
                     return Screen.Capture(Dialogs, listItems);
                 });
             }

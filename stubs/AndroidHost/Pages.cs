@@ -1,10 +1,11 @@
 /*
- * Plays the part of Xamarin.Forms' Android renderers for the page tree, which nobody renders here:
- * it finds the page the phone shows (Application.MainPage; a flyout page's Detail, or its Flyout
- * while IsPresented; a navigation page's or tabbed page's CurrentPage; the top modal page over all
- * of these), raises Appearing and Disappearing when the pages on screen change, and lays the shown
- * page out at the size of a phone's screen. Like renderers it marks every page of the tree and every
- * view of the shown page as having a platform (IsPlatformEnabled): without it Page.DisplayAlert and
+ * Plays the part of Xamarin.Forms' Android renderers of pages and layouts, which are not on the
+ * stand-in phone (the renderers the app registers are created by Renderers): it finds the page
+ * the phone shows (Application.MainPage; a flyout page's Detail, or its Flyout while IsPresented;
+ * a navigation page's or tabbed page's CurrentPage; the top modal page over all of these), raises
+ * Appearing and Disappearing when the pages on screen change, and lays the shown page out at the
+ * size of a phone's screen. Like renderers it marks every page of the tree and every view of the
+ * shown page as having a platform (IsPlatformEnabled): without it Page.DisplayAlert and
  * DisplayActionSheet keep their dialogs back and a page does not lay its content out. It runs on the
  * UI thread after every work item (UiThread.AfterEachItem).
  *

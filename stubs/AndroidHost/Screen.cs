@@ -21,7 +21,8 @@
  *   <title: selected item>          a picker (the "screen" command adds "  items: a | b | c")
  *   <2024-05-31> / <14:30>          a date picker / a time picker
  *   {signature: N strokes}          a signature pad (its caption and clear button follow)
- *   {barcode FORMAT: value}         a barcode view
+ *   {barcode FORMAT: value (bitmap WxH)}
+ *                                   a barcode view; the bitmap its renderer drew, when it drew one
  *   {web: address or text}          a web view
  *   ... busy                        a running activity indicator
  *   progress 40%                    a progress bar
@@ -197,7 +198,8 @@ namespace AndroidHost
 
         /// <summary>
         /// The element tree under a page, one element a line, indented by depth: type, bounds,
-        /// "hidden" when invisible, and a label's or button's text.
+        /// "hidden" when invisible, a label's or button's text, and the element's renderer with
+        /// what it set on its native views (see Renderers.Describe).
         /// </summary>
         public static List<string> Tree(Page page)
         {
@@ -233,7 +235,7 @@ namespace AndroidHost
                     line += " \"" + Text.OneLine(page.Title) + "\"";
                     break;
             }
-            lines.Add(line);
+            lines.Add(line + Renderers.Describe(element));
             foreach (var child in ((IElementController)element).LogicalChildren)
             {
                 AddTree(child, depth + 1, lines);
@@ -370,7 +372,9 @@ namespace AndroidHost
                     AddCustomEditor(customEditor);
                     return;
                 case FENDANIA.BarcodeView barcode:
-                    lines.Add("{barcode " + barcode.BarcodeType + ": " + Text.OneLine(barcode.Barcode) + "}");
+                    var bitmap = Renderers.BitmapOf(barcode);
+                    lines.Add("{barcode " + barcode.BarcodeType + ": " + Text.OneLine(barcode.Barcode)
+                        + (bitmap != null ? string.Format(CultureInfo.InvariantCulture, " (bitmap {0}x{1})", bitmap.Width, bitmap.Height) : string.Empty) + "}");
                     return;
                 case SignaturePad.Forms.SignaturePadView pad:
                     AddSignature(pad);

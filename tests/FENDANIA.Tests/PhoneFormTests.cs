@@ -151,7 +151,7 @@ namespace FENDANIA.Tests
             Assert.Contains($"<FieldValue Name=\"stamp\">{DateTime.Now:yyyy-MM-dd}", stored);
 
             var device = phone.Do("tap Device");
-            Assert.Contains("{barcode QR_CODE: https://demo.example/customer/1003}", device);
+            Assert.Contains("{barcode QR_CODE: https://demo.example/customer/1003 (bitmap 656x600)}", device);
             Assert.Contains("/demo/cgi-bin/icdisp.exe?act=html&page=info&cid=", device);
         }
 

@@ -75,6 +75,28 @@ namespace FENDANIA.Tests
             return Do($"scan http://{user}:{password}@127.0.0.1:{Server.Port}/demo");
         }
 
+        /// <summary>
+        /// Runs the "tree" command and returns the element tree it printed (which, unlike a
+        /// screen, has no closing "==": a "screen" command after it marks its end).
+        /// </summary>
+        public string Tree()
+        {
+            process.StandardInput.WriteLine("tree");
+            process.StandardInput.WriteLine("screen");
+            process.StandardInput.Flush();
+            while (Next() != "> tree")
+            {
+            }
+            var tree = new StringBuilder();
+            string line;
+            while ((line = Next()) != "> screen")
+            {
+                tree.AppendLine(line);
+            }
+            ReadScreen();
+            return tree.ToString();
+        }
+
         string Next()
         {
             if (!lines.TryTake(out var line, TimeSpan.FromSeconds(90)))

@@ -1,7 +1,7 @@
 /*
  * Stands in for Xamarin.Forms.ExportRendererAttribute, which the Android platform assembly of
- * Xamarin.Forms defines: 003 registers its renderers with it at assembly level. The stand-in phone
- * creates no renderer, so Forms.Init does not read these registrations.
+ * Xamarin.Forms defines: 003 registers its renderers with it at assembly level. Forms.Init reads
+ * these registrations into Xamarin.Forms' Registrar, as the platform does.
  */
 using System;
 

@@ -4,7 +4,9 @@
  * and renderers reach the activity through Forms.Context. Init installs the headless platform
  * services (HeadlessPlatformServices: UI thread, timers, sizes, storage), the device information of
  * a 360x640 phone at scale 2, the phone idiom, and the system styles and property store that
- * Xamarin.Forms asks the platform for.
+ * Xamarin.Forms asks the platform for; then, as the platform does, it registers the renderers
+ * named by ExportRenderer attributes in the loaded assemblies with Xamarin.Forms' Registrar (from
+ * which the phone host creates them).
  */
 using System;
 using System.Threading;
@@ -49,6 +51,7 @@ namespace Xamarin.Forms
             ExpressionSearch.Default = new HeadlessExpressionSearch();
             DependencyService.Register<HeadlessSystemResourcesProvider>();
             DependencyService.Register<HeadlessDeserializer>();
+            Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
             context = activity;
             IsInitialized = true;
         }

@@ -2,9 +2,12 @@
  * Stands in for the renderer bases of Xamarin.Forms.Platform.Android that 003's renderers derive
  * from (VisualElementRenderer, ViewRenderer, ImageRenderer, BoxRenderer, EditorRenderer,
  * EntryRenderer, SearchBarRenderer), their native control FormsEditText, ElementChangedEventArgs,
- * ColorExtensions.ToAndroid and ResourceManager.GetDrawableByName. A renderer is a native view
- * group that follows one Xamarin.Forms element (SetElement). No renderer is registered or created
- * on the stand-in phone: the host shows the Xamarin.Forms page tree itself.
+ * ColorExtensions.ToAndroid and ResourceManager.GetDrawableByName, and IVisualElementRenderer, as
+ * which the platform creates renderers. A renderer is a native view group that follows one
+ * Xamarin.Forms element (SetElement). Forms.Init registers 003's renderers with Xamarin.Forms'
+ * Registrar; the phone host creates the registered renderer of each element of the page it shows
+ * and still prints the Xamarin.Forms page tree itself. The bases create their native control and
+ * leave it as it is: they do not copy the element's own properties to it.
  */
 using System;
 using System.ComponentModel;
@@ -43,10 +46,28 @@ namespace Xamarin.Forms.Platform.Android
     }
 
     /// <summary>
+    /// A renderer as the platform creates it (through the Registrar) and gives it its element.
+    /// </summary>
+    public interface IVisualElementRenderer : IRegisterable
+    {
+        /// <summary>The element shown, or null.</summary>
+        VisualElement Element { get; }
+
+        /// <summary>The native view (the renderer itself).</summary>
+        AView View { get; }
+
+        /// <summary>
+        /// Shows an element.
+        /// </summary>
+        /// <param name="element">The element.</param>
+        void SetElement(VisualElement element);
+    }
+
+    /// <summary>
     /// A native view group that shows a Xamarin.Forms element.
     /// </summary>
     /// <typeparam name="TElement">The element type.</typeparam>
-    public class VisualElementRenderer<TElement> : AViewGroup where TElement : VisualElement
+    public class VisualElementRenderer<TElement> : AViewGroup, IVisualElementRenderer where TElement : VisualElement
     {
         /// <summary>
         /// A renderer in a context.
@@ -69,6 +90,12 @@ namespace Xamarin.Forms.Platform.Android
         /// </summary>
         public TElement Element { get; private set; }
 
+        /// <inheritdoc />
+        VisualElement IVisualElementRenderer.Element => Element;
+
+        /// <inheritdoc />
+        AView IVisualElementRenderer.View => this;
+
         /// <summary>
         /// Shows an element: calls <see cref="OnElementChanged"/>, then passes the element's
         /// property changes to <see cref="OnElementPropertyChanged"/>.
@@ -89,6 +116,12 @@ namespace Xamarin.Forms.Platform.Android
             }
 
             OnElementChanged(new ElementChangedEventArgs<TElement>(oldElement, element));
+        }
+
+        /// <inheritdoc />
+        void IVisualElementRenderer.SetElement(VisualElement element)
+        {
+            SetElement((TElement)element);
         }
 
         /// <summary>

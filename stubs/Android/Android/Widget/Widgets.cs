@@ -31,6 +31,12 @@ namespace Android.Widget
         /// <summary>The drawable shown, or null.</summary>
         internal Drawable Drawable { get; private set; }
 
+        /// <summary>The tint, or null.</summary>
+        internal Color? ColorFilter { get; private set; }
+
+        /// <summary>How the tint is combined with the image.</summary>
+        internal PorterDuff.Mode ColorFilterMode { get; private set; }
+
         /// <summary>
         /// Sets how the image fits the view.
         /// </summary>
@@ -66,6 +72,8 @@ namespace Android.Widget
         /// <param name="mode">How it is combined with the image.</param>
         public void SetColorFilter(Color color, PorterDuff.Mode mode)
         {
+            ColorFilter = color;
+            ColorFilterMode = mode;
         }
 
         /// <summary>

@@ -204,7 +204,7 @@ namespace QIServer
                 AIServerURL = $"{context.Request.Scheme}://{context.Request.Host}/ai/v1",
                 AIAPIKey = "demo-key",
                 AIModelName = "qi-demo",
-                AIAllowAIAssistant = true,
+                AIAllowAIAssistant = user.AIAssistant,
                 Texts = store.UserList.Texts.ToArray(),
             };
             using var writer = new StringWriter(CultureInfo.InvariantCulture);

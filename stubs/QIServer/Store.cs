@@ -43,6 +43,8 @@ namespace QIServer
         [XmlAttribute] public string ContractNumber { get; set; }
         /// <summary>A service account that may call the registration and password functions.</summary>
         [XmlAttribute] public bool Service { get; set; }
+        /// <summary>Whether the user may use the AI assistant.</summary>
+        [XmlAttribute] public bool AIAssistant { get; set; }
     }
 
     [XmlRoot("Users")]

@@ -20,7 +20,7 @@ namespace FENDANIA.Tests
             this.server = server;
         }
 
-        class SystemInfo : ISystemInfoService
+        internal class SystemInfo : ISystemInfoService
         {
             public string Version => "test";
 

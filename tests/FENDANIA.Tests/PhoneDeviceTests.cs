@@ -23,10 +23,7 @@ namespace FENDANIA.Tests
         PhoneHost OnGamma(string tab = "Device")
         {
             var phone = new PhoneHost(server);
-            PhoneSessionTests.AddLocalConnection(phone);
-            phone.Do("type \"User name\" demo");
-            phone.Do("type Password demo");
-            phone.Do("tap Log in");
+            PhoneSessionTests.LogInLocally(phone);
             phone.Do("tap Customers");
             phone.Do("tap Gamma Foods");
             phone.Do("tap " + tab);

@@ -32,6 +32,15 @@ namespace FENDANIA.Tests
             phone.Do("pick Connection Local");
         }
 
+        /// <summary>Logs in as demo through a connection of the settings to the QI replacement.</summary>
+        internal static void LogInLocally(PhoneHost phone)
+        {
+            AddLocalConnection(phone);
+            phone.Do("type \"User name\" demo");
+            phone.Do("type Password demo");
+            phone.Do("tap Log in");
+        }
+
         [Fact]
         public void SettingsKeepConnectionsAndTheDebugSwitch()
         {
@@ -132,10 +141,7 @@ namespace FENDANIA.Tests
             using (var phone = new PhoneHost(server))
             {
                 home = phone.Home;
-                AddLocalConnection(phone);
-                phone.Do("type \"User name\" demo");
-                phone.Do("type Password demo");
-                phone.Do("tap Log in");
+                LogInLocally(phone);
                 phone.Do("tap Customers");
                 phone.Do("tap Edit");
                 phone.Do("answer Add to favourites");

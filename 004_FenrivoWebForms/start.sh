@@ -40,6 +40,7 @@ http {
     server {
         listen 127.0.0.1:$port;
         root $site;
+        location ~* ^/(app_data|bin)/ { return 404; }
         location / {
             include /etc/nginx/fastcgi_params;
             fastcgi_param PATH_INFO "";

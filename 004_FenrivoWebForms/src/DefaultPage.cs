@@ -9,7 +9,7 @@ namespace Fenrivo.WebForms
     {
         protected override void OnLoad(System.EventArgs e)
         {
-            var cfg = Config.LoadFromFile(true);
+            using var cfg = Config.LoadFromFile(true);
             if (!string.IsNullOrEmpty(cfg.HttpHeaders))
             {
                 // Headers are written as "Name=Value" pairs separated by "|"; pairs without "="

@@ -33,7 +33,7 @@ namespace Fenrivo.WebForms
 {
     public class GetData : HttpTaskAsyncHandler
     {
-        private readonly string[] _regRequiredFields = new string[] { "regSex", "regFirstName", "regSureName", "regPassword", "regMobile", "regEmail", "regContractNumber" };
+        private readonly string[] _regRequiredFields = new string[] { "regSex", "regFirstName", "regSurname", "regPassword", "regMobile", "regEmail", "regContractNumber" };
         private readonly Dictionary<string, int> _regSizes = new Dictionary<string, int>
         {
             { "regFirstName", 20 },

@@ -75,12 +75,20 @@ namespace FENDANIA.Tests
         [Fact]
         public async Task SiteServesPagesWithConfiguredHeadersAndRefusesSessionAndCertificateFiles()
         {
+            Directory.CreateDirectory(Path.Combine(site.SiteDir, "Sessions"));
+            File.WriteAllText(Path.Combine(site.SiteDir, "Sessions", "abc.sav"), "session");
+            Directory.CreateDirectory(Path.Combine(site.SiteDir, "nia"));
+            File.WriteAllText(Path.Combine(site.SiteDir, "nia", "fund.example_nia.pfx"), "certificate");
+            await Browser().Call("SessionState", new object());
+            Assert.True(File.Exists(Path.Combine(site.SiteDir, "App_Data", "Storage", "appConfig")));
             using var http = new HttpClient { BaseAddress = new Uri(site.Url) };
             var page = await http.GetAsync("");
             Assert.Equal(HttpStatusCode.OK, page.StatusCode);
             Assert.Equal("SAMEORIGIN", page.Headers.GetValues("X-Frame-Options").Single());
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("Sessions/abc.sav")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("nia/fund.example_nia.pfx")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("App_Data/Storage/appConfig")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("bin/Fenrivo.WebForms.dll")).StatusCode);
 
             var redirect = await new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }).GetAsync(site.Url + "Redirect.aspx?Url=/Default.aspx");
             Assert.Equal("/Default.aspx", redirect.Headers.Location.OriginalString);
@@ -118,11 +126,29 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
+        public async Task EachBrowserStartsLoggedOutAndKeepsToItsOwnUser()
+        {
+            var demo = await Browser().LoggedIn();
+            var stranger = Browser();
+            Assert.Null(await stranger.Call("SessionState", new object()));
+            Assert.Equal(HttpStatusCode.Unauthorized, stranger.LastResponse.StatusCode);
+            var anna = await Browser().LoggedIn("anna", "anna");
+
+            var menu = await demo.Call("MainMenu");
+            var list = await demo.Call("GetForm", null, Query("PFPFID", (string)Function(menu["FormData"], "Customers")["PFPFID"]));
+            Assert.NotEmpty(Records(list["FormData"]));
+            Assert.Equal("Demo User", (string)(await demo.Call("GetTexts"))["Texts"]["SystemUserName"]);
+            Assert.Equal("Anna Novak", (string)(await anna.Call("GetTexts"))["Texts"]["SystemUserName"]);
+        }
+
+        [Fact]
         public async Task RegistrationAndPasswordActionsWorkWithTheServiceAccount()
         {
             var browser = Browser();
             var refused = await browser.Call("Register", new[] { "regSex=M", "regFirstName=Jan", "regSurname=Web", "regLogin=janweb", "regPassword=Simple-1x", "regMobile=+420", "regEmail=bad", "regContractNumber=C-50" });
             Assert.Equal("exception", (string)refused["Type"]);
+            var noSurname = await browser.Call("Register", new[] { "regSex=M", "regFirstName=Jan", "regSurname=", "regLogin=janweb", "regPassword=Simple-1x", "regMobile=+420", "regEmail=jan@web.example", "regContractNumber=C-50" });
+            Assert.Equal("regSurname", (string)noSurname["Data"]["FieldId"]);
             var registered = await browser.Call("Register", new[] { "regSex=M", "regFirstName=Jan", "regSurname=Web", "regLogin=janweb", "regPassword=Simple-1x", "regMobile=+420", "regEmail=jan@web.example", "regContractNumber=C-50" });
             Assert.Equal("The account was created.", (string)registered["Data"]);
 
@@ -246,7 +272,7 @@ namespace FENDANIA.Tests
             var upload = new MultipartFormDataContent { { new StringContent(key), "fileName" }, { new ByteArrayContent(Encoding.UTF8.GetBytes("visit notes")), "file", "notes.txt" } };
             Assert.Null(await browser.Call("UploadAttachment", upload));
             Assert.Equal("visit notes", File.ReadAllText(Path.Combine(site.Server.StateDir, "files", key)));
-            Assert.Equal("visit notes", await browser.Http.GetStringAsync("GetFile.ashx?act=file&name=" + WebUtility.UrlEncode(key)));
+            Assert.Equal("visit notes", await browser.Http.GetStringAsync("GetFile.ashx?act=file&name=" + WebUtility.UrlEncode(key) + "&wfsid=" + WebUtility.UrlEncode(browser.Ssid)));
         }
 
         static readonly byte[] PngSignature = { 0x89, 0x50, 0x4E, 0x47 };

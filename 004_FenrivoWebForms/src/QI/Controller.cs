@@ -123,6 +123,9 @@ namespace Fenrivo.WebForms.QI {
 			} finally {
 				if (HttpContext.Current != ctx) HttpContext.Current = ctx;
 			}
+			// The loaded configuration is the site's one stored file: each controller starts logged out.
+			_session.Configuration.SessionUserName = _session.Configuration.SessionPassword = _session.Configuration.SessionTicket = null;
+			_session.Configuration.SessionConfiguration = null;
 			this.Config = Controller.LoadConfig();
 			_session.FormCache.IsEnabled = this.Config.UseFormCache;
 			_session.SetUrl(this.Config.Server);
@@ -240,7 +243,7 @@ namespace Fenrivo.WebForms.QI {
 			}
 			string extAppId = Controller.ExtAppId ?? this.Config.ExtAppId;
 			Controller.WriteToLog($"Calling Login for user: {username}, ExtAppId: {extAppId}, SessionId: {HttpContext.Current?.Session?.SessionID}");
-			var ctx = HttpContext.Current;
+			var ctx = HttpContextAccessor.HttpContext;
 			try {
 				if (_session.IsLogged) await Logout(true);
 				var loginParams = PrepareLoginParams();
@@ -345,6 +348,7 @@ namespace Fenrivo.WebForms.QI {
 		public async Task Logout(bool clearUserCredentials = true) {
 			Controller.WriteToLog($"Logout called. User: {SessionUserName ?? PortalLogin}, SessionId: {HttpContext.Current?.Session?.SessionID}");
 			var ctx = HttpContext.Current;
+			if (clearUserCredentials) _aiChatData = null;
 			try {
 				await _session.LogoutAsync(clearUserCredentials).ConfigureAwait(true);
 			} finally {

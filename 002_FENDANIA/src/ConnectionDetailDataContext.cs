@@ -88,6 +88,6 @@ namespace FENDANIA
             configuration.Connections.Remove(connection);
             await configuration.Commit();
             await page.Navigation.PopAsync();
-        });
+        }, () => IsDeleteable);
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xamarin.Forms;
 
@@ -6,7 +8,8 @@ namespace FENDANIA
 {
     /// <summary>
     /// Backs the Settings page: the debug mode switch, clearing the form cache and the list of
-    /// server connections, whose entries open the connection detail page.
+    /// server connections, whose entries open the connection detail page. The page opens when nobody
+    /// is logged in, so Clear cache empties the cache folders of every user and connection.
     /// </summary>
     public class SettingsPageDataContext : Core.PCL.DataContext
     {
@@ -35,7 +38,13 @@ namespace FENDANIA
             }
         }
 
-        public Command ClearCacheCommand => new Command(async () => await QISession.FormCache.PurgeCache());
+        public Command ClearCacheCommand => new Command(() =>
+        {
+            foreach (var folder in Directory.GetDirectories(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "FormCache_*"))
+            {
+                Directory.Delete(folder, true);
+            }
+        });
 
         public Command AddConnectionCommand => new Command(async () =>
             await page.Navigation.PushAsync(new ConnectionDetailPage(new Connection

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace FENDANIA.Tests
@@ -41,10 +42,19 @@ namespace FENDANIA.Tests
             phone.Do("tap Log in");
         }
 
+        /// <summary>The files of the phone's form cache, of every user and connection.</summary>
+        static string[] CachedFiles(PhoneHost phone, string pattern = "*") =>
+            Directory.GetDirectories(Path.Combine(phone.Home, "Documents"), "FormCache_*").SelectMany(d => Directory.GetFiles(d, pattern)).ToArray();
+
         [Fact]
         public void SettingsKeepConnectionsAndTheDebugSwitch()
         {
             using var phone = new PhoneHost(server);
+            phone.LogIn();
+            phone.Do("tap Customers");
+            phone.Do("menu");
+            phone.Do("tap Log out");
+            Assert.NotEmpty(CachedFiles(phone));
             phone.Do("menu");
             phone.Do("tap Settings");
             Assert.Contains("[x] Debug mode", phone.Do("tap Debug mode"));
@@ -58,8 +68,10 @@ namespace FENDANIA.Tests
             phone.Do("tap Mobile");
             Assert.DoesNotContain("- Mobile |", phone.Do("tap delete"));
             Assert.Contains("[: https://qi.server.example/demo] #disabled", phone.Do("tap Demo"));
+            Assert.Contains("\"delete\" is disabled", phone.Do("tap delete"));
             phone.Do("back");
             Assert.StartsWith("== Settings ==", phone.Do("tap Clear cache"));
+            Assert.Empty(CachedFiles(phone));
         }
 
         [Fact]
@@ -208,6 +220,7 @@ namespace FENDANIA.Tests
             phone.Do("tap Edit");
             phone.Do("answer Show all forms");
             Assert.Contains("ALERT FENDANIA: All forms were shown.", phone.Do("wait 20"));
+            Assert.NotEmpty(CachedFiles(phone, "def_103%2C11241"));
         }
 
         [Fact]

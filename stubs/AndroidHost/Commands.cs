@@ -22,7 +22,8 @@
  *   menu                opens the side menu
  *   scan TEXT, nfc TEXT, photo PATH, video PATH, file PATH, result TEXT
  *                       answers the phone's question of that kind (result: another app started
- *                       for a result gives back TEXT)
+ *                       for a result gives back TEXT; nfc: the tag TEXT comes to the activity's
+ *                       OnNewIntent as an NDEF_DISCOVERED intent)
  *   gps LAT LON | gps off, online, offline
  *                       the phone's position and network
  *   intent URL          a new ACTION_VIEW intent for the running activity
@@ -126,9 +127,11 @@ namespace AndroidHost
                         problem = host.OnUi(OpenMenu);
                         break;
                     case "scan":
-                    case "nfc":
                     case "result":
                         problem = Need(rest, verb + " TEXT") ?? AnswerPhone(verb, rest);
+                        break;
+                    case "nfc":
+                        problem = Need(rest, "nfc TEXT") ?? NeedActivity() ?? NfcTag(rest);
                         break;
                     case "photo":
                     case "video":
@@ -494,6 +497,25 @@ namespace AndroidHost
             return pending == null
                 ? "the phone is not asking for anything (no " + kind + " expected)"
                 : "the phone asks for " + pending.Kind + ", not " + kind;
+        }
+
+        /// <summary>
+        /// A tag held to the phone while the app waits for one: Android hands it to the activity
+        /// as an NDEF_DISCOVERED intent with the tag (here its name).
+        /// </summary>
+        string NfcTag(string name)
+        {
+            if (Stubs.Phone.Pending?.Kind != "nfc")
+            {
+                // Says what the phone waits for instead (nothing of kind "nfc" is answered).
+                return AnswerPhone("nfc", name);
+            }
+            return host.OnUi(() =>
+            {
+                host.Activity.PerformNewIntent(new global::Android.Content.Intent(global::Android.Nfc.NfcAdapter.ActionNdefDiscovered)
+                    .PutExtra(global::Android.Nfc.NfcAdapter.ExtraTag, name));
+                return (string)null;
+            });
         }
 
         string Gps(string rest)

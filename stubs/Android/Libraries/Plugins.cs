@@ -1,8 +1,10 @@
 /*
  * Stands in for the Android halves of the plugins MainActivity starts: Xamarin.Essentials.Platform
  * (Init and OnRequestPermissionsResult; it keeps the activity), App Center (retired as a service:
- * Start only records the secret and services), Plugin.CurrentActivity (keeps the activity) and
- * ZXing.Net.Mobile.Forms' Android renderer (Init does nothing).
+ * Start only records the secret and services), Plugin.CurrentActivity (keeps the activity),
+ * ZXing.Net.Mobile.Forms' Android renderer (Init does nothing) and Plugin.NFC's CrossNFC.Init,
+ * OnResume and OnNewIntent (a tag comes to the activity as an intent and is passed on to the
+ * plugin).
  */
 using System;
 using System.Collections.Generic;
@@ -141,6 +143,50 @@ namespace ZXing.Net.Mobile.Forms.Android
         /// </summary>
         public static void Init()
         {
+        }
+    }
+}
+
+namespace Plugin.NFC
+{
+    /// <summary>
+    /// The Android members of Plugin.NFC's CrossNFC that MainActivity calls. The netstandard
+    /// stand-in (stubs/Plugins) cannot name Android's types, so they are added to its CrossNFC here.
+    /// </summary>
+    public static class CrossNFCAndroid
+    {
+        extension(CrossNFC)
+        {
+            /// <summary>
+            /// Sets the plugin up for the activity (in its OnCreate); CrossNFC.Current can be used
+            /// from then on.
+            /// </summary>
+            /// <param name="activity">The activity.</param>
+            public static void Init(Activity activity)
+            {
+                CrossNFC.Initialize();
+            }
+
+            /// <summary>
+            /// Called from the activity's OnResume.
+            /// </summary>
+            public static void OnResume()
+            {
+                ((PhoneNfc)CrossNFC.Current).HandleOnResume();
+            }
+
+            /// <summary>
+            /// Called from the activity's OnNewIntent: a tag found comes in an NDEF_DISCOVERED
+            /// intent; other intents are not the plugin's.
+            /// </summary>
+            /// <param name="intent">The new intent.</param>
+            public static void OnNewIntent(Android.Content.Intent intent)
+            {
+                if (intent?.Action == Android.Nfc.NfcAdapter.ActionNdefDiscovered)
+                {
+                    ((PhoneNfc)CrossNFC.Current).HandleNewIntent(intent.GetStringExtra(Android.Nfc.NfcAdapter.ExtraTag));
+                }
+            }
         }
     }
 }

@@ -1,9 +1,10 @@
 /*
  * The NFC of this project's phone, behind the Plugin.NFC stand-in: instead of an antenna it asks
- * the phone host (Stubs.Phone, kind "nfc") for a tag while it listens or publishes. The answered
- * text names the tag. A tag this phone has written keeps the records written to it, so reading
- * it again gives them back; any other tag holds one Mime "text/plain" record with the text in
- * UTF-8.
+ * the phone host (Stubs.Phone, kind "nfc") for a tag while it listens or publishes. As on Android,
+ * the tag comes as an intent handed to the activity's OnNewIntent, which passes it to
+ * CrossNFC.OnNewIntent; its text names the tag and answers the question. A tag this phone has
+ * written keeps the records written to it, so reading it again gives them back; any other tag
+ * holds one Mime "text/plain" record with the text in UTF-8.
  *
  * As Plugin.NFC does on Android, a tag found while publishing is raised as OnTagDiscovered (the
  * handler then calls PublishMessage, which writes it and raises OnMessagePublished), and a tag
@@ -114,6 +115,23 @@ namespace Plugin.NFC
             writtenTags[tag.Name] = written;
             tag.Records = Copy(written);
             OnMessagePublished?.Invoke(tag);
+        }
+
+        /// <summary>
+        /// The activity is in the foreground again, where Plugin.NFC listens again after a pause.
+        /// The question for a tag stays put through a pause here: nothing to do.
+        /// </summary>
+        internal void HandleOnResume()
+        {
+        }
+
+        /// <summary>
+        /// A tag the activity was handed: it answers the question for a tag, if the phone asks one.
+        /// </summary>
+        /// <param name="name">The tag's name.</param>
+        internal void HandleNewIntent(string name)
+        {
+            Phone.Answer("nfc", name);
         }
 
         /// <summary>

@@ -10,6 +10,7 @@ using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Plugin.CurrentActivity;
+using Plugin.NFC;
 using System;
 using Xamarin.Essentials;
 using Xamarin.Forms.Platform.Android;
@@ -44,6 +45,7 @@ namespace FENDANIA.Android
             FormsAppCompatActivity.ToolbarResource = Resource.Layout.Toolbar;
             FormsAppCompatActivity.TabLayoutResource = Resource.Layout.Tabbar;
             CrossCurrentActivity.Current.Activity = this; // register current activirt
+            CrossNFC.Init(this);
 
             Window.SetBackgroundDrawable(null); // remove from black background for look of the unloaded app
             SetTheme(Resource.Style.MainTheme);
@@ -84,6 +86,13 @@ namespace FENDANIA.Android
 			base.OnNewIntent(intent);
             if(intent.Data != null)
                 AppUriHelper.ProcessUri(qiApp, intent.Data.ToString());
+            CrossNFC.OnNewIntent(intent);
+		}
+
+		protected override void OnResume()
+		{
+			base.OnResume();
+			CrossNFC.OnResume(); // NFC listening again after a pause
 		}
 
 		// Necessary for anything that uses Xamarin.Essentials.Permissisons functionality.  

@@ -2,7 +2,8 @@
  * Stands in for the small pieces of Mono.Android that 003 names: Android.Runtime.GeneratedEnum
  * (marks a parameter bound from Java ints), Android.Text.InputTypes (the keyboard of an edit
  * field), Android.Webkit.MimeTypeMap (MIME types by file extension), Android.Provider.MediaStore and
- * Android.Util (only imported by 003), and the framework's resource ids Android.Resource.Color.
+ * Android.Util (only imported by 003), the framework's resource ids Android.Resource.Color, and
+ * the names of the intent by which Android hands an NFC tag to the activity (Android.Nfc).
  */
 using System;
 using System.Collections.Generic;
@@ -116,6 +117,22 @@ namespace Android.Util
         public AndroidRuntimeException(string message) : base(message)
         {
         }
+    }
+}
+
+namespace Android.Nfc
+{
+    /// <summary>
+    /// The names of the intent that brings a tag to the activity in the foreground. The phone host
+    /// puts the tag's name (what the stand-in's tags are known by) as the tag extra.
+    /// </summary>
+    public static class NfcAdapter
+    {
+        /// <summary>A tag with an NDEF message was found ("android.nfc.action.NDEF_DISCOVERED").</summary>
+        public const string ActionNdefDiscovered = "android.nfc.action.NDEF_DISCOVERED";
+
+        /// <summary>The tag found.</summary>
+        public const string ExtraTag = "android.nfc.extra.TAG";
     }
 }
 

@@ -250,9 +250,9 @@ namespace QIServer
         }
 
         /// <summary>
-        /// Server processing of posted data: a dataset with a filter and no records is a search; an
-        /// inserted record is created with its default values; an attachment record receives an
-        /// upload chunk.
+        /// Server processing of posted data: a dataset with a filter and no records is a search
+        /// (attachment records only while they wait for their file); an inserted record is created
+        /// with its default values; an attachment record receives an upload chunk.
         /// </summary>
         public string ProcessData(string xml)
         {
@@ -270,8 +270,9 @@ namespace QIServer
                     {
                         throw new QIFault("ICCM - Invalid filter " + dataset.Filter);
                     }
+                    // An attachment record whose file has arrived (its checksum is set) is found no more.
                     reply.Records = store.Table(def.Table).Records
-                        .Where(r => r.GetFieldValue(match.Groups["field"].Value) == match.Groups["value"].Value)
+                        .Where(r => r.GetFieldValue(match.Groups["field"].Value) == match.Groups["value"].Value && r.GetFieldValue(attachmentMd5) == null)
                         .Select((r, i) => Project(r, header, i)).ToList();
                 }
                 foreach (var record in dataset.Records)

@@ -60,6 +60,8 @@ namespace FENDANIA.Tests
             phone.Do("tap Save");
             Assert.Equal("order 42", File.ReadAllText(Path.Combine(server.StateDir, "files", Stored("attachment"))));
             Assert.False(File.Exists(Path.Combine(server.StateDir, "files", Stored("document"))));
+            phone.Do("tap Edit/edit");
+            Assert.Contains("toolbar: (New) (Edit/actions) (Edit/edit)", phone.Do("tap Save"));
 
             phone.Do("menu");
             Assert.Contains("Attachments waiting for upload\n1\n", phone.Do("tap Upload attachments").Replace("\r", ""));

@@ -25,6 +25,8 @@ namespace QIServer
 
         readonly Store store;
         readonly Uri terminal;
+        /// <summary>New records ProcessData prepared, by RecID; SetData stores them.</summary>
+        readonly Dictionary<string, Record> prepared = new();
 
         /// <param name="terminal">The address of the payment terminal.</param>
         public FormEngine(Store store, Uri terminal)
@@ -163,7 +165,7 @@ namespace QIServer
         };
 
         Record Row(string table, string recID) =>
-            store.Table(table).Records.Find(r => r.RecID == recID) ?? throw new QIFault($"ICCM - Record {recID} does not exist");
+            store.Table(table).Records.Find(r => r.RecID == recID) ?? prepared.GetValueOrDefault(recID ?? string.Empty) ?? throw new QIFault($"ICCM - Record {recID} does not exist");
 
         static void Copy(Record from, Record to, Header header)
         {
@@ -174,12 +176,28 @@ namespace QIServer
         }
 
         /// <summary>
-        /// Stores the posted records (insert, update, delete as each record says) and answers the
-        /// form with the stored records.
+        /// Stores the posted records (insert, update, delete as each record says; a record ProcessData
+        /// prepared is stored with its update), recalculates their formula fields and answers the
+        /// form with the stored records. A record whose required field would be empty refuses the
+        /// whole save.
         /// </summary>
         public string SetData(string xml)
         {
             var posted = FormHelper.Deserialize(xml);
+            foreach (var dataset in posted.DataModule.Datasets)
+            {
+                var def = Resolve(dataset);
+                foreach (var record in dataset.Records.Where(r => r.Event == Record.RecordEventEnum.Insert || r.Event == Record.RecordEventEnum.Update))
+                {
+                    var stored = record.Event == Record.RecordEventEnum.Update ? Row(def.Table, record.RecID) : null;
+                    var empty = def.Dataset.Header.FieldDefs.Find(fd => fd.Required == 1
+                        && string.IsNullOrWhiteSpace(record.FieldValues.Exists(v => v.Name == fd.Name) ? record.GetFieldValue(fd.Name) : stored?.GetFieldValue(fd.Name)));
+                    if (empty != null)
+                    {
+                        throw new QIFault($"ICCM - Field {empty.Label} ({empty.Name}) is required");
+                    }
+                }
+            }
             var result = new Form { PFID = posted.PFID, PFPFID = posted.PFPFID, TimeStamp = posted.TimeStamp, Functions = null, DataModule = new DataModule() };
             foreach (var dataset in posted.DataModule.Datasets)
             {
@@ -192,10 +210,14 @@ namespace QIServer
                     switch (record.Event)
                     {
                         case Record.RecordEventEnum.Insert:
-                            row = Insert(def, record, dataset.MasterIDParent);
+                            store.Table(def.Table).Records.Add(row = Insert(def, record, dataset.MasterIDParent));
                             break;
                         case Record.RecordEventEnum.Update:
                             Copy(record, row = Row(def.Table, record.RecID), header);
+                            if (prepared.Remove(row.RecID))
+                            {
+                                store.Table(def.Table).Records.Add(row);
+                            }
                             break;
                         case Record.RecordEventEnum.Delete:
                             store.Table(def.Table).Records.Remove(Row(def.Table, record.RecID));
@@ -203,6 +225,7 @@ namespace QIServer
                         default:
                             continue;
                     }
+                    Recalculate(def, row, null);
                     row.Event = Record.RecordEventEnum.None;
                     RegisterAttachments(def, row);
                     reply.Records.Add(Project(row, header, store.Table(def.Table).Records.IndexOf(row)));
@@ -215,7 +238,7 @@ namespace QIServer
         }
 
         /// <summary>
-        /// A new row with the posted values, linked to its master record.
+        /// A new row with the posted values, linked to its master record (not yet in the table).
         /// </summary>
         Record Insert(DatasetDef def, Record posted, string datasetMasterId)
         {
@@ -225,7 +248,6 @@ namespace QIServer
             {
                 row.SetFieldValue(new FieldDef { Name = def.MasterField }, row.MasterIDParent);
             }
-            store.Table(def.Table).Records.Add(row);
             return row;
         }
 
@@ -251,8 +273,8 @@ namespace QIServer
 
         /// <summary>
         /// Server processing of posted data: a dataset with a filter and no records is a search
-        /// (attachment records only while they wait for their file); an inserted record is created
-        /// with its default values; an attachment record receives an upload chunk.
+        /// (attachment records only while they wait for their file); an inserted record is prepared
+        /// with its default values (SetData stores it); an attachment record receives an upload chunk.
         /// </summary>
         public string ProcessData(string xml)
         {
@@ -280,7 +302,7 @@ namespace QIServer
                     Record row;
                     if (record.Event == Record.RecordEventEnum.Insert)
                     {
-                        row = Insert(def, record, dataset.MasterIDParent);
+                        prepared[(row = Insert(def, record, dataset.MasterIDParent)).RecID] = row;
                         foreach (var fd in header.FieldDefs.Where(fd => string.IsNullOrEmpty(row.GetFieldValue(fd.Name))))
                         {
                             var value = def.Form.Rule(def.Dataset.DSPFID, fd.Name, "Default");

@@ -191,11 +191,14 @@ namespace FENDANIA.Tests
             Assert.Contains("[: ]", phone.Screen);
             phone.Do("type Name Oto Web");
             Assert.Contains("== Customer ==", phone.Do("tap Save and back"));
+            phone.Do("tap Add contact");
+            phone.Do("back");
+            Assert.Contains("== Customers ==", phone.Do("tap Back"));
+            phone.Do("tap Alpha Trading");
             var contacts = phone.Do("tap Contacts");
+            Assert.Contains("Records: 4", contacts);
             Assert.Contains("- Ivana Web", contacts);
             Assert.Contains("- Oto Web", contacts);
-            phone.Do("tap Detail");
-            Assert.Contains("== Customers ==", phone.Do("tap Back"));
         }
 
         [Fact]

@@ -132,6 +132,27 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
+        public async Task SaveRecalculatesFormulasAndRefusesAnEmptyRequiredField()
+        {
+            var session = await LoggedIn();
+            var form = (await session.GetFormAsync("102,11241", "1002,11241", true, true)).Form;
+            var dataset = Dataset(form, "202,11241");
+            var record = dataset.Records[0];
+            record.SetFieldValue(dataset.Header.FieldDefs.Find(f => f.Name == "price"), "3.25");
+            record.SetFieldValue(dataset.Header.FieldDefs.Find(f => f.Name == "quantity"), "7");
+            Assert.Equal(QISession.ResultStatusEnum.OK, (await session.SetDataAsync(form)).Status);
+            FormHelper.CommitDataModule(form.DataModule);
+
+            record.SetFieldValue(dataset.Header.FieldDefs.Find(f => f.Name == "name"), "");
+            var refused = await session.SetDataAsync(form);
+            Assert.Equal(QISession.ResultStatusEnum.SoapError, refused.Status);
+            Assert.Contains("Name (name) is required", refused.Exception.Message);
+
+            var stored = Dataset((await session.GetFormAsync("102,11241", "1002,11241", false, true)).Form, "202,11241").Records[0];
+            Assert.Equal(("22.75", "Beta Systems"), (stored.GetFieldValue("total"), stored.GetFieldValue("name")));
+        }
+
+        [Fact]
         public async Task FunctionsFieldChangesAndLookupsWorkOnTheRecord()
         {
             var session = await LoggedIn();

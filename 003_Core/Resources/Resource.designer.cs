@@ -1,6 +1,8 @@
 // The resource ids of Resources/, as Xamarin.Android's build makes them: the values are the ones
 // Debian's aapt gives (aapt package -m -M Properties/AndroidManifest.xml -S Resources
 // -I framework-res.apk); the names keep the case of the files.
+[assembly: global::Android.Runtime.ResourceDesignerAttribute("FENDANIA.Android.Resource", IsApplication = true)]
+
 namespace FENDANIA.Android
 {
     public partial class Resource

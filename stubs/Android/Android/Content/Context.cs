@@ -58,14 +58,14 @@ namespace Android.Content
         public virtual Resources Resources => resources;
 
         /// <summary>
-        /// The app's cache folder on external storage: a folder under the system temp folder,
-        /// created when first asked for.
+        /// The app's cache folder on external storage: Android/data/PACKAGE/cache under the
+        /// phone's storage ($HOME), created when first asked for.
         /// </summary>
         public virtual Java.IO.File ExternalCacheDir
         {
             get
             {
-                var path = Path.Combine(Path.GetTempPath(), PackageName, "cache");
+                var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Android", "data", PackageName, "cache");
                 Directory.CreateDirectory(path);
                 return new Java.IO.File(path);
             }

@@ -1,6 +1,7 @@
 /*
  * Stands in for the small pieces of Mono.Android that 003 names: Android.Runtime.GeneratedEnum
- * (marks a parameter bound from Java ints), Android.Text.InputTypes (the keyboard of an edit
+ * (marks a parameter bound from Java ints) and ResourceDesigner (names the app's resource ids
+ * in Resource.designer.cs), Android.Text.InputTypes (the keyboard of an edit
  * field), Android.Webkit.MimeTypeMap (MIME types by file extension), Android.Provider.MediaStore and
  * Android.Util (only imported by 003), the framework's resource ids Android.Resource.Color, and
  * the names of the intent by which Android hands an NFC tag to the activity (Android.Nfc).
@@ -16,6 +17,26 @@ namespace Android.Runtime
     [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue, AllowMultiple = false)]
     public sealed class GeneratedEnumAttribute : Attribute
     {
+    }
+
+    /// <summary>
+    /// Names an assembly's resource id class (Resource.designer.cs); the app's is marked
+    /// IsApplication, and the app's resources are looked up by its ids.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class ResourceDesignerAttribute : Attribute
+    {
+        /// <param name="fullName">The full name of the resource id class.</param>
+        public ResourceDesignerAttribute(string fullName)
+        {
+            FullName = fullName;
+        }
+
+        /// <summary>The full name of the resource id class.</summary>
+        public string FullName { get; }
+
+        /// <summary>Whether the ids are the app's.</summary>
+        public bool IsApplication { get; set; }
     }
 }
 

@@ -1,8 +1,10 @@
 /*
  * Stands in for the small pieces of Mono.Android that 003 names: Android.Runtime.GeneratedEnum
- * (marks a parameter bound from Java ints), Android.Text.InputTypes (the keyboard of an edit
+ * (marks a parameter bound from Java ints) and ResourceDesigner (names the app's resource ids
+ * in Resource.designer.cs), Android.Text.InputTypes (the keyboard of an edit
  * field), Android.Webkit.MimeTypeMap (MIME types by file extension), Android.Provider.MediaStore and
- * Android.Util (only imported by 003), and the framework's resource ids Android.Resource.Color.
+ * Android.Util (only imported by 003), the framework's resource ids Android.Resource.Color, and
+ * the names of the intent by which Android hands an NFC tag to the activity (Android.Nfc).
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +17,26 @@ namespace Android.Runtime
     [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue, AllowMultiple = false)]
     public sealed class GeneratedEnumAttribute : Attribute
     {
+    }
+
+    /// <summary>
+    /// Names an assembly's resource id class (Resource.designer.cs); the app's is marked
+    /// IsApplication, and the app's resources are looked up by its ids.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class ResourceDesignerAttribute : Attribute
+    {
+        /// <param name="fullName">The full name of the resource id class.</param>
+        public ResourceDesignerAttribute(string fullName)
+        {
+            FullName = fullName;
+        }
+
+        /// <summary>The full name of the resource id class.</summary>
+        public string FullName { get; }
+
+        /// <summary>Whether the ids are the app's.</summary>
+        public bool IsApplication { get; set; }
     }
 }
 
@@ -116,6 +138,22 @@ namespace Android.Util
         public AndroidRuntimeException(string message) : base(message)
         {
         }
+    }
+}
+
+namespace Android.Nfc
+{
+    /// <summary>
+    /// The names of the intent that brings a tag to the activity in the foreground. The phone host
+    /// puts the tag's name (what the stand-in's tags are known by) as the tag extra.
+    /// </summary>
+    public static class NfcAdapter
+    {
+        /// <summary>A tag with an NDEF message was found ("android.nfc.action.NDEF_DISCOVERED").</summary>
+        public const string ActionNdefDiscovered = "android.nfc.action.NDEF_DISCOVERED";
+
+        /// <summary>The tag found.</summary>
+        public const string ExtraTag = "android.nfc.extra.TAG";
     }
 }
 

@@ -1,16 +1,18 @@
 /*
- * Reads the events of iCalendar text (RFC 5545), as a form field holds it, so that one of them
- * can be handed to the phone's calendar. Only what an import needs is read from each VEVENT:
- * summary, description, location, start and end (DTEND or DURATION) and whether it lasts all day.
+ * Reads the first event of iCalendar text (RFC 5545), as a form field holds it, so that it can be
+ * handed to the phone's calendar: summary, description, location, start and end (DTEND or
+ * DURATION) and whether it lasts all day.
  */
 using System;
 using System.Collections.Generic;
-using System.Text;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using System.Xml;
 
 namespace CorePCL
 {
     /// <summary>
-    /// The events read from one piece of iCalendar text, in the order they appear.
+    /// The first event read from one piece of iCalendar text; none when it has no VEVENT.
     /// </summary>
     public class Calendar
     {
@@ -18,10 +20,9 @@ namespace CorePCL
     }
 
     /// <summary>
-    /// One VEVENT. Start and End are local times: values given in UTC or with a known TZID are
-    /// converted to this device's zone (Kind Local); floating values and dates are kept as written
-    /// (Kind Unspecified). For an all-day event Start is the first day at midnight and End the day
-    /// after the last one.
+    /// One VEVENT. Floating times and dates are kept as written (Kind Unspecified); UTC times and
+    /// times with a TZID this device knows are given in UTC. For an all-day event Start is the first
+    /// day at midnight and End the day after the last one.
     /// </summary>
     public class Event
     {
@@ -40,239 +41,83 @@ namespace CorePCL
 
     public static class iCalReader
     {
+        // A content line: its name, its parameters (";NAME=value", values maybe quoted) and its value.
+        static readonly Regex contentLine = new Regex("^([A-Za-z0-9-]+)((?:;[^:;=]+=(?:\"[^\"]*\"|[^:;\"]*))*):(.*)$");
+
         /// <summary>
-        /// Reads every VEVENT of the text. Null or empty text, or text without events, gives a
-        /// calendar with no events; an event whose DTSTART cannot be read throws FormatException.
+        /// Reads the first VEVENT of the text (nested components such as VALARM skipped). Null or
+        /// empty text, or text without events, gives a calendar with no events; an event whose
+        /// DTSTART cannot be read throws FormatException.
         /// </summary>
         public static Calendar Parse(string text)
         {
             var calendar = new Calendar();
-            if (string.IsNullOrEmpty(text))
-            {
-                return calendar;
-            }
-
-            EventBuilder current = null;
-            // Depth of components nested inside the current VEVENT (VALARM and the like), whose
-            // properties are not the event's.
+            Event theEvent = null;
+            DateTime? start = null, end = null;
+            TimeSpan? duration = null;
             int nested = 0;
-
-            foreach (var line in Unfold(text))
+            // Unfolds lines that go on on the next one (after a space or a tab).
+            foreach (var line in Regex.Replace(text ?? string.Empty, "(\r\n|\r|\n)[ \t]", string.Empty).Split('\r', '\n'))
             {
-                if (!TryParseLine(line, out var name, out var parameters, out var value))
+                var match = contentLine.Match(line);
+                var name = match.Groups[1].Value.ToUpperInvariant();
+                var value = match.Groups[3].Value.Trim();
+                if (name == "BEGIN" && theEvent == null)
+                {
+                    theEvent = string.Equals(value, "VEVENT", StringComparison.OrdinalIgnoreCase) ? new Event() : null;
+                }
+                else if (theEvent == null)
                 {
                     continue;
                 }
-
-                if (name == "BEGIN")
+                else if (name == "BEGIN" || (name == "END" && nested > 0))
                 {
-                    if (current == null && string.Equals(value.Trim(), "VEVENT", StringComparison.OrdinalIgnoreCase))
-                    {
-                        current = new EventBuilder();
-                        nested = 0;
-                    }
-                    else if (current != null)
-                    {
-                        nested++;
-                    }
-                    continue;
+                    nested += name == "BEGIN" ? 1 : -1;
                 }
-
-                if (name == "END")
+                else if (name == "END")
                 {
-                    if (current != null)
-                    {
-                        if (nested > 0)
-                        {
-                            nested--;
-                        }
-                        else
-                        {
-                            calendar.Events.Add(current.Build());
-                            current = null;
-                        }
-                    }
-                    continue;
-                }
-
-                if (current == null || nested > 0)
-                {
-                    continue;
-                }
-
-                switch (name)
-                {
-                    case "SUMMARY":
-                        current.Summary = UnescapeText(value);
-                        break;
-                    case "DESCRIPTION":
-                        current.Description = UnescapeText(value);
-                        break;
-                    case "LOCATION":
-                        current.Location = UnescapeText(value);
-                        break;
-                    case "DTSTART":
-                        current.Start = ParseDateTime(value, parameters, out current.StartIsDate);
-                        break;
-                    case "DTEND":
-                        current.End = ParseDateTime(value, parameters, out _);
-                        break;
-                    case "DURATION":
-                        current.Duration = ParseDuration(value);
-                        break;
-                    case "X-MICROSOFT-CDO-ALLDAYEVENT":
-                        current.AllDayFlag = string.Equals(value.Trim(), "TRUE", StringComparison.OrdinalIgnoreCase);
-                        break;
-                }
-            }
-
-            return calendar;
-        }
-
-        /// <summary>
-        /// Collects one VEVENT's properties and works out its end and all-day flag.
-        /// </summary>
-        class EventBuilder
-        {
-            public string Summary;
-            public string Description;
-            public string Location;
-            public DateTime? Start;
-            public bool StartIsDate;
-            public DateTime? End;
-            public TimeSpan? Duration;
-            public bool AllDayFlag;
-
-            public Event Build()
-            {
-                if (!Start.HasValue)
-                {
-                    throw new FormatException("The event has no DTSTART.");
-                }
-
-                var start = Start.Value;
-                var allDay = StartIsDate || AllDayFlag;
-                DateTime end;
-                if (End.HasValue)
-                {
-                    end = End.Value;
-                }
-                else if (Duration.HasValue)
-                {
-                    end = start + Duration.Value;
-                }
-                else
-                {
-                    // RFC 5545: without DTEND or DURATION a date-only event lasts one day and a
-                    // date-time event ends when it starts.
-                    end = StartIsDate ? start.AddDays(1) : start;
-                }
-
-                return new Event
-                {
-                    Summary = Summary,
-                    Description = Description,
-                    Location = Location,
-                    IsAllday = allDay,
-                    Start = start,
-                    End = end,
-                };
-            }
-        }
-
-        /// <summary>
-        /// Splits the text into content lines, joining each line that starts with a space or a tab
-        /// onto the one before it (without that first white-space character).
-        /// </summary>
-        static IEnumerable<string> Unfold(string text)
-        {
-            var lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
-            StringBuilder current = null;
-            foreach (var line in lines)
-            {
-                if (line.Length > 0 && (line[0] == ' ' || line[0] == '\t') && current != null)
-                {
-                    current.Append(line, 1, line.Length - 1);
-                    continue;
-                }
-                if (current != null)
-                {
-                    yield return current.ToString();
-                }
-                current = new StringBuilder(line);
-            }
-            if (current != null)
-            {
-                yield return current.ToString();
-            }
-        }
-
-        /// <summary>
-        /// Splits a content line into its upper-case name (without a group prefix), its parameters
-        /// (upper-case names, unquoted values) and its raw value. Semicolons and colons inside
-        /// quoted parameter values do not end the parameter.
-        /// </summary>
-        static bool TryParseLine(string line, out string name, out Dictionary<string, string> parameters, out string value)
-        {
-            name = null;
-            value = null;
-            parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (string.IsNullOrWhiteSpace(line))
-            {
-                return false;
-            }
-
-            int colon = -1;
-            bool quoted = false;
-            var segments = new List<string>();
-            int segmentStart = 0;
-            for (int i = 0; i < line.Length; i++)
-            {
-                char c = line[i];
-                if (c == '"')
-                {
-                    quoted = !quoted;
-                }
-                else if (!quoted && c == ';')
-                {
-                    segments.Add(line.Substring(segmentStart, i - segmentStart));
-                    segmentStart = i + 1;
-                }
-                else if (!quoted && c == ':')
-                {
-                    segments.Add(line.Substring(segmentStart, i - segmentStart));
-                    colon = i;
                     break;
                 }
-            }
-            if (colon < 0)
-            {
-                return false;
-            }
-
-            name = segments[0].Trim().ToUpperInvariant();
-            int dot = name.LastIndexOf('.');
-            if (dot >= 0)
-            {
-                name = name.Substring(dot + 1);
-            }
-            for (int i = 1; i < segments.Count; i++)
-            {
-                var segment = segments[i];
-                int equals = segment.IndexOf('=');
-                if (equals <= 0)
+                else if (nested > 0)
                 {
                     continue;
                 }
-                var parameterValue = segment.Substring(equals + 1).Trim();
-                if (parameterValue.Length >= 2 && parameterValue[0] == '"' && parameterValue[parameterValue.Length - 1] == '"')
+                else if (name == "SUMMARY")
                 {
-                    parameterValue = parameterValue.Substring(1, parameterValue.Length - 2);
+                    theEvent.Summary = UnescapeText(match.Groups[3].Value);
                 }
-                parameters[segment.Substring(0, equals).Trim()] = parameterValue;
+                else if (name == "DESCRIPTION")
+                {
+                    theEvent.Description = UnescapeText(match.Groups[3].Value);
+                }
+                else if (name == "LOCATION")
+                {
+                    theEvent.Location = UnescapeText(match.Groups[3].Value);
+                }
+                else if (name == "DTSTART")
+                {
+                    start = ParseDateTime(value, match.Groups[2].Value);
+                    theEvent.IsAllday = value.Length == 8;
+                }
+                else if (name == "DTEND")
+                {
+                    end = ParseDateTime(value, match.Groups[2].Value);
+                }
+                else if (name == "DURATION")
+                {
+                    var weeks = Regex.Match(value, @"^P(\d+)W$");
+                    duration = weeks.Success ? TimeSpan.FromDays(7 * int.Parse(weeks.Groups[1].Value)) : XmlConvert.ToTimeSpan(value);
+                }
             }
-            value = line.Substring(colon + 1);
-            return name.Length > 0;
+            if (theEvent != null)
+            {
+                theEvent.Start = start ?? throw new FormatException("The event has no DTSTART.");
+                // RFC 5545: without DTEND or DURATION a date-only event lasts one day and a
+                // date-time event ends when it starts.
+                theEvent.End = end ?? theEvent.Start + (duration ?? TimeSpan.FromDays(theEvent.IsAllday ? 1 : 0));
+                calendar.Events.Add(theEvent);
+            }
+            return calendar;
         }
 
         /// <summary>
@@ -280,171 +125,36 @@ namespace CorePCL
         /// </summary>
         static string UnescapeText(string value)
         {
-            if (value.IndexOf('\\') < 0)
-            {
-                return value;
-            }
-            var result = new StringBuilder(value.Length);
-            for (int i = 0; i < value.Length; i++)
-            {
-                char c = value[i];
-                if (c == '\\' && i + 1 < value.Length)
-                {
-                    char next = value[++i];
-                    switch (next)
-                    {
-                        case 'n':
-                        case 'N':
-                            result.Append('\n');
-                            break;
-                        default:
-                            result.Append(next);
-                            break;
-                    }
-                }
-                else
-                {
-                    result.Append(c);
-                }
-            }
-            return result.ToString();
+            return Regex.Replace(value, @"\\(.)", m => m.Value == "\\n" || m.Value == "\\N" ? "\n" : m.Groups[1].Value);
         }
-
-        static readonly string[] dateTimeFormats = { "yyyyMMdd'T'HHmmss", "yyyyMMdd'T'HHmm" };
 
         /// <summary>
-        /// Reads a DATE or DATE-TIME value (the first one when a list is given). isDate tells
-        /// whether it was a DATE (VALUE=DATE, or eight digits without a time).
+        /// Reads a DATE (eight digits) or DATE-TIME value, the first one when a list is given.
         /// </summary>
-        static DateTime ParseDateTime(string value, Dictionary<string, string> parameters, out bool isDate)
+        static DateTime ParseDateTime(string value, string parameters)
         {
-            var raw = value.Trim();
-            int comma = raw.IndexOf(',');
-            if (comma >= 0)
+            var raw = value.Split(',')[0];
+            if (raw.Length == 8)
             {
-                raw = raw.Substring(0, comma);
+                return DateTime.ParseExact(raw, "yyyyMMdd", CultureInfo.InvariantCulture);
             }
-
-            var culture = System.Globalization.CultureInfo.InvariantCulture;
-            var styles = System.Globalization.DateTimeStyles.None;
-
-            parameters.TryGetValue("VALUE", out var valueType);
-            if (string.Equals(valueType, "DATE", StringComparison.OrdinalIgnoreCase) || (raw.Length == 8 && raw.IndexOf('T') < 0))
+            var parsed = DateTime.ParseExact(raw.TrimEnd('Z', 'z'), new[] { "yyyyMMdd'T'HHmmss", "yyyyMMdd'T'HHmm" }, CultureInfo.InvariantCulture, DateTimeStyles.None);
+            if (raw.EndsWith("Z", StringComparison.OrdinalIgnoreCase))
             {
-                isDate = true;
-                return DateTime.ParseExact(raw.Substring(0, Math.Min(8, raw.Length)), "yyyyMMdd", culture, styles);
-            }
-
-            isDate = false;
-            bool utc = raw.EndsWith("Z", StringComparison.OrdinalIgnoreCase);
-            if (utc)
-            {
-                raw = raw.Substring(0, raw.Length - 1);
-            }
-            var parsed = DateTime.ParseExact(raw, dateTimeFormats, culture, styles);
-
-            if (utc)
-            {
-                return DateTime.SpecifyKind(parsed, DateTimeKind.Utc).ToLocalTime();
-            }
-
-            if (parameters.TryGetValue("TZID", out var tzid))
-            {
-                var zone = FindZone(tzid);
-                if (zone != null)
-                {
-                    var inZone = DateTime.SpecifyKind(parsed, DateTimeKind.Unspecified);
-                    return TimeZoneInfo.ConvertTimeToUtc(inZone, zone).ToLocalTime();
-                }
-            }
-
-            // A floating time, or one in a zone this device does not know: kept as written.
-            return parsed;
-        }
-
-        static TimeZoneInfo FindZone(string tzid)
-        {
-            if (string.IsNullOrWhiteSpace(tzid))
-            {
-                return null;
+                return DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
             }
             // Some writers put a leading slash before a global zone id.
-            var id = tzid.Trim().TrimStart('/');
+            var tzid = Regex.Match(parameters, ";TZID=\"?/?([^\";]+)", RegexOptions.IgnoreCase);
+            TimeZoneInfo zone = null;
             try
             {
-                return TimeZoneInfo.FindSystemTimeZoneById(id);
+                zone = tzid.Success ? TimeZoneInfo.FindSystemTimeZoneById(tzid.Groups[1].Value.Trim()) : null;
             }
             catch (Exception)
             {
-                return null;
             }
-        }
-
-        /// <summary>
-        /// Reads a DURATION value such as P1D, PT1H30M, -PT15M or P2W.
-        /// </summary>
-        static TimeSpan? ParseDuration(string value)
-        {
-            var raw = value.Trim().ToUpperInvariant();
-            int i = 0;
-            int sign = 1;
-            if (i < raw.Length && (raw[i] == '+' || raw[i] == '-'))
-            {
-                sign = raw[i] == '-' ? -1 : 1;
-                i++;
-            }
-            if (i >= raw.Length || raw[i] != 'P')
-            {
-                return null;
-            }
-            i++;
-
-            var total = TimeSpan.Zero;
-            bool inTime = false;
-            int number = 0;
-            bool hasNumber = false;
-            for (; i < raw.Length; i++)
-            {
-                char c = raw[i];
-                if (c >= '0' && c <= '9')
-                {
-                    number = number * 10 + (c - '0');
-                    hasNumber = true;
-                    continue;
-                }
-                if (c == 'T')
-                {
-                    inTime = true;
-                    continue;
-                }
-                if (!hasNumber)
-                {
-                    return null;
-                }
-                switch (c)
-                {
-                    case 'W':
-                        total += TimeSpan.FromDays(7 * number);
-                        break;
-                    case 'D':
-                        total += TimeSpan.FromDays(number);
-                        break;
-                    case 'H':
-                        total += TimeSpan.FromHours(number);
-                        break;
-                    case 'M':
-                        total += inTime ? TimeSpan.FromMinutes(number) : TimeSpan.Zero;
-                        break;
-                    case 'S':
-                        total += TimeSpan.FromSeconds(number);
-                        break;
-                    default:
-                        return null;
-                }
-                number = 0;
-                hasNumber = false;
-            }
-            return sign < 0 ? total.Negate() : total;
+            // A floating time, or one in a zone this device does not know: kept as written.
+            return zone == null ? parsed : TimeZoneInfo.ConvertTimeToUtc(parsed, zone);
         }
     }
 }

@@ -721,8 +721,7 @@ namespace FENDANIA.Services
 
         /// <summary>
         /// qi_search: the records of the area's first dataset whose visible text contains the
-        /// query. When the whole query finds nothing, records holding every word of it are looked
-        /// for.
+        /// query.
         /// </summary>
         private async Task<string> SearchAsync(Dictionary<string, JsonElement> args)
         {
@@ -755,20 +754,6 @@ namespace FENDANIA.Services
             var fieldDefs = datasetDef.Header.FieldDefs;
             var records = found.Dataset.Records ?? new List<Record>();
             int total = Math.Max(found.Dataset.RecordCount, records.Count);
-            var words = query.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            if (total == 0 && words.Length > 1)
-            {
-                string longest = words.OrderByDescending(w => w.Length).First();
-                var byWord = await QueryAsync(area, datasetDef.DSPFID, longest);
-                if (byWord.Error != null)
-                {
-                    return byWord.Error;
-                }
-                records = (byWord.Dataset.Records ?? new List<Record>())
-                    .Where(r => words.All(w => Contains(SearchText(r, fieldDefs), w)))
-                    .ToList();
-                total = records.Count == 0 && byWord.Dataset.RecordCount > (byWord.Dataset.Records?.Count ?? 0) ? -1 : records.Count;
-            }
 
             if (total == 0)
             {
@@ -776,7 +761,7 @@ namespace FENDANIA.Services
             }
             if (records.Count == 0)
             {
-                return (total > 0 ? total + " records match" : "Too many records match") + " \"" + query + "\" in area \"" + area.Name
+                return total + " records match \"" + query + "\" in area \"" + area.Name
                     + "\", too many to list. Search again with more specific keywords.";
             }
 
@@ -1061,12 +1046,6 @@ namespace FENDANIA.Services
                 yield return (string.IsNullOrEmpty(fieldDef.Label) ? fieldDef.Name : fieldDef.Label, value);
             }
         }
-
-        private static string SearchText(Record record, List<FieldDef> fieldDefs) =>
-            string.Join(" ", VisibleValues(record, fieldDefs).Select(v => v.Value));
-
-        private static bool Contains(string text, string word) =>
-            CultureInfo.CurrentCulture.CompareInfo.IndexOf(text ?? string.Empty, word, CompareOptions.IgnoreCase) >= 0;
 
         /// <summary>
         /// The text a user sees for a stored value: enum values and set bits become their captions.

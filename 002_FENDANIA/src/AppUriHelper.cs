@@ -1,5 +1,5 @@
 /*
- * Form links: https://qimobile.fenrivo.cz/form?functionId=…&masterId=…[&pfpfid=…]. A link opens
+ * Form links: https://qimobile.fenrivo.cz/form?functionId=…&masterId=…. A link opens
  * its form on the main navigation page (after the login when nobody is logged in); any other text
  * is not handled.
  */
@@ -15,8 +15,7 @@ namespace FENDANIA
 
         public static string GetFormUri(string functionId, string masterId, string pfpfid)
         {
-            var uri = formUri + "?functionId=" + Uri.EscapeDataString(functionId ?? string.Empty) + "&masterId=" + Uri.EscapeDataString(masterId ?? string.Empty);
-            return string.IsNullOrEmpty(pfpfid) ? uri : uri + "&pfpfid=" + Uri.EscapeDataString(pfpfid);
+            return formUri + "?functionId=" + Uri.EscapeDataString(functionId ?? string.Empty) + "&masterId=" + Uri.EscapeDataString(masterId ?? string.Empty);
         }
 
         /// <summary>

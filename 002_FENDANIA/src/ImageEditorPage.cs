@@ -2,7 +2,6 @@ using Syncfusion.SfImageEditor.XForms;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Application = Xamarin.Forms.Application;
-using ToolbarItem = Xamarin.Forms.ToolbarItem;
 
 namespace FENDANIA
 {

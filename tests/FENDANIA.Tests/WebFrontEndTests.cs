@@ -144,8 +144,6 @@ namespace FENDANIA.Tests
             var menu = await browser.Call("MainMenu");
             Assert.True((bool)menu["FormData"]["IsMainMenu"]);
             Assert.Equal("MainMenu", (string)menu["FormData"]["TemplateName"]);
-            var list = await browser.Call("GetForm", null, Query("PFPFID", (string)Function(menu["FormData"], "Customers")["PFPFID"]));
-            Assert.Equal("Grid", (string)list["FormData"]["Design"]["Containers"][0]["Items"][0]["Kind"]);
 
             var texts = (await browser.Call("GetTexts"))["Texts"];
             Assert.Equal("Demo User", (string)texts["SystemUserName"]);

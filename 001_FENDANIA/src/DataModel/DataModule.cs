@@ -121,12 +121,6 @@ namespace FENDANIA.DataModel
             public const int Time = 12;
         }
 
-        public static class SelectFunctionEnum
-        {
-            public const int None = 0;
-            public const int LookupFunction = 1;
-        }
-
         [XmlAttribute]
         public string Name { get; set; }
 

@@ -100,10 +100,6 @@ namespace FENDANIA.DataModel
 
         [XmlAttribute]
         public ControlTypeEnum Type { get; set; }
-
-        /// <summary>The kind of control (Edit, Grid, …) for JSON clients; XML names it by element.</summary>
-        [XmlIgnore]
-        public string Kind => GetType().Name;
     }
 
     public class Edit : ContainerItem

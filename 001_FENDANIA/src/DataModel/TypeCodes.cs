@@ -33,7 +33,6 @@ namespace FENDANIA.DataModel
         public const int CHAR = FieldDef.DataTypeEnum.Char;
         public const int VARCHAR = FieldDef.DataTypeEnum.Varchar;
         public const int EXP = FieldDef.DataTypeEnum.Expression;
-        public const int INT = FieldDef.DataTypeEnum.Integer;
         public const int FLOAT = FieldDef.DataTypeEnum.Number;
         public const int DATETIME = FieldDef.DataTypeEnum.DateTime;
         public const int DATE = FieldDef.DataTypeEnum.Date;

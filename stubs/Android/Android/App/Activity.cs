@@ -223,18 +223,6 @@ namespace Android.App
         {
             return DispatchKeyEvent(e);
         }
-
-        /// <summary>
-        /// For the host: delivers the user's answer to a permission request (calls
-        /// <see cref="OnRequestPermissionsResult"/>).
-        /// </summary>
-        /// <param name="requestCode">The request code.</param>
-        /// <param name="permissions">The permissions asked for.</param>
-        /// <param name="grantResults">The answer for each.</param>
-        public void PerformRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
-        {
-            OnRequestPermissionsResult(requestCode, permissions, grantResults);
-        }
     }
 
     /// <summary>

@@ -116,11 +116,6 @@ namespace Android.Content
         /// <summary>The flags added.</summary>
         public ActivityFlags Flags { get; private set; }
 
-        /// <summary>
-        /// The extras, by name: strings, booleans, longs, string arrays, URIs and intents.
-        /// </summary>
-        public IReadOnlyDictionary<string, object> Extras => extras;
-
         internal bool IsChooser => Action == ActionChooser;
 
         /// <summary>

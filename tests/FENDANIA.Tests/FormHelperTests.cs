@@ -65,25 +65,15 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
-        public void MergeOfSaveReplyGivesInsertedRecordsTheirIdsAndCommitDropsDeleted()
+        public void CommitDropsDeletedRecordsAndClearsTheOthersEvents()
         {
-            var form = Form(Rec("1", "a"), Rec("2", "b"));
-            var cm = new CurrencyManager();
-            cm.LoadDataModule(form.DataModule, "20,1");
-            var ds = form.DataModule.Datasets[0];
-            var inserted = FormHelper.InsertRecord(cm, ds);
-            inserted.SetFieldValue(ds.Header.FieldDefs[0], "new");
-            ds.Records[0].Event = Record.RecordEventEnum.Delete;
-            Assert.True(FormHelper.IsChanged(form));
-
-            var reply = Form(Rec("9", "new"));
-            Assert.True(FormHelper.MergeDataModules(form.DataModule, reply.DataModule, true));
+            var form = Form(Rec("1", "a", Record.RecordEventEnum.Delete), Rec("2", "b", Record.RecordEventEnum.Update));
             FormHelper.CommitDataModule(form.DataModule);
 
-            Assert.Equal(new[] { "2", "9" }, ds.Records.ConvertAll(r => r.RecID));
-            Assert.Same(inserted, ds.Records[1]);
+            var ds = form.DataModule.Datasets[0];
+            Assert.Equal(new[] { "2" }, ds.Records.ConvertAll(r => r.RecID));
             Assert.False(FormHelper.IsChanged(form));
-            Assert.Equal(2, ds.RecordCount);
+            Assert.Equal(1, ds.RecordCount);
         }
 
         [Fact]

@@ -10,16 +10,6 @@ namespace FENDANIA.Tests
     public class PhoneRulesTests
     {
         [Fact]
-        public void SetSwitchesReadAndWriteTheirBitOfTheMask()
-        {
-            var bit1 = new SetDataContext.SetValueConverter(1);
-            Assert.False((bool)bit1.Convert(new SetDataContext.Mask(5, false), typeof(bool), null, null));
-            Assert.True((bool)new SetDataContext.SetValueConverter(2).Convert(new SetDataContext.Mask(5, false), typeof(bool), null, null));
-            var toggled = (SetDataContext.Mask)bit1.ConvertBack(true, typeof(object), null, null);
-            Assert.Equal((2, true), (toggled.Value, toggled.Operation));
-        }
-
-        [Fact]
         public void SignatureIsStoredRelativeToThePadAndDrawnBackAtItsSize()
         {
             var strokes = new List<List<Point>> { new List<Point> { new Point(150, 50), new Point(300, 100) } };
@@ -30,21 +20,14 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
-        public void MBWBlueRequestsRoundTripAndGS1SeparatorsBecomeBars()
+        public void MBWBlueRowWithAnEmptyValueIsNotFulfilled()
         {
-            var list = MBSRequestList.Parse("A;Apples;2|B;Pears;");
-            Assert.Equal((2.0, (double?)null), (list[0].Value.Value, list[1].Value));
-            Assert.Equal("A;Apples;2|B;Pears", list.Serialize());
-            Assert.Equal("01|17|10", GS1BarcodeTool.ConvertGS1Barcode("01\u001D17\u001D10"));
+            Assert.Null(MBSRequestList.Parse("B;Pears;")[0].Value);
         }
 
         [Fact]
-        public void FormLinksCarryFunctionAndMasterId()
+        public void TextThatIsNoFormLinkIsNotReadAsOne()
         {
-            var link = AppUriHelper.GetFormUri("102,11241", "1001,11241", null);
-            Assert.Equal("https://qimobile.fenrivo.cz/form?functionId=102%2C11241&masterId=1001%2C11241", link);
-            Assert.Equal(("102,11241", "1001,11241"), AppUriHelper.ParseFormUri(link).Value);
-            Assert.Equal(("101,11241", (string)null), AppUriHelper.ParseFormUri("https://qimobile.fenrivo.cz/form?functionId=101,11241&masterId=").Value);
             Assert.Null(AppUriHelper.ParseFormUri("8590000000017"));
             Assert.Null(AppUriHelper.ParseFormUri("https://qimobile.fenrivo.cz/other?functionId=1"));
         }

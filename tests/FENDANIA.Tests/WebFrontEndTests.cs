@@ -77,8 +77,9 @@ namespace FENDANIA.Tests
         {
             Directory.CreateDirectory(Path.Combine(site.SiteDir, "Sessions"));
             File.WriteAllText(Path.Combine(site.SiteDir, "Sessions", "abc.sav"), "session");
-            Directory.CreateDirectory(Path.Combine(site.SiteDir, "nia"));
-            File.WriteAllText(Path.Combine(site.SiteDir, "nia", "fund.example_nia.pfx"), "certificate");
+            var certificate = Path.Combine(site.SiteDir, "nia", "fund.example_nia.pfx");
+            Directory.CreateDirectory(Path.GetDirectoryName(certificate));
+            File.WriteAllText(certificate, "certificate");
             await Browser().Call("SessionState", new object());
             Assert.True(File.Exists(Path.Combine(site.SiteDir, "App_Data", "Storage", "appConfig")));
             using var http = new HttpClient { BaseAddress = new Uri(site.Url) };
@@ -87,6 +88,7 @@ namespace FENDANIA.Tests
             Assert.Equal("SAMEORIGIN", page.Headers.GetValues("X-Frame-Options").Single());
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("Sessions/abc.sav")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("nia/fund.example_nia.pfx")).StatusCode);
+            File.Delete(certificate); // the NIA sign-in would read it
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("App_Data/Storage/appConfig")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("bin/Fenrivo.WebForms.dll")).StatusCode);
 

@@ -63,6 +63,8 @@ namespace AndroidHost
                 }
             }
 
+            // Android gives the app its files folder (the personal folder: $HOME/Documents).
+            Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
             AppDomain.CurrentDomain.UnhandledException += (s, e) => Output.Detail("unhandled: " + e.ExceptionObject);
             TaskScheduler.UnobservedTaskException += (s, e) =>
             {

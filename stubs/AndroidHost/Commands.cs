@@ -27,6 +27,7 @@
  *   gps LAT LON | gps off, online, offline
  *                       the phone's position and network
  *   intent URL          a new ACTION_VIEW intent for the running activity
+ *   service NAME        another app starts the app's exported service NAME (its class name)
  *   keys TEXT           a hardware scanner's key event (ACTION_MULTIPLE) with TEXT
  *   screen              prints the screen with each picker's items
  *   wait [SECONDS]      lets time pass (default 1 s), then prints the screen
@@ -154,6 +155,9 @@ namespace AndroidHost
                             return (string)null;
                         });
                         break;
+                    case "service":
+                        problem = Need(rest, "service NAME") ?? host.OnUi(() => Host.StartService(rest));
+                        break;
                     case "keys":
                         problem = Need(rest, "keys TEXT") ?? NeedActivity() ?? host.OnUi(() =>
                         {
@@ -173,7 +177,7 @@ namespace AndroidHost
                         Output.Lines(tree.Count > 0 ? tree : new List<string> { "(no page)" });
                         return true;
                     case "help":
-                        Output.Line("commands: tap TEXT | type FIELD TEXT | pick PICKER ITEM | answer BUTTON | back | menu | scan TEXT | nfc TEXT | result TEXT | photo PATH | video PATH | file PATH | gps LAT LON | gps off | online | offline | intent URL | keys TEXT | screen | wait [SECONDS] | tree | quit");
+                        Output.Line("commands: tap TEXT | type FIELD TEXT | pick PICKER ITEM | answer BUTTON | back | menu | scan TEXT | nfc TEXT | result TEXT | photo PATH | video PATH | file PATH | gps LAT LON | gps off | online | offline | intent URL | service NAME | keys TEXT | screen | wait [SECONDS] | tree | quit");
                         return true;
                     default:
                         problem = "unknown command \"" + verb + "\" (help lists the commands)";

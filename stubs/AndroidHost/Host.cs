@@ -1,10 +1,11 @@
 /*
  * The phone host's state and Android's part: the UI thread, the page lifecycle (Pages), the dialogs,
  * the app's MainActivity and its lifecycle calls (create, start and resume at launch; pause, stop
- * and destroy at the end), waiting for the app to settle and printing the screen (after creating
+ * and destroy at the end), starting an exported service of the app when asked to, waiting for the app to settle and printing the screen (after creating
  * the renderers of the page shown, see Renderers).
  */
 using System;
+using System.Linq;
 using System.Reflection;
 
 namespace AndroidHost
@@ -111,6 +112,31 @@ namespace AndroidHost
             {
                 httpMonitor.Dispose();
             }
+        }
+
+        /// <summary>
+        /// Starts an exported service of the app as Android does when another app or the system
+        /// asks for it by an explicit intent: creates the service (on the UI thread, as the caller
+        /// must be) and calls its OnStartCommand with that intent. The stand-in's contexts all
+        /// reach the one phone, so the new service has the app's context.
+        /// </summary>
+        /// <param name="name">The service's class name, e.g. ForegroundService.</param>
+        /// <returns>What went wrong, or null.</returns>
+        public static string StartService(string name)
+        {
+            var type = typeof(FENDANIA.Android.MainActivity).Assembly.GetTypes()
+                .FirstOrDefault(t => t.Name == name && t.IsSubclassOf(typeof(global::Android.App.Service)) && !t.IsAbstract);
+            if (type == null)
+            {
+                return "the app has no service " + name;
+            }
+            if (type.GetCustomAttribute<global::Android.App.ServiceAttribute>()?.Exported != true)
+            {
+                return "the service " + name + " is not exported: only the app itself may start it";
+            }
+            var service = (global::Android.App.Service)Activator.CreateInstance(type);
+            service.OnStartCommand(new global::Android.Content.Intent(service, type), (global::Android.App.StartCommandFlags)0, 1);
+            return null;
         }
 
         /// <summary>

@@ -37,5 +37,16 @@ namespace FENDANIA.Tests
             Assert.Contains("== Customers ==", phone.Do("keys https://qimobile.fenrivo.cz/form?functionId=101,11241&masterId="));
             Assert.Contains("Zeta Textiles", phone.Screen);
         }
+
+        [Fact]
+        public void ExportedForegroundServiceStartedByThePhoneShowsItsNotification()
+        {
+            using var phone = new PhoneHost(server);
+            var texts = new LocalizationManager();
+            Assert.Contains($"[phone] notification 1000 on channel qimobile \"{texts.GetText("AppName")}\": \"{texts.GetText("AppName")}\" / \"{texts.GetText("AboutText")}\", ongoing, tap opens FENDANIA.Android.MainActivity",
+                phone.Do("service ForegroundService"));
+            Assert.StartsWith("?", phone.Do("service Nothing"));
+            Assert.Contains("(Log in)", phone.Do("screen"));
+        }
     }
 }

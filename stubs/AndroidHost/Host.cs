@@ -1,8 +1,9 @@
 /*
  * The phone host's state and Android's part: the UI thread, the page lifecycle (Pages), the dialogs,
  * the app's MainActivity and its lifecycle calls (create, start and resume at launch; pause, stop
- * and destroy at the end), starting an exported service of the app when asked to, waiting for the app to settle and printing the screen (after creating
- * the renderers of the page shown, see Renderers).
+ * and destroy at the end), starting an exported service of the app when asked to, waiting for the
+ * app to settle and printing the screen (after creating the renderers of the page shown, see
+ * Renderers).
  */
 using System;
 using System.Linq;

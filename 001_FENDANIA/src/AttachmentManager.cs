@@ -23,13 +23,6 @@ namespace FENDANIA
     /// </summary>
     public class AttachmentManager
     {
-        /// <summary>
-        /// GetAttachments keeps only names whose file part starts with this text. Keys made by
-        /// AddAttachment start with the original file name, so they are listed only when that name
-        /// begins with it.
-        /// </summary>
-        private const string prefix = "attachment";
-
         private QISession session;
 
         /// <summary>
@@ -151,9 +144,9 @@ namespace FENDANIA
         /// <returns>List of attachments.</returns>
         public async Task<List<string>> GetAttachments()
         {
-            // Storage names are filtered on their file-name part only, so the folder prefix in a
-            // returned name does not affect the prefix test.
-            return (await storage.GetNames(Folder)).ToList().FindAll(s => Path.GetFileName(s).StartsWith(prefix)).ToList();
+            // Storage names are filtered on their file-name part only, which holds the "$$" of
+            // every key that CreateKey makes.
+            return (await storage.GetNames(Folder)).ToList().FindAll(s => Path.GetFileName(s).Contains("$$")).ToList();
         }
 
         /// <summary>
@@ -246,13 +239,14 @@ namespace FENDANIA
                     Log.WriteLine($"[AttachmentManager] UploadAttachment - MD5 hash computed");
                     src.Seek(0, SeekOrigin.Begin);
                     
-                    while ((read = src.Read(buffer, 0, maxBlockSize)) > 0)
+                    // An empty file is still sent as one empty part, which carries the hash.
+                    while ((read = src.Read(buffer, 0, maxBlockSize)) > 0 || partNumber == 0)
                     {
                         partNumber++;
-                        // A block is treated as the last one when it is shorter than the maximum.
-                        // For example, a 10 MiB file is sent as 4 MiB, 4 MiB and 2 MiB parts, and
-                        // the hash goes with the third.
-                        bool isLastPart = read < maxBlockSize;
+                        // A block is the last one when it reaches the end of the file. For
+                        // example, a 10 MiB file is sent as 4 MiB, 4 MiB and 2 MiB parts, and the
+                        // hash goes with the third.
+                        bool isLastPart = offset + read == totalSize;
                         Log.WriteLine($"[AttachmentManager] UploadAttachment - Uploading part {partNumber}: offset={offset}, size={read}, isLast={isLastPart}");
                         
                         // The same result.Form object is edited and posted for every part, so each
@@ -284,14 +278,15 @@ namespace FENDANIA
         private Form CreateFilterForm(string fileName)
         {
             // Builds a search form with one dataset whose filter compares one field to the file
-            // name. The file name is written between single quotes in the filter text.
+            // name. The file name is written between single quotes in the filter text, with each
+            // quote in it doubled.
             var f = new Form();
             f.DataModule = new DataModule();
             f.DataModule.Datasets = new List<Dataset>();
             var d = new Dataset()
             {
                 DSID = "1421329,11241",
-                Filter = string.Format(@"""{0}"" = '{1}'", "1421389,11241", fileName)
+                Filter = string.Format(@"""{0}"" = '{1}'", "1421389,11241", fileName.Replace("'", "''"))
             };
             f.DataModule.Datasets.Add(d);
             return f;

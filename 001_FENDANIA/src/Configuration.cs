@@ -144,8 +144,8 @@ namespace FENDANIA
             }
 
             // Each UIText becomes a LocalizedText with ID as Key and Text as Value, merged as
-            // overrides over the common texts.
-            localization.UpdateLocalizations(this.Texts.ToList().ConvertAll(uit => new LocalizedText
+            // overrides over the common texts. No Texts give no overrides.
+            localization.UpdateLocalizations((this.Texts ?? new UIText[0]).ToList().ConvertAll(uit => new LocalizedText
             {
                 Key = uit.ID,
                 Value = uit.Text

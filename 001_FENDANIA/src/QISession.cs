@@ -403,7 +403,7 @@ namespace FENDANIA
             var result = new FormResult();
             try
             {
-                var serializer = XmlSerializer.FromTypes(new Type[] { typeof(DataModel.Form) })[0];
+                var serializer = new XmlSerializer(typeof(DataModel.Form));
                 using (MemoryStream ms = new MemoryStream())
                 {
                     // The writer buffers into the stream. The stream is read from position zero
@@ -452,7 +452,7 @@ namespace FENDANIA
             var result = new FormResult();
             try
             {
-				var serializer = XmlSerializer.FromTypes(new Type[] { typeof(DataModel.Form) })[0];
+				var serializer = new XmlSerializer(typeof(DataModel.Form));
 
 				var dataOnlyForm = DataModel.FormHelper.CloneDataModuleOnlyWithRecord(dataForm, DSPFID, originalRecord);
 				var dataOnlySelectionForm = DataModel.FormHelper.CloneDataModuleOnlyWithRecord(selectionForm, currentDSPFID, currentSelectionRecord);
@@ -491,7 +491,7 @@ namespace FENDANIA
             var result = new FormResult();
             try
             {
-                var serializer = XmlSerializer.FromTypes(new Type[] { typeof(DataModel.Form) })[0];
+                var serializer = new XmlSerializer(typeof(DataModel.Form));
 
                 string formXML = DataModel.FormHelper.Serialize(DataModel.FormHelper.CloneDataModuleOnlyWithRecord(dataForm,currentDSPFID, currentRecord));
 
@@ -526,7 +526,7 @@ namespace FENDANIA
             var result = new FormResult();
             try
             {
-                var serializer = XmlSerializer.FromTypes(new Type[] { typeof(DataModel.Form) })[0];
+                var serializer = new XmlSerializer(typeof(DataModel.Form));
 
                 string formXML = DataModel.FormHelper.Serialize(DataModel.FormHelper.CloneDataModuleOnlyWithRecord(dataForm, currentDSPFID, currentRecord));
 
@@ -567,7 +567,7 @@ namespace FENDANIA
                 CorePCL.Log.WriteLine(formData);
 
                 CorePCL.Log.WriteLine("GetForm loading completed.");
-                var s = XmlSerializer.FromTypes(new Type[] { typeof(DataModel.Form) })[0];
+                var s = new XmlSerializer(typeof(DataModel.Form));
                 var f = (DataModel.Form)s.Deserialize(new StringReader(formData));
 
                 result.Status = ResultStatusEnum.OK;
@@ -596,7 +596,7 @@ namespace FENDANIA
 			{
 				var dataOnlyForm = DataModel.FormHelper.CloneDataModuleForSave(form,silent);
 
-				var s = XmlSerializer.FromTypes(new Type[] { typeof(DataModel.Form) })[0];
+				var s = new XmlSerializer(typeof(DataModel.Form));
                 using (MemoryStream ms = new MemoryStream())
                 {
                     StreamWriter sw = new StreamWriter(ms, System.Text.Encoding.UTF8);
@@ -638,7 +638,7 @@ namespace FENDANIA
             {
                 var dataOnlyForm = DataModel.FormHelper.CloneDataModuleForSave(form,false);
 
-                var s = XmlSerializer.FromTypes(new Type[] { typeof(DataModel.Form) })[0];
+                var s = new XmlSerializer(typeof(DataModel.Form));
                 using (MemoryStream ms = new MemoryStream())
                 {
                     StreamWriter sw = new StreamWriter(ms, System.Text.Encoding.UTF8);
@@ -678,7 +678,7 @@ namespace FENDANIA
             var r = new ConfigurationResult();
             try
             {
-                var serializer = XmlSerializer.FromTypes(new Type[] { typeof(Configuration) })[0];
+                var serializer = new XmlSerializer(typeof(Configuration));
                 using (Stream stream = new MemoryStream())
                 {
                     string configXML = await service.MCLGetConfiguration(ticket, parameters, Configuration.DebugMode).ConfigureAwait(ContinueWithCapturedContext);

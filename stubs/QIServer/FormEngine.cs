@@ -287,14 +287,14 @@ namespace QIServer
                 var reply = new Dataset { DSPFID = dataset.DSPFID, DSID = dataset.DSID, MasterIDParent = dataset.MasterIDParent };
                 if (dataset.Records.Count == 0 && !string.IsNullOrEmpty(dataset.Filter))
                 {
-                    var match = Regex.Match(dataset.Filter, "^\\s*\"(?<field>[^\"]+)\"\\s*=\\s*'(?<value>.*)'\\s*$");
+                    var match = Regex.Match(dataset.Filter, "^\\s*\"(?<field>[^\"]+)\"\\s*=\\s*'(?<value>([^']|'')*)'\\s*$");
                     if (!match.Success)
                     {
                         throw new QIFault("ICCM - Invalid filter " + dataset.Filter);
                     }
                     // An attachment record whose file has arrived (its checksum is set) is found no more.
                     reply.Records = store.Table(def.Table).Records
-                        .Where(r => r.GetFieldValue(match.Groups["field"].Value) == match.Groups["value"].Value && r.GetFieldValue(attachmentMd5) == null)
+                        .Where(r => r.GetFieldValue(match.Groups["field"].Value) == match.Groups["value"].Value.Replace("''", "'") && r.GetFieldValue(attachmentMd5) == null)
                         .Select((r, i) => Project(r, header, i)).ToList();
                 }
                 foreach (var record in dataset.Records)
@@ -312,7 +312,7 @@ namespace QIServer
                             }
                         }
                     }
-                    else if (record.GetFieldValue(attachmentData) != null)
+                    else if (record.GetFieldValue(attachmentData) != null || record.GetFieldValue(attachmentMd5) != null)
                     {
                         row = Row(def.Table, record.RecID);
                         Upload(row, record);
@@ -336,7 +336,7 @@ namespace QIServer
         {
             var path = Path.Combine(store.FilesDir, Path.GetFileName(row.GetFieldValue(attachmentName)));
             long offset = long.Parse(chunk.GetFieldValue(attachmentOffset) ?? "0", CultureInfo.InvariantCulture);
-            var data = Convert.FromBase64String(chunk.GetFieldValue(attachmentData));
+            var data = Convert.FromBase64String(chunk.GetFieldValue(attachmentData) ?? "");
             using (var file = new FileStream(path, offset == 0 ? FileMode.Create : FileMode.OpenOrCreate))
             {
                 if (file.Length != offset)

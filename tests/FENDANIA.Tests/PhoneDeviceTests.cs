@@ -56,7 +56,7 @@ namespace FENDANIA.Tests
             phone.Do("file " + TempFile("attachment-order.txt", "order 42"));
             phone.Do("tap Document/Attach");
             phone.Do("answer Pick a file");
-            phone.Do("file " + TempFile("attachment-contract.txt", "contract text"));
+            phone.Do("file " + TempFile("contract.txt", "contract text"));
             phone.Do("tap Save");
             Assert.Equal("order 42", File.ReadAllText(Path.Combine(server.StateDir, "files", Stored("attachment"))));
             Assert.False(File.Exists(Path.Combine(server.StateDir, "files", Stored("document"))));

@@ -201,6 +201,17 @@ namespace FENDANIA.Tests
             Assert.True(await session.AttachmentManager.UploadAttachment(key));
             Assert.Equal(content, System.IO.File.ReadAllBytes(System.IO.Path.Combine(server.StateDir, "files", key)));
             Assert.False(await session.AttachmentManager.UploadAttachment("unknown$$1$$.jpg"));
+
+            // A file of whole parts, or an empty one, still ends with the hash, and a quote in the name is searched as text.
+            foreach (var size in new[] { 4096 * 1024, 0 })
+            {
+                var other = await session.AttachmentManager.AddAttachment(new System.IO.MemoryStream(new byte[size]), "/scans/Lee's page.pdf");
+                dataset.Records[0].SetFieldValue(dataset.Header.FieldDefs.Find(f => f.Name == "attachment"), other);
+                Assert.Equal(QISession.ResultStatusEnum.OK, (await session.SetDataAsync(form)).Status);
+                Assert.True(await session.AttachmentManager.UploadAttachment(other));
+                Assert.Equal(size, new System.IO.FileInfo(System.IO.Path.Combine(server.StateDir, "files", other)).Length);
+                Assert.False(await session.AttachmentManager.UploadAttachment(other));
+            }
         }
 
         [Fact]

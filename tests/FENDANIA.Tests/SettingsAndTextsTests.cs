@@ -22,7 +22,7 @@ namespace FENDANIA.Tests
             Assert.Equal("Sign in", texts.GetText("LoginAction"));
             Assert.Equal("Sign in", texts.GetItems()["LoginAction"]);
 
-            texts.SetLanguage("en");
+            new Configuration { Language = "en" }.UpdateLocalizations(texts);
             Assert.Equal("Log in", texts.GetText("LoginAction"));
         }
 

@@ -214,7 +214,7 @@ namespace FENDANIA.Services.Voice
             using var playback = CancellationTokenSource.CreateLinkedTokenSource(ct);
             _speech = playback;
 
-            SetState(VoiceState.Speaking, PartialText);
+            SetState(VoiceState.Speaking, plain);
             try { await _output.SpeakAsync(plain, playback.Token); }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
             finally { _speech = null; }

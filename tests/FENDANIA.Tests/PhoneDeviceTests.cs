@@ -140,7 +140,7 @@ namespace FENDANIA.Tests
             phone.Do("tap contact");
             Assert.Contains("[phone] start activity android.intent.action.VIEW data=sms:+420 700 200 003", phone.Do("answer Send SMS"));
             Assert.Contains("[phone] open http://www.gamma.example/", phone.Do("tap web"));
-            Assert.Contains("[phone] start activity android.intent.action.VIEW data=geo:0,0?q=Vienna, Main street 3", phone.Do("tap map"));
+            Assert.Contains("[phone] start activity android.intent.action.VIEW data=geo:0,0?q=Vienna%2C%20Main%20street%203", phone.Do("tap map"));
             Assert.Contains("[phone] start activity android.intent.action.INSERT type=vnd.android.cursor.dir/contact {name=Gamma office, phone=+420 600 100 003, email=office@gamma.example}", phone.Do("tap Import"));
             var calendar = phone.Do("tap Import to calendar");
             Assert.Contains("android.intent.action.EDIT type=vnd.android.cursor.item/event", calendar);

@@ -30,10 +30,19 @@ namespace FENDANIA
                 UpdateBarcode();
             }
 
-            this.Element.SizeChanged += (sender, x) =>
+            if (e.OldElement != null)
             {
-                UpdateBarcode();
-            };
+                e.OldElement.SizeChanged -= OnElementSizeChanged;
+            }
+            if (e.NewElement != null)
+            {
+                e.NewElement.SizeChanged += OnElementSizeChanged;
+            }
+        }
+
+        private void OnElementSizeChanged(object sender, EventArgs x)
+        {
+            UpdateBarcode();
         }
 
         private void UpdateBarcode()

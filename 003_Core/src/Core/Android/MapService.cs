@@ -33,7 +33,7 @@ namespace Core.Android
             {
                 //geo - a geographical location, specified with standard URI percent encoding.
                 //Source: https://developer.android.com/guide/components/intents-common
-                var uri = Uri.Parse(String.Format("geo:0,0?q={0}", address));
+                var uri = Uri.Parse(String.Format("geo:0,0?q={0}", System.Uri.EscapeDataString(address)));
                 var viewIntent = new Intent(Intent.ActionView, uri);
                 coreActivity.StartActivity(viewIntent);
             }

@@ -11,10 +11,10 @@ namespace FENDANIA.Android
     public class ForegroundService : Service
     {
         /// <summary>
-        /// Resolved when the service is constructed, so Xamarin.Forms Application.Current must
-        /// already be the App with a live QISession.
+        /// Resolved when the service is constructed: the live QISession's texts, or the texts of
+        /// the device's language when the system starts the service before the App exists.
         /// </summary>
-        public LocalizationManager Localization = (Xamarin.Forms.Application.Current as FENDANIA.App).QISession.LocalizationManager;
+        public LocalizationManager Localization = (Xamarin.Forms.Application.Current as FENDANIA.App)?.QISession.LocalizationManager ?? new LocalizationManager();
 
         public override IBinder OnBind(Intent intent)
         {
@@ -33,8 +33,8 @@ namespace FENDANIA.Android
 
         private void CreateNotificationChannel()
         {
-            // Notification channels exist only from API 26; below that the builder's channel id is
-            // ignored.
+            // Notification channels exist only from API 26; below that the builder is made without
+            // a channel id.
             if ((int)global::Android.OS.Build.VERSION.SdkInt < 26)
             {
                 return;
@@ -52,7 +52,7 @@ namespace FENDANIA.Android
         private void RegisterForegroundService()
         {
             CreateNotificationChannel();
-            var notification = new Notification.Builder(this, "qimobile")
+            var notification = ((int)global::Android.OS.Build.VERSION.SdkInt < 26 ? new Notification.Builder(this) : new Notification.Builder(this, "qimobile"))
                                     .SetContentTitle(Localization.GetText("AppName"))
                                     .SetContentText(Localization.GetText("AboutText"))
                                     .SetSmallIcon(Resource.Drawable.icon)

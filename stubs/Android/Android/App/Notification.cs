@@ -32,6 +32,10 @@ namespace Android.App
         {
             readonly Notification notification = new Notification();
 
+            public Builder(Context context)
+            {
+            }
+
             public Builder(Context context, string channelId)
             {
                 notification.ChannelId = channelId;

@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using Markdig;
 using FENDANIA.Services;
 
@@ -133,7 +134,6 @@ namespace Fenrivo.WebForms
             {
                 string functionId = Uri.UnescapeDataString(match.Groups[1].Value);
                 string masterId = Uri.UnescapeDataString(match.Groups[2].Value);
-                if (string.IsNullOrEmpty(masterId)) masterId = "null"; else masterId = $"'{masterId}'";
                 if (!string.IsNullOrEmpty(functionId) && !string.IsNullOrEmpty(masterId))
                 {
                     string link = GenerateRecordLink(functionId, masterId);
@@ -151,9 +151,11 @@ namespace Fenrivo.WebForms
 
         public string GenerateRecordLink(string functionId, string masterId)
         {
-            string encodedFunctionId = Uri.EscapeDataString(functionId ?? "");
-            string encodedMasterId = Uri.EscapeDataString(masterId ?? "");
-            return $"javascript:Fenrivo.WebForms.WebApp.WebFormsApp.GetForm('{functionId}', {masterId}, Fenrivo.WebForms.WebApp.WebFormsApp.CurrentForm)";
+            // The ids become JS strings of a javascript: link in an href: JS-escaped ('%' too, as the
+            // browser percent-decodes the link), then HTML-encoded; no master id gives null.
+            string encodedFunctionId = HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(functionId ?? "").Replace("%", "\\u0025"));
+            string encodedMasterId = HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(masterId ?? "").Replace("%", "\\u0025"));
+            return $"javascript:Fenrivo.WebForms.WebApp.WebFormsApp.GetForm('{encodedFunctionId}', {(string.IsNullOrEmpty(masterId) ? "null" : $"'{encodedMasterId}'")}, Fenrivo.WebForms.WebApp.WebFormsApp.CurrentForm)";
         }
 
         internal static string dc(string toolItem)

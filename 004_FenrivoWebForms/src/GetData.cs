@@ -621,10 +621,10 @@ namespace Fenrivo.WebForms
                                 if (string.IsNullOrEmpty(qrText))
                                     break;
 
-                                var qrGenerator = new QRCodeGenerator();
-                                var qrCodeData = qrGenerator.CreateQrCode(qrText, QRCodeGenerator.ECCLevel.Q, true, false, QRCodeGenerator.EciMode.Default);
-                                var qrCode = new QRCode(qrCodeData);
-                                var qrCodeImage = qrCode.GetGraphic(10);
+                                using var qrGenerator = new QRCodeGenerator();
+                                using var qrCodeData = qrGenerator.CreateQrCode(qrText, QRCodeGenerator.ECCLevel.Q, true, false, QRCodeGenerator.EciMode.Default);
+                                using var qrCode = new QRCode(qrCodeData);
+                                using var qrCodeImage = qrCode.GetGraphic(10);
 
                                 ctx.Response.ContentType = "image/png";
                                 qrCodeImage.Save(ctx.Response.OutputStream, ImageFormat.Png);
@@ -650,7 +650,7 @@ namespace Fenrivo.WebForms
                                     client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("WebFormsClient", "1.0"));
                                     var response = await client.GetAsync(url);
                                     var contentType = response.Content?.Headers?.ContentType?.MediaType ?? "";
-                                    var fileName = response.Content.Headers.ContentDisposition.FileName;
+                                    var fileName = response.Content.Headers.ContentDisposition?.FileName;
                                     string resultData = "", hash;
                                     if ("application/sha-256".Equals(contentType, StringComparison.InvariantCultureIgnoreCase))
                                     {
@@ -721,7 +721,7 @@ namespace Fenrivo.WebForms
                                 await CheckHeader(ctx);
                                 string token = ctx.GetRequestValue("Token");
                                 string isHtmlStr = ctx.GetRequestValue("IsHtml");
-                                bool isHtml = isHtmlStr.Equals("1") || isHtmlStr.Equals("true", StringComparison.InvariantCultureIgnoreCase);
+                                bool isHtml = isHtmlStr == "1" || "true".Equals(isHtmlStr, StringComparison.InvariantCultureIgnoreCase);
                                 var url = controller.Config.Server;
                                 url = url.Substring(0, url.IndexOf('?')) + token + "&cid=" + controller.SessionTicket;
                                 using (HttpClient client = new HttpClient())
@@ -731,8 +731,10 @@ namespace Fenrivo.WebForms
                                     if(isHtml)
                                     {                                        
                                         int bodyIdx = response.IndexOf("<body", StringComparison.InvariantCultureIgnoreCase);
-                                        int closeIdx = response.IndexOf(">", bodyIdx, StringComparison.Ordinal);
+                                        // Without a body tag the whole content is the body.
+                                        int closeIdx = bodyIdx < 0 ? -1 : response.IndexOf(">", bodyIdx, StringComparison.Ordinal);
                                         int bodyEndIdx = response.LastIndexOf("</body", StringComparison.InvariantCultureIgnoreCase);
+                                        if (bodyEndIdx < 0) bodyEndIdx = response.Length;
                                         response = response.Substring(closeIdx+1, bodyEndIdx-closeIdx-1);
                                         if (controller.Config.HtmlFilter != null)
                                         {
@@ -1048,7 +1050,8 @@ namespace Fenrivo.WebForms
                 var einfo = new DataDTO
                 {
                     Type = "exception",
-                    Data = ex
+                    // The message (and a form field's id) only: no stack trace or internals.
+                    Data = new { ex.Message, FieldId = (ex as FormValidationException)?.FieldId }
                 };                
                 WriteDtoToResponse(context, einfo);
             }
@@ -1058,7 +1061,8 @@ namespace Fenrivo.WebForms
         {
             try
             {
-                context.Response.ContentType = "text/plain";
+                // An action that wrote its own content (a QR code image) keeps its content type.
+                if (dto != null) context.Response.ContentType = "text/plain";
             }
             catch (Exception)
             {

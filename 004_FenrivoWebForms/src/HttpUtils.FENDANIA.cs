@@ -113,7 +113,7 @@ namespace Fenrivo.WebForms
     public void ForwardRequest(HttpRequest request, HttpResponse response, Uri destUri, Boolean copyQueryString )
     {
       HttpWebRequest httpReq;
-      String sRequestData;
+      Byte[] requestData;
 
       if (copyQueryString)
       {
@@ -157,13 +157,16 @@ namespace Fenrivo.WebForms
 
       httpReq.Credentials = CredentialCache.DefaultCredentials;
 
-      using (StreamReader reader = new StreamReader(request.InputStream))
-        sRequestData = reader.ReadToEnd();
+      // The body is passed on as the bytes it came in, whatever its encoding.
+      using (MemoryStream body = new MemoryStream())
+      {
+        request.InputStream.CopyTo(body);
+        requestData = body.ToArray();
+      }
       httpReq.Method = request.HttpMethod;
 
       if (httpReq.Method.Equals( "POST", StringComparison.InvariantCultureIgnoreCase))
       {
-        Byte[] requestData = Encoding.ASCII.GetBytes(sRequestData);
         httpReq.ContentType = request.ContentType;
         httpReq.ContentLength = requestData.Length;
         httpReq.Timeout = 900000;
@@ -182,6 +185,9 @@ namespace Fenrivo.WebForms
         }
         catch (WebException ex)
         {
+          // The client gets the upstream status (502 when there is none) and body; the exception
+          // goes to the log.
+          response.StatusCode = (Int32)((ex.Response as HttpWebResponse)?.StatusCode ?? HttpStatusCode.BadGateway);
           if (ex.Status == WebExceptionStatus.ProtocolError ||
               ex.Status == WebExceptionStatus.TrustFailure )
           {
@@ -206,7 +212,7 @@ namespace Fenrivo.WebForms
               response.Write(sMessage);
           }
           
-          response.Write(HttpUtility.HtmlEncode(ex.ToString()));
+          Controller.WriteToLog(ex);
           return;
         }
         if (resp != null)
@@ -237,6 +243,8 @@ namespace Fenrivo.WebForms
               }
               catch
               {
+                // Not a character set but a compression such as br: the client decodes it.
+                response.AppendHeader("Content-Encoding", contentEncoding);
               }
             }
           }

@@ -77,6 +77,7 @@ namespace FENDANIA.Tests
         {
             Directory.CreateDirectory(Path.Combine(site.SiteDir, "Sessions"));
             File.WriteAllText(Path.Combine(site.SiteDir, "Sessions", "abc.sav"), "session");
+            File.WriteAllText(Path.Combine(site.SiteDir, "Sessions", "old.SAV"), "session");
             var certificate = Path.Combine(site.SiteDir, "nia", "fund.example_nia.pfx");
             Directory.CreateDirectory(Path.GetDirectoryName(certificate));
             File.WriteAllText(certificate, "certificate");
@@ -87,6 +88,7 @@ namespace FENDANIA.Tests
             Assert.Equal(HttpStatusCode.OK, page.StatusCode);
             Assert.Equal("SAMEORIGIN", page.Headers.GetValues("X-Frame-Options").Single());
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("Sessions/abc.sav")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("Sessions/old.SAV")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("nia/fund.example_nia.pfx")).StatusCode);
             File.Delete(certificate); // the NIA sign-in would read it
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("App_Data/Storage/appConfig")).StatusCode);
@@ -94,6 +96,8 @@ namespace FENDANIA.Tests
 
             var redirect = await new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }).GetAsync(site.Url + "Redirect.aspx?Url=/Default.aspx");
             Assert.Equal("/Default.aspx", redirect.Headers.Location.OriginalString);
+            var outside = await new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }).GetAsync(site.Url + "Redirect.aspx?Url=http://other.example/");
+            Assert.DoesNotContain("other.example", outside.Headers.Location.OriginalString);
         }
 
         [Fact]
@@ -149,6 +153,7 @@ namespace FENDANIA.Tests
             var browser = Browser();
             var refused = await browser.Call("Register", new[] { "regSex=M", "regFirstName=Jan", "regSurname=Web", "regLogin=janweb", "regPassword=Simple-1x", "regMobile=+420", "regEmail=bad", "regContractNumber=C-50" });
             Assert.Equal("exception", (string)refused["Type"]);
+            Assert.Null(refused["Data"]["StackTrace"]);
             var noSurname = await browser.Call("Register", new[] { "regSex=M", "regFirstName=Jan", "regSurname=", "regLogin=janweb", "regPassword=Simple-1x", "regMobile=+420", "regEmail=jan@web.example", "regContractNumber=C-50" });
             Assert.Equal("regSurname", (string)noSurname["Data"]["FieldId"]);
             var registered = await browser.Call("Register", new[] { "regSex=M", "regFirstName=Jan", "regSurname=Web", "regLogin=janweb", "regPassword=Simple-1x", "regMobile=+420", "regEmail=jan@web.example", "regContractNumber=C-50" });
@@ -178,6 +183,13 @@ namespace FENDANIA.Tests
             Assert.Equal("1", (string)texts["SystemAIEnabled"]);
             Assert.Equal("M/D/YYYY", (string)texts["SystemDateJSFormat"]);
             Assert.Equal("QI demo application on the QI server replacement.", (string)texts["AboutText"]);
+            var config = Path.Combine(site.SiteDir, "WebForms.config");
+            var configText = File.ReadAllText(config);
+            File.WriteAllText(config, configText.Replace("<PageTitle>QI WebForms</PageTitle>", "<PageTitle>Renamed</PageTitle>"));
+            for (var i = 0; i < 20 && (string)(await browser.Call("GetTexts"))["Texts"]["SystemPageTitle"] != "Renamed"; i++) await Task.Delay(250);
+            var title = (string)(await browser.Call("GetTexts"))["Texts"]["SystemPageTitle"];
+            File.WriteAllText(config, configText);
+            Assert.Equal("Renamed", title);
 
             Assert.Equal("<p>I agree that my registration data are processed to run my account.</p>", (string)(await browser.Call("GetRegApprovalText"))["Data"]);
             Assert.StartsWith("<div class=\"main-menu\">", (string)(await browser.Call("GetTemplate", null, Query("Name", "MainMenu")))["TemplateHtml"]);
@@ -273,6 +285,9 @@ namespace FENDANIA.Tests
             Assert.Null(await browser.Call("UploadAttachment", upload));
             Assert.Equal("visit notes", File.ReadAllText(Path.Combine(site.Server.StateDir, "files", key)));
             Assert.Equal("visit notes", await browser.Http.GetStringAsync("GetFile.ashx?act=file&name=" + WebUtility.UrlEncode(key) + "&wfsid=" + WebUtility.UrlEncode(browser.Ssid)));
+            Assert.Equal(HttpStatusCode.NotFound, (await browser.Http.GetAsync("GetFile.ashx?act=file&name=missing.txt&wfsid=" + WebUtility.UrlEncode(browser.Ssid))).StatusCode);
+            await browser.Http.PostAsync("GetFile.ashx?act=sign&doc=contract.txt&wfsid=" + WebUtility.UrlEncode(browser.Ssid), new MultipartFormDataContent { { new StringContent("Podpis Žluťoučký"), "signatureXml" } });
+            Assert.Equal("Podpis Žluťoučký", File.ReadAllText(Path.Combine(site.Server.StateDir, "signed", "contract.txt.xml")));
         }
 
         static readonly byte[] PngSignature = { 0x89, 0x50, 0x4E, 0x47 };

@@ -36,10 +36,9 @@ namespace Demo.WebForms
 
         private bool IsPathAllowed()
         {
-            // Paths containing .pfx or .sav are refused; the match is ordinal, so differently
-            // cased extensions still pass.
-            if (Request.Path.IndexOf(".pfx", StringComparison.Ordinal) > -1 ||
-                Request.Path.IndexOf(".sav", StringComparison.Ordinal) > -1)
+            // Paths containing .pfx or .sav are refused, in any letter case.
+            if (Request.Path.IndexOf(".pfx", StringComparison.OrdinalIgnoreCase) > -1 ||
+                Request.Path.IndexOf(".sav", StringComparison.OrdinalIgnoreCase) > -1)
             {
                 return false;
             }
@@ -66,7 +65,7 @@ namespace Demo.WebForms
                 {
                     if (!Request.Path.EndsWith("/"))
                     {
-                        Context.Response.Redirect(Context.Request.RawUrl + "/");
+                        Context.Response.Redirect(Context.Request.Path + "/" + Context.Request.Url.Query);
                     }
                 }
                 // Stores the current context for code that reads it through HttpContextAccessor;

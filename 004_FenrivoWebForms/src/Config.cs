@@ -212,15 +212,26 @@ namespace Fenrivo.WebForms
 		/// </summary>
 		public void InitFromFile(string fileName, bool reflectChanges = true)
 		{
-			using (Config newConfig = LoadFromFile(fileName, reflectChanges))
+			using (Config newConfig = LoadFromFile(fileName, false))
 			{
 				CopyFrom(newConfig);
+			}
+
+			// This instance watches the file, not the loaded copy, which is disposed.
+			if (reflectChanges)
+			{
+				SetWatching(fileName);
 			}
 		}
 
 		void CopyFrom(Config config)
 		{
-			Server = config.Server;
+			// Every setting of the file; ReflectChanges is this instance's own.
+			foreach (var property in typeof(Config).GetProperties())
+			{
+				if (property.CanWrite && !Attribute.IsDefined(property, typeof(XmlIgnoreAttribute)))
+					property.SetValue(this, property.GetValue(config));
+			}
 			_fileName = config._fileName;
 		}
 

@@ -67,6 +67,8 @@ namespace Fenrivo.WebForms
                 fs.Seek(0, SeekOrigin.Begin);
                 if (decryptor != null)
                 {                    
+                    // The decryptor may be the one the requests share: one at a time uses it.
+                    lock (decryptor)
                     using (var cs = new CryptoStream(fs, decryptor, CryptoStreamMode.Read))
                     {
                         using (var sr = new StreamReader(cs, System.Text.Encoding.UTF8))
@@ -100,6 +102,8 @@ namespace Fenrivo.WebForms
             {
                 if (encryptor != null)
                 {
+                    // The encryptor may be the one the requests share: one at a time uses it.
+                    lock (encryptor)
                     using (var cs = new CryptoStream(fs, encryptor, CryptoStreamMode.Write))
                     {
                         using (var sw = new StreamWriter(cs, System.Text.Encoding.UTF8))

@@ -163,7 +163,7 @@ namespace Fenrivo.WebForms
                 {
                     var num = Array.IndexOf(_names, name);
                     if (num > -1)
-                        if (value.Length > 1 && (value[0] == '\'' || value[0] == '"'))
+                        if (value.Length > 1 && (value[0] == '\'' || value[0] == '"') && value[value.Length - 1] == value[0])
                             _values[num] = value.Substring(1, value.Length - 2);
                         else
                             _values[num] = value;

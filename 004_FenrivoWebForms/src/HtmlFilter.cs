@@ -282,17 +282,13 @@ namespace Fenrivo.WebForms
                     }
                     else
                     {
-                        // The remaining font style is appended once for every configured font it
-                        // does not equal.
-                        for (var i = 0; i < _fontsToRemove.Count; i++)
+                        // The remaining font style is appended once when it equals none of the
+                        // configured fonts.
+                        if (!_fontsToRemove.Any(fontToRemove => font.Equals(fontToRemove)))
                         {
-                            var fontToRemove = _fontsToRemove[i];
-                            if (!font.Equals(fontToRemove))
-                            {
-                                var fontStyle = font.ToString();
-                                if (!string.IsNullOrEmpty(fontStyle)) sb.Append(fontStyle);
-                                if (!string.IsNullOrEmpty(font.Color)) sb.AppendFormat("color:{0};", font.Color);
-                            }
+                            var fontStyle = font.ToString();
+                            if (!string.IsNullOrEmpty(fontStyle)) sb.Append(fontStyle);
+                            if (!string.IsNullOrEmpty(font.Color)) sb.AppendFormat("color:{0};", font.Color);
                         }
                     }
 

@@ -66,8 +66,11 @@ namespace Fenrivo.WebForms
 				{
 					AsyncContext.Run(() => client.GetStringAsync(regUrl));
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					// Without the registered result callback the signature would be lost: no redirect.
+					QI.Controller.WriteToLog(ex.Message + "\n" + ex.StackTrace);
+					throw;
 				}
 				finally
 				{

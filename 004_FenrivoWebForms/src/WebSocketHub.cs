@@ -14,6 +14,8 @@ namespace Fenrivo.WebForms
     public static class WebSocketHub
     {
         private static readonly ConcurrentDictionary<string, WebSocket> _clients = new ConcurrentDictionary<string, WebSocket>();
+        // A socket takes one send at a time: each id's gate lets the next send wait for the last.
+        private static readonly ConcurrentDictionary<string, SemaphoreSlim> _sendGates = new ConcurrentDictionary<string, SemaphoreSlim>();
 
         public static string Register(WebSocket socket)
         {
@@ -27,6 +29,7 @@ namespace Fenrivo.WebForms
         public static void Unregister(string id)
         {
             _clients.TryRemove(id, out _);
+            _sendGates.TryRemove(id, out _);
         }
 
         public static async Task SendToClient(string id, string message)
@@ -35,7 +38,7 @@ namespace Fenrivo.WebForms
             if (_clients.TryGetValue(id, out var socket) && socket.State == WebSocketState.Open)
             {
                 var buffer = Encoding.UTF8.GetBytes(message);
-                await socket.SendAsync(new ArraySegment<byte>(buffer), WebSocketMessageType.Text, true, CancellationToken.None);
+                await Send(id, socket, buffer);
             }
         }
 
@@ -49,8 +52,22 @@ namespace Fenrivo.WebForms
                 var socket = kv.Value;
                 if (socket.State == WebSocketState.Open)
                 {
-                    await socket.SendAsync(new ArraySegment<byte>(buffer), WebSocketMessageType.Text, true, CancellationToken.None);
+                    await Send(kv.Key, socket, buffer);
                 }
+            }
+        }
+
+        private static async Task Send(string id, WebSocket socket, byte[] buffer)
+        {
+            var gate = _sendGates.GetOrAdd(id, _ => new SemaphoreSlim(1, 1));
+            await gate.WaitAsync();
+            try
+            {
+                await socket.SendAsync(new ArraySegment<byte>(buffer), WebSocketMessageType.Text, true, CancellationToken.None);
+            }
+            finally
+            {
+                gate.Release();
             }
         }
     }

@@ -765,6 +765,8 @@ namespace Fenrivo.WebForms.QI {
 			while (true) {
 				var enc = GetEncryptor(config);
 				try {
+					// The transform is shared by all requests: one at a time uses it.
+					lock (enc)
 					using (var msEncrypt = new MemoryStream()) {
 						using (var csEncrypt = new CryptoStream(msEncrypt, enc, CryptoStreamMode.Write)) {
 							using (var swEncrypt = new StreamWriter(csEncrypt, Encoding.UTF8)) {
@@ -817,6 +819,8 @@ namespace Fenrivo.WebForms.QI {
 			while (true) {
 				var dec = GetDecryptor(config);
 				try {
+					// The transform is shared by all requests: one at a time uses it.
+					lock (dec)
 					using (var msDecrypt = new MemoryStream(bytes)) {
 						using (var csDecrypt = new CryptoStream(msDecrypt, dec, CryptoStreamMode.Read)) {
 							using (var srDecrypt = new StreamReader(csDecrypt, Encoding.UTF8)) {

@@ -31,7 +31,7 @@ namespace Fenrivo.WebForms.QI
             => Task.FromResult(_db.FileStorage.Exists(file));
 
         public Task<string[]> GetNames(string folder)
-            => Task.FromResult(_db.FileStorage.FindAll().Select(x => x.Id)?.ToArray());
+            => Task.FromResult(_db.FileStorage.FindAll().Where(x => x.Id.StartsWith(folder)).Select(x => x.Id)?.ToArray());
 
         public Task<Stream> OpenRead(string file)
         {

@@ -18,7 +18,8 @@ namespace Fenrivo.WebForms.QI
             _alg = new AesManaged();
             _alg.Padding = PaddingMode.None;
             _alg.Mode = CipherMode.ECB;
-            if (key != null && _alg.ValidKeySize(key.Length * 8)) _alg.Key = key;
+            // A key of a wrong length throws rather than leaving a random key in use.
+            if (key != null) _alg.Key = key;
         }
 
         public static byte[] RemoveISO7816d4Padding(byte[] input)
@@ -56,7 +57,7 @@ namespace Fenrivo.WebForms.QI
 
         public string Encrypt(string s)
         {
-            var processor = _alg.CreateEncryptor(_alg.Key, _alg.IV);
+            using var processor = _alg.CreateEncryptor(_alg.Key, _alg.IV);
             var padded = AddISO7816d4Padding(Encoding.UTF8.GetBytes(s));
             var encrypted = processor.TransformFinalBlock(padded, 0, padded.Length);
             return Convert.ToBase64String(encrypted);
@@ -64,7 +65,7 @@ namespace Fenrivo.WebForms.QI
 
         public string Decrypt(string s)
         {
-            var processor = _alg.CreateDecryptor(_alg.Key, _alg.IV);
+            using var processor = _alg.CreateDecryptor(_alg.Key, _alg.IV);
             var encrypted = Convert.FromBase64String(s);
             var decrypted = RemoveISO7816d4Padding(processor.TransformFinalBlock(encrypted, 0, encrypted.Length));
             return Encoding.UTF8.GetString(decrypted);
@@ -77,7 +78,7 @@ namespace Fenrivo.WebForms.QI
 
         public static string EncryptString(byte[] key, string s)
         {
-            QISecurity qiSec = new QISecurity(key);
+            using QISecurity qiSec = new QISecurity(key);
             return (qiSec.Encrypt(s));
         }
 
@@ -88,7 +89,7 @@ namespace Fenrivo.WebForms.QI
 
         public static string DecryptString(byte[] key, string s)
         {
-            QISecurity qiSec = new QISecurity(key);
+            using QISecurity qiSec = new QISecurity(key);
             return (qiSec.Decrypt(s));
         }
 

@@ -81,12 +81,21 @@ namespace FENDANIA
             actions.Add(new ActionAdapter(Localization.GetText("PickImageGallery"), null, false, null, false, false, null,
                 async () =>
                 {
-                    FileResult file = await MediaPicker.PickPhotoAsync();
-                    if (file == null)
-                        return;
-                    using (Stream stream = await file.OpenReadAsync())
+                    try
                     {
-                        SetFile(await ((App)App.Current).QISession.AttachmentManager.AddAttachment(stream, file.FullPath));
+                        FileResult file = await MediaPicker.PickPhotoAsync();
+                        if (file == null)
+                            return;
+                        using (Stream stream = await file.OpenReadAsync())
+                        {
+                            SetFile(await ((App)App.Current).QISession.AttachmentManager.AddAttachment(stream, file.FullPath));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        CorePCL.Log.WriteLine(ex.ToString());
+                        await PageAdapter.MainNavigationPage.DisplayAlert(
+                            Localization.GetText("AppName"), ex.Message, Localization.GetText("CancelButton"));
                     }
                 }));
 
@@ -95,17 +104,26 @@ namespace FENDANIA
                 actions.Add(new ActionAdapter(Localization.GetText("PickImageCamera"), null, false, null, false, false, null,
                     async () =>
                     {
-                        FileResult file = await MediaPicker.CapturePhotoAsync();
-                        if (file == null)
-                            return;
-                        var imageInterface = FFImageLoading.ImageService.Instance.LoadStream(async (cancel) => await file.OpenReadAsync());
-                        if (Device.RuntimePlatform == Device.iOS)
+                        try
                         {
-                            imageInterface.Transform(new RotateTransformation(90));
+                            FileResult file = await MediaPicker.CapturePhotoAsync();
+                            if (file == null)
+                                return;
+                            var imageInterface = FFImageLoading.ImageService.Instance.LoadStream(async (cancel) => await file.OpenReadAsync());
+                            if (Device.RuntimePlatform == Device.iOS)
+                            {
+                                imageInterface.Transform(new RotateTransformation(90));
+                            }
+                            using (Stream imageStream = await imageInterface.AsPNGStreamAsync())
+                            {
+                                SetFile(await ((App)App.Current).QISession.AttachmentManager.AddAttachment(imageStream, file.FullPath));
+                            }
                         }
-                        using (Stream imageStream = await imageInterface.AsPNGStreamAsync())
+                        catch (Exception ex)
                         {
-                            SetFile(await ((App)App.Current).QISession.AttachmentManager.AddAttachment(imageStream, file.FullPath));
+                            CorePCL.Log.WriteLine(ex.ToString());
+                            await PageAdapter.MainNavigationPage.DisplayAlert(
+                                Localization.GetText("AppName"), ex.Message, Localization.GetText("CancelButton"));
                         }
                     }));
             }
@@ -113,12 +131,21 @@ namespace FENDANIA
             actions.Add(new ActionAdapter(Localization.GetText("PickVideoGallery"), null, false, null, false, false, null,
                 async () =>
                 {
-                    var file = await MediaPicker.PickVideoAsync();
-                    if (file == null)
-                        return;
-                    using (Stream stream = await file.OpenReadAsync())
+                    try
                     {
-                        SetFile(await ((App)App.Current).QISession.AttachmentManager.AddAttachment(stream, file.FullPath));
+                        var file = await MediaPicker.PickVideoAsync();
+                        if (file == null)
+                            return;
+                        using (Stream stream = await file.OpenReadAsync())
+                        {
+                            SetFile(await ((App)App.Current).QISession.AttachmentManager.AddAttachment(stream, file.FullPath));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        CorePCL.Log.WriteLine(ex.ToString());
+                        await PageAdapter.MainNavigationPage.DisplayAlert(
+                            Localization.GetText("AppName"), ex.Message, Localization.GetText("CancelButton"));
                     }
                 }));
             if (MediaPicker.IsCaptureSupported)
@@ -127,12 +154,21 @@ namespace FENDANIA
                 actions.Add(new ActionAdapter(Localization.GetText("PickVideoCamera"), null, false, null, false, false, null,
                     async () =>
                     {
-                        var file = await MediaPicker.CaptureVideoAsync();
-                        if (file == null)
-                            return;
-                        using (Stream stream = await file.OpenReadAsync())
+                        try
                         {
-                            SetFile(await ((App)App.Current).QISession.AttachmentManager.AddAttachment(stream, file.FullPath));
+                            var file = await MediaPicker.CaptureVideoAsync();
+                            if (file == null)
+                                return;
+                            using (Stream stream = await file.OpenReadAsync())
+                            {
+                                SetFile(await ((App)App.Current).QISession.AttachmentManager.AddAttachment(stream, file.FullPath));
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            CorePCL.Log.WriteLine(ex.ToString());
+                            await PageAdapter.MainNavigationPage.DisplayAlert(
+                                Localization.GetText("AppName"), ex.Message, Localization.GetText("CancelButton"));
                         }
                     }));
             }

@@ -17,7 +17,10 @@ namespace FENDANIA
             {
                 return new Command(async a =>
                 {
-                    Text = GS1BarcodeTool.ConvertGS1Barcode(await FormPageAdapter.ScanBarcode(PageAdapter.Page));
+                    // a cancelled or empty scan keeps the field's value
+                    var value = await FormPageAdapter.ScanBarcode(PageAdapter.Page);
+                    if (!string.IsNullOrEmpty(value))
+                        Text = GS1BarcodeTool.ConvertGS1Barcode(value);
                     await RaiseDataPropertiesChanged();
                 });
             }

@@ -46,7 +46,7 @@ namespace FENDANIA
         {
             get
             {
-                return Color.FromHex(PageAdapter.Form.Functions.Find(f => f.PFPFID == DataItem.PFPFID).FunctionColorHex);
+                return Color.FromHex(PageAdapter.Form.Functions.Find(f => f.PFPFID == DataItem.PFPFID)?.FunctionColorHex);
             }
         }
 

@@ -144,6 +144,8 @@ namespace FENDANIA
                 RowSpacing = 0.0,
                 ColumnSpacing = 0.0
             };
+            // the new grid is still empty, so its first width lays it out
+            currentTotalWeight = null;
 
             //On first run, get the AdapterLists
             if (this.containerViewAdapters == null)

@@ -355,6 +355,10 @@ namespace FENDANIA
             QISession.FormResult dataResult;
             while ((dataResult = await ((App)Application.Current).QISession.GetFormAsync(functionId, masterId, false, true, null)).Status == QISession.ResultStatusEnum.NoInternetConnection)
             {
+                if (textProgress.IsCancelled)
+                {
+                    return;
+                }
                 await Task.Delay(5000);
             }
 
@@ -368,6 +372,10 @@ namespace FENDANIA
                     QISession.FormResult result;
                     while ((result = await ((App)Application.Current).QISession.GetFormAsync(dataResult.Form.PFPFID != null ? dataResult.Form.PFPFID : dataResult.Form.PFID, masterId, true, false, null)).Status == QISession.ResultStatusEnum.NoInternetConnection)
                     {
+                        if (textProgress.IsCancelled)
+                        {
+                            return;
+                        }
                         await Task.Delay(5000);
                     }
 

@@ -232,7 +232,7 @@ namespace FENDANIA
                         double longitude = double.Parse(locationCordinates[1], CultureInfo.InvariantCulture);
                         ServiceLocator.Instance.GetService<Core.PCL.IMapService>().ShowMap(latitude, longitude);
                     }
-                    catch (FormatException fe)
+                    catch (Exception fe) when (fe is FormatException || fe is IndexOutOfRangeException)
                     {
                         ServiceLocator.Instance.GetService<Core.PCL.IMapService>().ShowMap(Text);
                     }
@@ -246,7 +246,10 @@ namespace FENDANIA
             {
                 return new Command(async (data) =>
                 {
-                    Text = GS1BarcodeTool.ConvertGS1Barcode(await FormPageAdapter.ScanBarcode(PageAdapter.Page));
+                    // a cancelled or empty scan keeps the field's value
+                    var value = await FormPageAdapter.ScanBarcode(PageAdapter.Page);
+                    if (!string.IsNullOrEmpty(value))
+                        Text = GS1BarcodeTool.ConvertGS1Barcode(value);
                     await RaiseDataPropertiesChanged();
 
                 });

@@ -100,7 +100,7 @@ namespace FENDANIA
         {
             get
             {
-                return (GetFieldDef().Hidden == 0 && (CurrentRecord?.IsFieldValueVisible(DataItem.FieldName) ?? true));
+                return (GetFieldDef()?.Hidden != 1 && (CurrentRecord?.IsFieldValueVisible(DataItem.FieldName) ?? true));
             }
         }
 
@@ -108,7 +108,7 @@ namespace FENDANIA
         {
             get
             {
-                return GetFieldDef().Required == 1 || CurrentRecord?.IsFieldValueRequired(DataItem.FieldName) == true;
+                return GetFieldDef()?.Required == 1 || CurrentRecord?.IsFieldValueRequired(DataItem.FieldName) == true;
             }
         }
 

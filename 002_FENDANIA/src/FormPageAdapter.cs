@@ -692,6 +692,8 @@ namespace FENDANIA
                 {
                     if (scanning)
                     {
+                        // the closed page stops scanning, so its auto-focus timer ends
+                        scanning = false;
                         Device.BeginInvokeOnMainThread(async () =>
                         {
                             // if back button pressed, return null
@@ -767,12 +769,14 @@ namespace FENDANIA
             var acceptButton = CorePCL.FormFactory.CreateButton(Localization.GetText("AcceptButton"), null, null, CorePCL.FormFactory.ButtonStyle.Primary);
             acceptButton.Clicked += async (object s, EventArgs e) =>
             {
-                tcs.SetResult(SignatureData.SignaturePadDataToBase64String(signaturePad.Strokes.ToList<IEnumerable<Xamarin.Forms.Point>>().ConvertAll<List<Point>>(x => x.ToList<Point>()), signaturePad.Width, signaturePad.Height));
+                tcs.TrySetResult(SignatureData.SignaturePadDataToBase64String(signaturePad.Strokes.ToList<IEnumerable<Xamarin.Forms.Point>>().ConvertAll<List<Point>>(x => x.ToList<Point>()), signaturePad.Width, signaturePad.Height));
                 await parentPage.Navigation.PopModalAsync();
             };
             var cancelButton = CorePCL.FormFactory.CreateButton(Localization.GetText("CancelButton"), null, null, CorePCL.FormFactory.ButtonStyle.Primary);
             cancelButton.Clicked += async (object s, EventArgs e) =>
              {
+                 // a cancelled signature returns null
+                 tcs.TrySetResult(null);
                  await parentPage.Navigation.PopModalAsync();
              };
 

@@ -108,7 +108,7 @@ namespace FENDANIA
 
                 var fv = (value as Record).FieldValues.Find(i => string.Equals(i.Name, parameter.ToString()));
                 var text = fv?.Value;
-                if (text == null) return null;
+                if (string.IsNullOrEmpty(text)) return null;
 
                 return DateTime.Parse(text, System.Globalization.CultureInfo.CurrentCulture).ToString(format);
             }
@@ -134,7 +134,7 @@ namespace FENDANIA
 
                 var fv = (value as Record).FieldValues.Find(i => string.Equals(i.Name, parameter.ToString()));
                 var text = fv?.Value;
-                if (text == null) return null;
+                if (string.IsNullOrEmpty(text)) return null;
 
                 return TimeSpan.Parse(text, System.Globalization.CultureInfo.CurrentCulture).ToString("g");
             }
@@ -230,7 +230,10 @@ namespace FENDANIA
                 var text = fv?.Value;
                 if (text == null) return Localization.GetText("NullPickerValue");
 
-                return fieldDef.DisplayValues.Split(',')[fieldDef.Values.Split(',').ToList().IndexOf(text)];
+                var index = fieldDef.Values.Split(',').ToList().IndexOf(text);
+                if (index < 0) return Localization.GetText("NullPickerValue");
+
+                return fieldDef.DisplayValues.Split(',')[index];
             }
 
             public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -261,7 +264,7 @@ namespace FENDANIA
                 var index = fieldDef.Values.Split(',').ToList().IndexOf(text);
                 if (colors == null) return Color.Default;
                 var c = colors.Split(',');
-                return index < c.Length ? Color.FromHex(c[index]) : Color.Default;
+                return index >= 0 && index < c.Length ? Color.FromHex(c[index]) : Color.Default;
             }
 
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -288,7 +291,7 @@ namespace FENDANIA
 
                 var fv = (value as Record).FieldValues.Find(i => String.Equals(i.Name, parameter.ToString()));
                 var text = fv?.Value;
-                if (text == null) return null;
+                if (string.IsNullOrEmpty(text)) return null;
 
                 var v = Int32.Parse(text);
                 var valueList = new List<string>();
@@ -425,7 +428,7 @@ namespace FENDANIA
             label.SetBinding(Label.OpacityProperty, new Binding("Record", BindingMode.OneWay, new RecordValueToOpacityValueConvertor(), GridColumn.FieldName, null, null));
             if (GridColumn.FontColor != null)
             {
-                if (fieldDef.Type == FieldDefType.ENUM)
+                if (fieldDef?.Type == FieldDefType.ENUM)
                 {
                     label.SetBinding(Label.TextColorProperty,
                         new Binding("Record",

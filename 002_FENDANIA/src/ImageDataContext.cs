@@ -213,7 +213,10 @@ namespace FENDANIA
 		{
 			byte[] bytes = new byte[arg.Length];
             Log.WriteLine(arg.Length.ToString());
-			arg.Read(bytes, 0, bytes.Length);
+			// a stream may return fewer bytes than asked for, so read until all are in
+			for (int read = 0, count; read < bytes.Length && (count = arg.Read(bytes, read, bytes.Length - read)) > 0; read += count)
+			{
+			}
 			return bytes;
 		}
 

@@ -187,7 +187,7 @@ namespace FENDANIA
 
             loginTabAdapter.OperationProgress.SetMessage(Localization.GetText("LoggingText"));
 
-            ((App)Application.Current).QISession.SetUrl(connection.GetServerUrl());
+            ((App)Application.Current).QISession.SetUrl(connection?.GetServerUrl());
 
             // The session URL must be set first, because the login goes to whichever server the
             // session points at.

@@ -47,7 +47,7 @@ namespace FENDANIA
 
         private async Task<NexoPaymentResult> ProcessPayment(string ipAddress, string port, string username, string password, string body)
         {
-            HttpClient client = new HttpClient()
+            using HttpClient client = new HttpClient()
             {
                 Timeout = TimeSpan.FromMinutes(2),
             };

@@ -16,7 +16,7 @@ namespace FENDANIA
             this.ds = this.PageAdapter.CurrencyManager.MainDataset;
             pageAdapter.CurrencyManager.OnCurrentRecordChanged += (s, e) =>
             {
-                if (e.DSPFID == ds.DSPFID)
+                if (ds != null && e.DSPFID == ds.DSPFID)
                 {
                     this.OnPropertyChanged(nameof(this.NextCommand));
                     this.OnPropertyChanged(nameof(this.PrevCommand));

@@ -59,9 +59,11 @@ namespace FENDANIA
 
         public Command SignatureCommand => new Command(async (a) =>
         {
-            // The page's result replaces the field text, and the refresh that follows updates the
-            // bindings.
-            Text = await FormPageAdapter.ShowSignaturePage(PageAdapter.Page);
+            // The page's result replaces the field text (a cancelled page, null, keeps it), and the
+            // refresh that follows updates the bindings.
+            var signature = await FormPageAdapter.ShowSignaturePage(PageAdapter.Page);
+            if (signature != null)
+                Text = signature;
             await RaiseDataPropertiesChanged();
         });
     }

@@ -125,12 +125,13 @@ namespace FENDANIA
                 // The GetType() comparisons match the exact class only, so a subclass of Edit,
                 // Label, Button, Grid, Image or Memo falls through to null. For Edit items the
                 // field definition is looked up directly, the same way GetFieldDef does.
-                var FieldDef = pageAdapter.Form.DataModule.Datasets
+                var FieldDef = pageAdapter.Form.DataModule?.Datasets
                     .Find(d => d.DSPFID == dataItem.DSPFID)
-                    .Header.FieldDefs
+                    ?.Header.FieldDefs
                     .Find(fd => fd.Name == dataItem.FieldName);
 
-                // An Edit whose field name is absent from the dataset header gets no adapter.
+                // An Edit without a data module or dataset, or whose field name is absent from the
+                // dataset header, gets no adapter.
                 if (FieldDef == null)
                     return null;
 

@@ -44,7 +44,7 @@ namespace FENDANIA
 
             var db = PageAdapter.Form.DataModule.Datasets.Find(i => i.DSPFID == DataItem.DSPFID);
 
-            return db.Header.FieldDefs.Find(fd => fd.Name == DataItem.FieldName);
+            return db?.Header.FieldDefs.Find(fd => fd.Name == DataItem.FieldName);
         }
 
         /// <summary>

@@ -117,8 +117,12 @@ namespace FENDANIA.Tests
             phone.Do("tap Edit/edit");
             Assert.Contains("[phone] permission Camera granted", phone.Do("tap barcode"));
             Assert.Contains("[: 0104012345678901|10ABC]", phone.Do("scan 0104012345678901\u001d10ABC"));
+            phone.Do("tap barcode");
+            Assert.Contains("[: 0104012345678901|10ABC]", phone.Do("back"));
             phone.Do("tap Scan");
             phone.Do("scan 8590000000999");
+            phone.Do("tap Scan");
+            phone.Do("back");
             phone.Do("tap Save");
             Assert.Equal("8590000000999", Stored("scan"));
 
@@ -146,6 +150,9 @@ namespace FENDANIA.Tests
             Assert.Contains("android.intent.action.EDIT type=vnd.android.cursor.item/event", calendar);
             Assert.Contains($"beginTime={new DateTimeOffset(new DateTime(2027, 1, 13, 9, 0, 0)).ToUnixTimeMilliseconds()}, endTime=", calendar);
             Assert.Contains("title=Visit Gamma Foods", calendar);
+            phone.Do("tap Edit/edit");
+            phone.Do("type Address 12");
+            Assert.Contains("data=geo:0,0?q=12", phone.Do("tap map"));
         }
 
         [Fact]

@@ -65,6 +65,7 @@ namespace FENDANIA
 		public void Hide()
 		{
 			IsVisible = false;
+			spinnerImage.AbortAnimation("rotation");
 		}
 
 		public void SetMessage(string message)

@@ -168,12 +168,12 @@ namespace FENDANIA
         public override async Task BeginEdit()
         {
             await base.BeginEdit();
-            this.RaiseDataPropertiesChanged();
+            await this.RaiseDataPropertiesChanged();
         }
 
         public async override Task EndEdit()
         {
-            this.RaiseDataPropertiesChanged();
+            await this.RaiseDataPropertiesChanged();
         }
     }
 }

@@ -271,10 +271,19 @@ namespace FENDANIA
 
         private async Task DoDelete(string DSPFID)
         {
-            CurrencyManager.GetCurrentRecord(DSPFID).Event = Record.RecordEventEnum.Delete;
+            var record = CurrencyManager.GetCurrentRecord(DSPFID);
+            var recordEvent = record.Event;
+            record.Event = Record.RecordEventEnum.Delete;
             CurrencyManager.SetCurrentRecord(DSPFID, null);
             MainNavigationPage.BeginLongOperation(OperationProgress, Localization.GetText("DeletingRecord"));
-            await SetData(Form, Localization.GetText("DeletingRecord"));
+            if (!await SetData(Form, Localization.GetText("DeletingRecord")))
+            {
+                // a refused or cancelled delete keeps the record and the page
+                record.Event = recordEvent;
+                CurrencyManager.SetCurrentRecord(DSPFID, record);
+                MainNavigationPage.EndLongOperation(OperationProgress);
+                return;
+            }
             if (ParentPageAdapter != null)
             {
                 await ParentPageAdapter.ReloadData();
@@ -901,7 +910,7 @@ namespace FENDANIA
                                 if (masterDataset != null && masterDataset.Header.Read == 0 && masterDataset.Header.Insert == 1)
                                 {
                                     // insert a row on calling form
-                                    DoInsert(CurrencyManager.MainDataset.DSPFID);
+                                    await DoInsert(CurrencyManager.MainDataset.DSPFID);
                                 }
                             }
                             break;

@@ -18,9 +18,11 @@ namespace FENDANIA.DataContext.FormViewDataContexts
         }
         /// <summary>
         /// Shared by the page-show handler and the timer callback. The callback returns this flag,
-        /// so clearing it stops the timer at its next tick.
+        /// so clearing it stops the timer at its next tick. A timer that a later start replaced
+        /// (its number is no longer the last one) stops at its next tick too.
         /// </summary>
         private bool updateTimerRunning;
+        private int updateTimerStarts;
 		public LabelDataContext(FormPageAdapter formPage, FENDANIA.DataModel.Label dataItem)
             : base(formPage, dataItem)
         {
@@ -41,6 +43,7 @@ namespace FENDANIA.DataContext.FormViewDataContexts
         {
             //This should only be done when the page is shown
             updateTimerRunning = true;
+            var start = ++updateTimerStarts;
             // Device.StartTimer repeats the callback for as long as it returns true. Each tick,
             // about ten per second, queues a property change on the main thread, and only labels
             // tied to a field definition raise it.
@@ -52,7 +55,7 @@ namespace FENDANIA.DataContext.FormViewDataContexts
 				   if (GetFieldDef() != null)
 						RaisePropertyChanged(nameof(CurrentRecord));
                });
-               return updateTimerRunning;
+               return updateTimerRunning && start == updateTimerStarts;
            });
         }
     }

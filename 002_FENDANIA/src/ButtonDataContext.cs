@@ -46,7 +46,7 @@ namespace FENDANIA
         {
             get
             {
-                return Color.FromHex(PageAdapter.Form.Functions.Find(f => f.PFPFID == DataItem.PFPFID).FunctionColorHex);
+                return Color.FromHex(PageAdapter.Form.Functions.Find(f => f.PFPFID == DataItem.PFPFID)?.FunctionColorHex);
             }
         }
 
@@ -168,12 +168,12 @@ namespace FENDANIA
         public override async Task BeginEdit()
         {
             await base.BeginEdit();
-            this.RaiseDataPropertiesChanged();
+            await this.RaiseDataPropertiesChanged();
         }
 
         public async override Task EndEdit()
         {
-            this.RaiseDataPropertiesChanged();
+            await this.RaiseDataPropertiesChanged();
         }
     }
 }

@@ -271,10 +271,19 @@ namespace FENDANIA
 
         private async Task DoDelete(string DSPFID)
         {
-            CurrencyManager.GetCurrentRecord(DSPFID).Event = Record.RecordEventEnum.Delete;
+            var record = CurrencyManager.GetCurrentRecord(DSPFID);
+            var recordEvent = record.Event;
+            record.Event = Record.RecordEventEnum.Delete;
             CurrencyManager.SetCurrentRecord(DSPFID, null);
             MainNavigationPage.BeginLongOperation(OperationProgress, Localization.GetText("DeletingRecord"));
-            await SetData(Form, Localization.GetText("DeletingRecord"));
+            if (!await SetData(Form, Localization.GetText("DeletingRecord")))
+            {
+                // a refused or cancelled delete keeps the record and the page
+                record.Event = recordEvent;
+                CurrencyManager.SetCurrentRecord(DSPFID, record);
+                MainNavigationPage.EndLongOperation(OperationProgress);
+                return;
+            }
             if (ParentPageAdapter != null)
             {
                 await ParentPageAdapter.ReloadData();
@@ -692,6 +701,8 @@ namespace FENDANIA
                 {
                     if (scanning)
                     {
+                        // the closed page stops scanning, so its auto-focus timer ends
+                        scanning = false;
                         Device.BeginInvokeOnMainThread(async () =>
                         {
                             // if back button pressed, return null
@@ -767,12 +778,14 @@ namespace FENDANIA
             var acceptButton = CorePCL.FormFactory.CreateButton(Localization.GetText("AcceptButton"), null, null, CorePCL.FormFactory.ButtonStyle.Primary);
             acceptButton.Clicked += async (object s, EventArgs e) =>
             {
-                tcs.SetResult(SignatureData.SignaturePadDataToBase64String(signaturePad.Strokes.ToList<IEnumerable<Xamarin.Forms.Point>>().ConvertAll<List<Point>>(x => x.ToList<Point>()), signaturePad.Width, signaturePad.Height));
+                tcs.TrySetResult(SignatureData.SignaturePadDataToBase64String(signaturePad.Strokes.ToList<IEnumerable<Xamarin.Forms.Point>>().ConvertAll<List<Point>>(x => x.ToList<Point>()), signaturePad.Width, signaturePad.Height));
                 await parentPage.Navigation.PopModalAsync();
             };
             var cancelButton = CorePCL.FormFactory.CreateButton(Localization.GetText("CancelButton"), null, null, CorePCL.FormFactory.ButtonStyle.Primary);
             cancelButton.Clicked += async (object s, EventArgs e) =>
              {
+                 // a cancelled signature returns null
+                 tcs.TrySetResult(null);
                  await parentPage.Navigation.PopModalAsync();
              };
 
@@ -897,7 +910,7 @@ namespace FENDANIA
                                 if (masterDataset != null && masterDataset.Header.Read == 0 && masterDataset.Header.Insert == 1)
                                 {
                                     // insert a row on calling form
-                                    DoInsert(CurrencyManager.MainDataset.DSPFID);
+                                    await DoInsert(CurrencyManager.MainDataset.DSPFID);
                                 }
                             }
                             break;

@@ -100,7 +100,7 @@ namespace FENDANIA
         {
             get
             {
-                return (GetFieldDef()?.Hidden != 1 && (CurrentRecord?.IsFieldValueVisible(DataItem.FieldName) ?? true));
+                return ((GetFieldDef()?.Hidden ?? 0) == 0 && (CurrentRecord?.IsFieldValueVisible(DataItem.FieldName) ?? true));
             }
         }
 

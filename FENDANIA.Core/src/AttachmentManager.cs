@@ -95,12 +95,11 @@ namespace FENDANIA
                 using (var dest = await storage.Create(fileWithFolder))
                 {
                     Log.WriteLine($"[AttachmentManager] Destination stream created: CanWrite={dest.CanWrite}");
-                    long bytesCopied = 0;
                     // Task.Run moves the synchronous copy off the calling thread.
                     await Task.Run(() =>
                     {
                         // Note: After CopyStream, Position will be at EOF, but data IS written to file
-                        bytesCopied = StreamUtils.CopyStream(stream, dest);
+                        StreamUtils.CopyStream(stream, dest);
                     });
                     Log.WriteLine($"[AttachmentManager] Stream copied, bytes written to dest: Position={dest.Position}");
                 }
@@ -146,7 +145,7 @@ namespace FENDANIA
         {
             // Storage names are filtered on their file-name part only, which holds the "$$" of
             // every key that CreateKey makes.
-            return (await storage.GetNames(Folder)).ToList().FindAll(s => Path.GetFileName(s).Contains("$$")).ToList();
+            return (await storage.GetNames(Folder)).ToList().FindAll(s => Path.GetFileName(s).Contains("$$"));
         }
 
         /// <summary>
@@ -189,7 +188,7 @@ namespace FENDANIA
             
             // After a successful login, the whole method runs again from the search; a failed
             // login returns false.
-            if (result.Status == QISession.ResultStatusEnum.TickedExpired)
+            if (result.Status == QISession.ResultStatusEnum.TicketExpired)
             {
                 Log.WriteLine($"[AttachmentManager] UploadAttachment - Ticket expired, trying re-login");
                 var res = await session.LoginAsync();

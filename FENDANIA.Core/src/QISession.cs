@@ -42,7 +42,7 @@ namespace FENDANIA
         public enum ResultStatusEnum
         {
             OK                  = 0,
-            TickedExpired       = 1,
+            TicketExpired       = 1,
             SoapError           = 2,
             WaitAndRetry        = 3,
             InternalError       = 4,
@@ -679,13 +679,10 @@ namespace FENDANIA
             try
             {
                 var serializer = new XmlSerializer(typeof(Configuration));
-                using (Stream stream = new MemoryStream())
-                {
-                    string configXML = await service.MCLGetConfiguration(ticket, parameters, Configuration.DebugMode).ConfigureAwait(ContinueWithCapturedContext);
+                string configXML = await service.MCLGetConfiguration(ticket, parameters, Configuration.DebugMode).ConfigureAwait(ContinueWithCapturedContext);
 
-                    r.Configuration = (Configuration)serializer.Deserialize(new StringReader(configXML));
-                    r.Status = ResultStatusEnum.OK;
-                }
+                r.Configuration = (Configuration)serializer.Deserialize(new StringReader(configXML));
+                r.Status = ResultStatusEnum.OK;
             }
             catch (Exception ex)
             {
@@ -711,7 +708,7 @@ namespace FENDANIA
                     return ResultStatusEnum.InvalidCredentials;
                 case "ICCM - Ticket is invalid or has expired.":
                 case "ICCM - Ticket is invalid or has expired. (#ICCM_T_EXPR#)":
-                    return ResultStatusEnum.TickedExpired;
+                    return ResultStatusEnum.TicketExpired;
                 case "ICCM - Current instance is still working and waiting for response. (#ICCM_I_WORK#)":
                 case "ICCM - There are no available connections left in ICCM. Please try again later. (#ICCM_NOCONN#)":
                     return ResultStatusEnum.WaitAndRetry;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using QI.DataModel;
-using QI.Utils;
+using FENDANIA.DataModel;
+using FENDANIA.Utils;
 
 namespace FENDANIA.Services.Navigation
 {

@@ -3,7 +3,7 @@ using QI.Core.Utils;
 namespace FENDANIA.Services.Navigation
 {
     /// <summary>
-    /// A navigation action's outcome BEFORE it becomes a tool-result string (#430). The
+    /// A navigation action's outcome BEFORE it becomes a tool-result string. The
     /// cancellation of an action is keyed by behaviour - never compared against a message -
     /// so localizing a pill can never silently break the cancel pill again.
     /// </summary>

@@ -1,4 +1,4 @@
-using QI.DataModel;
+using FENDANIA.DataModel;
 
 namespace FENDANIA.Services.Navigation
 {

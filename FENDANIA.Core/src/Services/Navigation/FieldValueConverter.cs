@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using QI.DataModel;
+using FENDANIA.DataModel;
 
 namespace FENDANIA.Services.Navigation
 {

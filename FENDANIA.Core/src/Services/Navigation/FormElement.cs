@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using QI.Core.Polyfills;
-using QI.DataModel;
+using FENDANIA.DataModel;
 
 namespace FENDANIA.Services.Navigation
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using QI.DataModel;
+using FENDANIA.DataModel;
 
 namespace FENDANIA.Services.Navigation
 {
@@ -15,7 +15,11 @@ namespace FENDANIA.Services.Navigation
     public static class FormTextRenderer
     {
         private const int ManyRows = 100;
-        private static readonly int[] SearchableTypes = new[] { 1, 2, 4, 5, 6, 7, 8, 9 };
+        private static readonly int[] SearchableTypes = new[]
+        {
+            FieldDef.DataTypeEnum.Enumerator, FieldDef.DataTypeEnum.Set, FieldDef.DataTypeEnum.Memo, FieldDef.DataTypeEnum.Char,
+            FieldDef.DataTypeEnum.Varchar, FieldDef.DataTypeEnum.Expression, FieldDef.DataTypeEnum.Integer, FieldDef.DataTypeEnum.Number
+        };
 
         public static string Render(AgentForm form)
         {
@@ -122,9 +126,9 @@ namespace FENDANIA.Services.Navigation
             string kind;
             switch (function.FunctionType)
             {
-                case 0: kind = "opens form"; break;
-                case 1: kind = "action, use run_action"; break;
-                default: kind = function.SpecFunctionType == 1 ? "cancel" : "save, use save_form"; break;
+                case FunctionType.FormCommand: kind = "opens form"; break;
+                case FunctionType.DataReferencingCommand: kind = "action, use run_action"; break;
+                default: kind = function.SpecFunctionType == (int)Function.SpecFunctionTypeEnum.Back2 ? "cancel" : "save, use save_form"; break;
             }
             sb.Append("- ").Append(form.Handle).Append('.').Append(element.Id).Append(" [button: ").Append(kind);
             if (!form.IsEnabled(function)) sb.Append(", disabled");
@@ -204,7 +208,7 @@ namespace FENDANIA.Services.Navigation
         {
             var columns = defs
                 .Where(fd => fd != null && fd.Hidden == 0 && SearchableTypes.Contains(fd.Type))
-                .Select(fd => (fd.Type == 1 || fd.Type == 2) && !string.IsNullOrEmpty(fd.DisplayValues)
+                .Select(fd => (fd.Type == FieldDef.DataTypeEnum.Enumerator || fd.Type == FieldDef.DataTypeEnum.Set) && !string.IsNullOrEmpty(fd.DisplayValues)
                     ? fd.GetSearchHint() : fd.Label)
                 .Where(c => !string.IsNullOrEmpty(c))
                 .OrderBy(c => c).ToList();
@@ -216,7 +220,7 @@ namespace FENDANIA.Services.Navigation
         {
             if (form.Kind == AgentFormKind.Selection)
                 return "Pick a row: save_form on form " + form.SourceHandle + ", setting field " + form.SourceHandle + "." + form.SourceElementId + " to a row handle " + tableHandle + ".rN";
-            bool hasDetail = form.Form?.Functions?.Exists(fn => fn.DSPFID == dataset.DSPFID && fn.FunctionType == 0) ?? false;
+            bool hasDetail = form.Form?.Functions?.Exists(fn => fn.DSPFID == dataset.DSPFID && fn.FunctionType == FunctionType.FormCommand) ?? false;
             return hasDetail ? "Open row detail: show_form target " + tableHandle + ".rN" : "Rows have no detail form.";
         }
     }

@@ -139,7 +139,7 @@ namespace FENDANIA.Services.Navigation
                         waits++;
                         await System.Threading.Tasks.Task.Delay(2000);
                         continue;
-                    case QISession.ResultStatusEnum.TickedExpired:
+                    case QISession.ResultStatusEnum.TicketExpired:
                         if (reloggedIn) return Fail(result);
                         reloggedIn = true;
                         if ((await _session.LoginAsync(null, null)).Status != QISession.ResultStatusEnum.OK)

@@ -5,7 +5,7 @@ using FENDANIA.Services.Navigation;
 namespace FENDANIA.Services.Voice
 {
     /// <summary>
-    /// What the AI is about to do, spoken while it works (#531). Without this, the agent can open a
+    /// What the AI is about to do, spoken while it works. Without this, the agent can open a
     /// form, filter the search and press OK inside one answer and the listener hears silence from
     /// start to finish. The phrases are generic per verb ("opening a form", "pressing a button") and
     /// only name what the caller already said - its own words, or the caption of a control that is
@@ -27,7 +27,7 @@ namespace FENDANIA.Services.Voice
                     if (!string.IsNullOrWhiteSpace(filter))
                         return string.Format(text("AIVoiceProgressSearch"), filter.Trim());
 
-                    // "menu" is the navigator's whole list, not a group (#417).
+                    // "menu" is the navigator's whole list, not a group.
                     if (string.Equals(target?.Trim(), "menu", System.StringComparison.OrdinalIgnoreCase))
                         return text("AIVoiceProgressMenu");
 

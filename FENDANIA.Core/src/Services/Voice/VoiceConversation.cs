@@ -7,7 +7,7 @@ namespace FENDANIA.Services.Voice
 {
     /// <summary>
     /// A hands-free conversation that runs on its own and ends on its own - used for screens with no
-    /// chat to switch on (#416). It listens, asks, speaks the answer and listens again until it is
+    /// chat to switch on. It listens, asks, speaks the answer and listens again until it is
     /// stopped, hears a stop phrase or hears nothing twice in a row.
     /// </summary>
     public sealed class VoiceConversation
@@ -19,7 +19,7 @@ namespace FENDANIA.Services.Voice
         public const int MaxSpeechChars = 300;
 
         /// <summary>
-        /// At most one progress phrase per this span (#531). A call burst can be five announcements
+        /// At most one progress phrase per this span. A call burst can be five announcements
         /// long; hearing all of them adds speech that says the same thing twice and makes the
         /// listener mark time.
         /// </summary>
@@ -99,7 +99,7 @@ namespace FENDANIA.Services.Voice
             try { _session?.Cancel(); } catch (ObjectDisposedException) { }
         }
 
-        /// <summary>Stops the conversation's own speech and goes back to listening (#410).</summary>
+        /// <summary>Stops the conversation's own speech and goes back to listening.</summary>
         public void Interrupt()
         {
             if (State != VoiceState.Speaking) return;
@@ -107,7 +107,7 @@ namespace FENDANIA.Services.Voice
         }
 
         /// <summary>
-        /// Speaks one progress phrase from the burst the conversation is waiting on (#531). Quiet by
+        /// Speaks one progress phrase from the burst the conversation is waiting on. Quiet by
         /// design: at most one phrase per <see cref="ProgressInterval"/>, and never a second voice,
         /// so the answer behind it loses nothing.
         /// </summary>
@@ -180,7 +180,7 @@ namespace FENDANIA.Services.Voice
 
                     ct.ThrowIfCancellationRequested();
                     // Whatever progress phrase is still being spoken ends here, before the answer
-                    // starts, so the two never overlap (#531).
+                    // starts, so the two never overlap.
                     await _progressSpeech;
                     await SpeakAnswerAsync(answer, ct);
                 }

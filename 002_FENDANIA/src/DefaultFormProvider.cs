@@ -293,7 +293,7 @@ namespace FENDANIA
                 var functionProgress = i * step;
 
                 var function = form.Functions[i];
-                if (function.FunctionType == FormFunctionType.Unknown)
+                if (function.FunctionType == FunctionType.FormCommand)
                 {
                     if (string.IsNullOrEmpty(function.DSPFID))
                     {
@@ -400,7 +400,7 @@ namespace FENDANIA
             for (int i = 0; i < form.Functions.Count; i++)
             {
                 var function = form.Functions[i];
-                if (function.FunctionType != FormFunctionType.Unknown)
+                if (function.FunctionType != FunctionType.FormCommand)
                 {
                     continue;
                 }

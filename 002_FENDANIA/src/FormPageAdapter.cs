@@ -478,7 +478,7 @@ namespace FENDANIA
 
                 if (offlineMode)
                 {
-                    FormProvider.SaveFormOffline(this, Page.Title, Subtitle, FormHelper.CloneForForOfflineSave(CurrencyManager, Form));
+                    FormProvider.SaveFormOffline(this, Page.Title, Subtitle, FormHelper.CloneForOfflineSave(CurrencyManager, Form));
                     result = true;
                 }
                 else

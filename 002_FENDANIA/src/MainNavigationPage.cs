@@ -113,7 +113,7 @@ namespace FENDANIA
 
         public async Task<QISession.ResultStatusActionEnum> CheckResult(QISession.Result result, IOperationProgress operationProgress)
         {
-            if (result.Status == QISession.ResultStatusEnum.TickedExpired)
+            if (result.Status == QISession.ResultStatusEnum.TicketExpired)
             {
                 bool retry;
                 do

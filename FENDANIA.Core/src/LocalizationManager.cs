@@ -57,7 +57,7 @@ namespace FENDANIA
         }
 
         /// <summary>
-        /// Reset NetRuntimeSystem language and all user configured texts. Load matching
+        /// Reset the current language and all user configured texts. Load matching
         /// language manifest streams from assembly.
         /// </summary>
         /// <param name="twoLetterISOLanguageName">Two letter ISO code</param>
@@ -159,14 +159,14 @@ namespace FENDANIA
         {
             List<Stream> result = new List<Stream>();
 
-            string[] assms = assembly.GetManifestResourceNames();
-            foreach (var stm in assms)
+            string[] resourceNames = assembly.GetManifestResourceNames();
+            foreach (var resourceName in resourceNames)
             {
                 // Any resource whose name ends with the suffix matches, whatever namespace or
                 // folder prefix it has, so several files can feed one language.
-                if (stm.EndsWith(dataResourceName))
+                if (resourceName.EndsWith(dataResourceName))
                 {
-                    result.Add(assembly.GetManifestResourceStream(stm));
+                    result.Add(assembly.GetManifestResourceStream(resourceName));
                 }
             }
             return result;

@@ -67,7 +67,7 @@ namespace FENDANIA.Tests
             await session.LogoutAsync(false);
             Assert.Equal("demo", session.Configuration.SessionUserName);
             session.Configuration.SessionTicket = ticket;
-            Assert.Equal(QISession.ResultStatusEnum.TickedExpired, (await session.GetFormAsync("100,11241", null, true, false)).Status);
+            Assert.Equal(QISession.ResultStatusEnum.TicketExpired, (await session.GetFormAsync("100,11241", null, true, false)).Status);
 
             Assert.Equal(QISession.ResultStatusEnum.OK, (await session.LoginAsync(null)).Status);
             Assert.Equal(QISession.ResultStatusEnum.OK, (await session.GetFormAsync("100,11241", null, true, false)).Status);

@@ -403,7 +403,7 @@ namespace Fenrivo.WebForms.QI {
 						FormHelper.MergeDataModules(result.DataModule, formDataResult.Form.DataModule, false);
 					}
 				} else {
-					if (formDataResult.Status == QISession.ResultStatusEnum.TickedExpired) {
+					if (formDataResult.Status == QISession.ResultStatusEnum.TicketExpired) {
 						await LoginInternal();
 						SetCurrentContext(ctx);
 						result = await GetForm(pfpfid, masterId, filter);
@@ -437,7 +437,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					result = formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TicketExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					result = await GetFormPart(pfpfid, masterid, definition, textFilter, activeFilter).ConfigureAwait(true);
@@ -459,7 +459,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					result = formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TicketExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					result = await GetSelectFunctionAsync(DSPFID, fieldName, form, originalRecord, dataFilter, activeFilter).ConfigureAwait(true);
@@ -480,7 +480,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					return formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TicketExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					Form result = await ExecuteSelectFunctionAsync(DSPFID, fieldName, formData, selectionForm, currentDSPFID, currentSelectionRecord, originalRecord);
@@ -502,7 +502,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					return formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TicketExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					return await ExecuteFunctionAsync(PFPFID, formData, DSPFID, record);
@@ -522,7 +522,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					return formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TicketExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					return await SetData(formData, silent);
@@ -542,7 +542,7 @@ namespace Fenrivo.WebForms.QI {
 				SetCurrentContext(ctx);
 				if (formResult.IsOK()) {
 					return formResult.Form;
-				} else if (formResult.Status == QISession.ResultStatusEnum.TickedExpired) {
+				} else if (formResult.Status == QISession.ResultStatusEnum.TicketExpired) {
 					await LoginInternal();
 					SetCurrentContext(ctx);
 					return await ProcessData(formData);

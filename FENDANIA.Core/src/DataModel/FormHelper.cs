@@ -264,6 +264,6 @@ namespace FENDANIA.DataModel
         /// <summary>
         /// A copy of the form, with its unsaved changes, to keep on the device until it is uploaded.
         /// </summary>
-        public static Form CloneForForOfflineSave(CurrencyManager currencyManager, Form form) => Clone(form);
+        public static Form CloneForOfflineSave(CurrencyManager currencyManager, Form form) => Clone(form);
     }
 }

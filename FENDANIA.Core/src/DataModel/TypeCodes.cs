@@ -52,12 +52,6 @@ namespace FENDANIA.DataModel
         public const int NavigateToNextSibling = 3;
     }
 
-    public static class FormFunctionType
-    {
-        /// <summary>A function that opens a form.</summary>
-        public const int Unknown = FunctionType.FormCommand;
-    }
-
     /// <summary>Codes of Header.SaveMode.</summary>
     public static class SaveMode
     {

@@ -187,8 +187,8 @@ namespace FENDANIA.Services
             {
                 // The header lookup is a linear scan per column, and the first FieldDef with a
                 // matching name wins.
-                var fv = fieldDefs?.FirstOrDefault(f => f != null && f.Name == fname);
-                var header = string.IsNullOrEmpty(fv?.Label) ? fname : fv!.Label!;
+                var fieldDef = fieldDefs?.FirstOrDefault(f => f != null && f.Name == fname);
+                var header = string.IsNullOrEmpty(fieldDef?.Label) ? fname : fieldDef!.Label!;
                 sb.Append(' ').Append(SanitizeCell(header)).Append(" |");
             }
             sb.AppendLine();

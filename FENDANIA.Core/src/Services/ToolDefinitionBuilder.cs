@@ -305,12 +305,12 @@ namespace FENDANIA.Services
         /// </summary>
         private static string FormatFieldHint(QiOperationField f)
         {
-            var parts = f.Label;
+            var hint = f.Label;
             // If the definition marks a field as required, surface that in the tool
             // description so the model puts it in `fields`.
             if (f.Required)
             {
-                parts += " [REQUIRED]";
+                hint += " [REQUIRED]";
             }
             var extras = new List<string>();
             if (!string.IsNullOrEmpty(f.Description))
@@ -332,9 +332,9 @@ namespace FENDANIA.Services
             // With no extras the hint is the bare label, with no empty parentheses.
             if (extras.Count > 0)
             {
-                parts += " (" + string.Join("; ", extras) + ")";
+                hint += " (" + string.Join("; ", extras) + ")";
             }
-            return parts;
+            return hint;
         }
 
         /// <summary>

@@ -16,24 +16,24 @@ namespace FENDANIA
             get
             {
                 return new Command((a) => {
-                                                                        try
-                                                                        {
-                                                                                                                                        Calendar iCals = CorePCL.iCalReader.Parse(this.Text);
-                                                                                                                                        if (iCals != null && iCals.Events.Count > 0 )
-                                                                                                                                        {
-                                                                                                                                            Event theEvent = iCals.Events[0];
-                                                                                                                                            ServiceLocator.Instance.GetService<ICalendarService>().ImportEvent(theEvent.Summary ?? string.Empty,
-                                                                                                                                                                                                                                                                                                                                     theEvent.Description ?? string.Empty,
-                                                                                                                                                                                                                                                                                                                                    theEvent.Location ?? string.Empty,
-                                                                                                                                                                                                                                                                                                                                     theEvent.IsAllday,
-                                                                                                                                                                                                                                                                                                                                     theEvent.Start,
-                                                                                                                                                                                                                                                                                                                                     theEvent.End);
-                                                                                                                                        }
-                                                                        }
-                                                                        catch (Exception ex)
-                                                                        {
-                                                                                                                                        this.PageAdapter.MainNavigationPage.DisplayAlert(Localization.GetText("AppName"), Localization.GetText("ImportError", ex.Message), Localization.GetText("CancelButton"));
-                                                                        }
+                    try
+                    {
+                        Calendar calendar = CorePCL.iCalReader.Parse(this.Text);
+                        if (calendar != null && calendar.Events.Count > 0 )
+                        {
+                            Event theEvent = calendar.Events[0];
+                            ServiceLocator.Instance.GetService<ICalendarService>().ImportEvent(theEvent.Summary ?? string.Empty,
+                                theEvent.Description ?? string.Empty,
+                                theEvent.Location ?? string.Empty,
+                                theEvent.IsAllday,
+                                theEvent.Start,
+                                theEvent.End);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        this.PageAdapter.MainNavigationPage.DisplayAlert(Localization.GetText("AppName"), Localization.GetText("ImportError", ex.Message), Localization.GetText("CancelButton"));
+                    }
                 });
             }
         }

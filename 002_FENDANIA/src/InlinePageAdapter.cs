@@ -19,7 +19,7 @@ namespace FENDANIA
 
         public View CreateLayout(FormPageAdapter pageAdapter, ContentPage page)
         {
-            var c = new Container
+            var container = new Container
             {
                 Items = new List<ContainerItem>(),
             };
@@ -36,7 +36,7 @@ namespace FENDANIA
 
                 if (fieldDef != null && fieldDef.Type == FieldType.Image)
                 {
-                    c.Items.Add(new DataModel.Image
+                    container.Items.Add(new DataModel.Image
                     {
                         DSPFID = grid.DSPFID,
                         FieldName = gc.FieldName,
@@ -46,7 +46,7 @@ namespace FENDANIA
                 }
                 else if (fieldDef != null && fieldDef.Type == FieldType.Memo)
                 {
-                    c.Items.Add(new Memo
+                    container.Items.Add(new Memo
                     {
                         DSPFID = grid.DSPFID,
                         FieldName = gc.FieldName,
@@ -56,7 +56,7 @@ namespace FENDANIA
                 }
                 else
                 {
-                    c.Items.Add(new Edit
+                    container.Items.Add(new Edit
                     {
                         DSPFID = grid.DSPFID,
                         FieldName = gc.FieldName,
@@ -66,7 +66,7 @@ namespace FENDANIA
                 }
             });
 
-            var adapter = new ContainerAdapter(new List<Container> { c });
+            var adapter = new ContainerAdapter(new List<Container> { container });
             return adapter.CreateLayout(pageAdapter, page);
         }
     }

@@ -96,7 +96,7 @@ namespace FENDANIA
         private IValueConverter CreateTextConverter()
         {
             DataModel.FieldDef fieldDef = GetFieldDef();
-            if (fieldDef.Type == 9)
+            if (fieldDef.Type == FieldType.Float)
             {
                 return new FloatValueFormatter(this.DataContext, fieldDef);
             }
@@ -114,14 +114,14 @@ namespace FENDANIA
             FieldDef def = GetFieldDef();
             switch (def.Type)
             {
-                case 8:
+                case FieldType.Int:
                     {
                         e.SetValue(EntryEx.TextAlignment, TextAlignment.End);
                         e.Keyboard = Keyboard.Numeric;
                         break;
                     }
 
-                case 9:
+                case FieldType.Float:
                     {
                         e.SetValue(EntryEx.TextAlignment, TextAlignment.End);
                         e.Keyboard = Keyboard.Numeric;
@@ -283,9 +283,9 @@ namespace FENDANIA
             get
             {
                 FieldDef fieldDef = GetFieldDef();
-                if (fieldDef != null && fieldDef.Type == 5)
+                if (fieldDef != null && fieldDef.Type == FieldDefType.CHAR)
                 {
-                    // Boolean edits use the text of label
+                    // Char edits use the text of label
                     return entry.Text;
                 }
                 return null;

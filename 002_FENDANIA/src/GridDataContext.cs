@@ -127,31 +127,31 @@ namespace FENDANIA
             if (fieldDef != null)
                 switch (fieldDef.Type)
                 {
-                    case 0:
+                    case FieldDefType.BIT:
                         converter = new GridColumnAdapter.RecordTextToBitStringCaptionConvertor(fieldDef);
                         break;
-                    case 1:
+                    case FieldDefType.ENUM:
                         converter = new GridColumnAdapter.RecordTextToEnumValueConvertor(fieldDef);
                         break;
-                    case 2:
+                    case FieldDefType.SET:
                         converter = new GridColumnAdapter.RecordTextToSetValueConvertor(fieldDef);
                         break;
-                    case 3:
+                    case FieldDefType.BLOB:
                         return false; // not usable for search
-                    case 10:
+                    case FieldDefType.DATETIME:
                         converter = new GridColumnAdapter.RecordTextToDateTimeValueConvertor(fieldDef, "g");
                         break;
-                    case 11:
+                    case FieldDefType.DATE:
                         converter = new GridColumnAdapter.RecordTextToDateTimeValueConvertor(fieldDef, "d");
                         break;
-                    case 12:
+                    case FieldDefType.TIME:
                         converter = new GridColumnAdapter.RecordTextToTimeValueConvertor(fieldDef);
                         break;
                 }
             string text = fieldValue?.Value;
             if (converter != null)
                 text = (string)converter.Convert(record, typeof(string), fieldDef.Name, null);
-            if(fieldDef.Type == 1)
+            if(fieldDef.Type == FieldDefType.ENUM)
             Log.WriteLine($"Searching in field: {fieldDef.Label} with value: {text} for text: {searchText}");
             if ((text ?? string.Empty).Trim().ToLower().Contains(searchText.Trim().ToLower()))
                 return true;
@@ -187,10 +187,10 @@ namespace FENDANIA
             }
             set
             {
-                var molecule = value?.Record;
-                if (molecule != this.CurrentRecord)
+                var record = value?.Record;
+                if (record != this.CurrentRecord)
                 {
-                    CurrentRecord = molecule;
+                    CurrentRecord = record;
                     RaisePropertyChanged(nameof(SelectedItem));
                 }
             }
@@ -264,11 +264,9 @@ namespace FENDANIA
 
 		public async Task HandleSelectedItem(string dSPFID)
 		{
-            var execBool = await this.PageAdapter.ExecuteGridDefaultAction(this.DataItem.DSPFID, this.CurrentRecord);
-            if (!execBool)
+            if (!await this.PageAdapter.ExecuteGridDefaultAction(this.DataItem.DSPFID, this.CurrentRecord))
             {
-                GridItemDataContext container = this.SelectedItem;
-                await container.GridItemSelected();
+                await this.SelectedItem.GridItemSelected();
             }
 		}
 
@@ -283,8 +281,7 @@ namespace FENDANIA
             List<Function> functions = PageAdapter.Form.Functions.FindAll(f => f.DSPFID == this.DataItem.DSPFID);
 			if (functions != null)
 			{
-				Function f = functions.Find(x => this.IsFunctionEnabled(x, r));
-				return f;
+				return functions.Find(x => this.IsFunctionEnabled(x, r));
 			}
             return null;
         }
@@ -304,7 +301,7 @@ namespace FENDANIA
 
         public override bool AllowEdit(string DSPFID)
         {
-            return this.PageAdapter.CurrencyManager.GetCurrentDataset(this.DataItem.DSPFID).Header.SaveMode == 1;
+            return this.PageAdapter.CurrencyManager.GetCurrentDataset(this.DataItem.DSPFID).Header.SaveMode == SaveMode.In_Memory;
         }
 
         public override async Task BeginEdit()

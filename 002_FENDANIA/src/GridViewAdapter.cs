@@ -52,11 +52,11 @@ namespace FENDANIA
             DataItem.GridColumns.Sort((a, b) => a.Order - b.Order);
             DataItem.GridColumns.ForEach(gc => viewAdapters.Add(new GridColumnAdapter(PageAdapter, PageAdapter.Form, DataItem, gc)));
 
-            var gvdta = new GridViewDataTemplateAdapter(viewAdapters);
+            var templateAdapter = new GridViewDataTemplateAdapter(viewAdapters);
 
             var lv = new ListView();
 
-            DataTemplate dt = new DataTemplate(() => gvdta.CreateDataTemplate(lv.BindingContext));
+            DataTemplate dt = new DataTemplate(() => templateAdapter.CreateDataTemplate(lv.BindingContext));
             lv.HasUnevenRows = true;
             lv.BackgroundColor = Color.Transparent;
             lv.SeparatorVisibility = SeparatorVisibility.None;
@@ -85,7 +85,7 @@ namespace FENDANIA
                 return footerContainer;
             });
 
-            lv.ItemTapped += async (e, a) => await gridDataContext.HandleSelectedItem(DataItem.DSPFID);
+            lv.ItemTapped += async (s, e) => await gridDataContext.HandleSelectedItem(DataItem.DSPFID);
 
             lv.ItemTemplate = dt;
 
@@ -183,18 +183,17 @@ namespace FENDANIA
             })));
             var waitContainer = new ContentView() { Content = waitLabel };
             waitContainer.Padding = new Thickness(10);
-            var waitCenter = waitContainer;
-            waitCenter.HorizontalOptions = LayoutOptions.CenterAndExpand;
-            waitCenter.VerticalOptions = LayoutOptions.Fill;
+            waitContainer.HorizontalOptions = LayoutOptions.CenterAndExpand;
+            waitContainer.VerticalOptions = LayoutOptions.Fill;
 
-            var waitLayout = new ScrollView() { Content = waitCenter };
+            var waitLayout = new ScrollView() { Content = waitContainer };
             waitLayout.SetBinding(ScrollView.IsVisibleProperty, new Binding("ListIsVisible", mode: BindingMode.Default, converter: new BoolInvertConverter(true)));
             return waitLayout;
         }
 
         private string GetSearchableColumnList()
         {
-            List<string> search = PageAdapter.CurrencyManager.GetCurrentDataset(DataItem.DSPFID).Header.FieldDefs.FindAll(fd => new List<int>() { 1, 2, 4, 5, 6, 7, 8, 9 }.Contains(fd.Type) && fd.Hidden == 0).ConvertAll(fd => fd.GetSearchHint());
+            List<string> search = PageAdapter.CurrencyManager.GetCurrentDataset(DataItem.DSPFID).Header.FieldDefs.FindAll(fd => new List<int>() { FieldDefType.ENUM, FieldDefType.SET, FieldDefType.TEXT, FieldDefType.CHAR, FieldDefType.VARCHAR, FieldDefType.EXP, FieldType.Int, FieldDefType.FLOAT }.Contains(fd.Type) && fd.Hidden == 0).ConvertAll(fd => fd.GetSearchHint());
             search.Sort();
             return String.Join(System.Environment.NewLine, search);
         }

@@ -47,7 +47,7 @@ namespace FENDANIA {
 					fieldDef = dataset.Header.FieldDefs.Find((f) => f.Name == gc.FieldName);
 				}
 
-				if (fieldDef != null && fieldDef.Type == 3)
+				if (fieldDef != null && fieldDef.Type == FieldType.Image)
 				{
 					container.Items.Add(new Image
 					{
@@ -57,7 +57,7 @@ namespace FENDANIA {
 						Order = order++
 					});
 				}
-				else if (fieldDef != null && fieldDef.Type == 4)
+				else if (fieldDef != null && fieldDef.Type == FieldType.Memo)
 				{
 					container.Items.Add(new Memo
 					{

@@ -73,7 +73,7 @@ namespace FENDANIA
 
             if (DataItem.FontColor != null)
             {
-                //special case - text color is decided by record data(#18854: Color in ‘Spin-Labels’ should change)
+                //special case - text color is decided by record data (Color in ‘Spin-Labels’ should change)
                 if (FieldDef.Type == FieldType.Enum)
                 {
                     label.SetBinding(Xamarin.Forms.Label.TextColorProperty, new Binding("CurrentRecord", BindingMode.OneWay, new GridColumnAdapter.RecordTextToTextColorValueConvertor(FieldDef, DataItem.FontColor), FieldDef.Name));
@@ -85,12 +85,12 @@ namespace FENDANIA
             }
             
             label.FontAttributes = FontAttributes.None;
-            if ((DataItem.FontStyle & 1) > 0)
+            if ((DataItem.FontStyle & (int)FontStyleEnum.Bold) > 0)
             {
                 label.FontAttributes |= FontAttributes.Bold;
             }
 
-            if ((DataItem.FontStyle & 2) > 0)
+            if ((DataItem.FontStyle & (int)FontStyleEnum.Italic) > 0)
             {
                 label.FontAttributes |= FontAttributes.Italic;
             }

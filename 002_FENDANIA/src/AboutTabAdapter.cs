@@ -24,7 +24,7 @@ namespace FENDANIA
 				versionLabel,
 				FormFactory.CreateButton(Localization.GetText("SendLog"), new Dictionary<BindableProperty, BindingBase>() { {Button.CommandProperty, new Binding("SendLog")}}, null, FormFactory.ButtonStyle.Primary));
 
-			((StackLayout)content).Spacing = 10;
+			content.Spacing = 10;
 
 			aboutLabel.IsEnabled = false;
 			versionLabel.HorizontalOptions = LayoutOptions.Center;

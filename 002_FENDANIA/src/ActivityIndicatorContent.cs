@@ -21,7 +21,7 @@ namespace FENDANIA
 				HeightRequest = 30
 			};
 
-			StackLayout stackVertical = (StackLayout)FormFactory.WrapToStackLayout(StackOrientation.Vertical, spinnerImage, messageLabel = FormFactory.CreateLabel(message, null, FormFactory.LabelStyle.Subtle));
+			StackLayout stackVertical = FormFactory.WrapToStackLayout(StackOrientation.Vertical, spinnerImage, messageLabel = FormFactory.CreateLabel(message, null, FormFactory.LabelStyle.Subtle));
 
 			messageLabel.HorizontalOptions = LayoutOptions.Center;
 			stackVertical.VerticalOptions = LayoutOptions.CenterAndExpand;

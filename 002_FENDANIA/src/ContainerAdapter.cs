@@ -127,7 +127,7 @@ namespace FENDANIA
         {
             if (rowGrid != null && total - weightSum > 0)
             {
-                var w = (double)rowGrid.ColumnDefinitions.ToList().OrderBy(o => o.Width.Value).First().Width.Value;
+                var w = rowGrid.ColumnDefinitions.ToList().OrderBy(o => o.Width.Value).First().Width.Value;
                 for (var size = (double)weightSum; size < total; size += w)
                 {
                     rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(w, GridUnitType.Star) });

@@ -21,7 +21,7 @@ namespace FENDANIA
 
         protected override Grid CreateView()
         {
-            var grid = new Grid();
+            Grid grid;
             if (Device.OS == TargetPlatform.Windows)
             {
                 grid = LayoutHelper.CreateGrid(new[] { -1, -1 }, new[] { -1 });

@@ -16,7 +16,7 @@ namespace FENDANIA
         {
             var dataContext = new DebugPageDataContext(form);
             page.Title = Localization.GetText("DebugTabTitle");
-            page.Icon = (FileImageSource)Device.OnPlatform<string>("Images/tab_debug.png", null, null);
+            page.Icon = Device.OnPlatform<string>("Images/tab_debug.png", null, null);
 
             Editor editor = new Editor();
             editor.IsEnabled = false;

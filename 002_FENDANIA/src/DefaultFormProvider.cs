@@ -49,10 +49,9 @@ namespace FENDANIA
             QISession.FormResult resultData;
             do
             {
-                var resultStatus = await this.QISession.GetFormAsync(functionId, masterId, false, true, dataFilter);
-                resultData = resultStatus;
+                resultData = await this.QISession.GetFormAsync(functionId, masterId, false, true, dataFilter);
 
-                status = await mainNavigationPage.CheckResult(resultStatus, progress);
+                status = await mainNavigationPage.CheckResult(resultData, progress);
                 if (status == QISession.ResultStatusActionEnum.Cancel)
                 {
                     return null;
@@ -76,9 +75,8 @@ namespace FENDANIA
                 QISession.FormResult resultForm;
                 do
                 {
-                    var resultStatus = await ((App)Application.Current).QISession.GetFormAsync(functionId, masterId, true, false, null);
-                    resultForm = resultStatus;
-                    status = await mainNavigationPage.CheckResult(resultStatus, progress);
+                    resultForm = await ((App)Application.Current).QISession.GetFormAsync(functionId, masterId, true, false, null);
+                    status = await mainNavigationPage.CheckResult(resultForm, progress);
                     if (status == QISession.ResultStatusActionEnum.Cancel)
                     {
                         return null;

@@ -429,9 +429,9 @@ namespace FENDANIA
                     var items = va.CreateToolbarItems();
                     if (items != null)
                     {
-                        items.ForEach((vati) =>
+                        items.ForEach((item) =>
                         {
-                            Page.ToolbarItems.Add(vati);
+                            Page.ToolbarItems.Add(item);
                         });
                     }
                 });
@@ -497,11 +497,11 @@ namespace FENDANIA
 
         public void SetNeedsReloadParents()
         {
-            var pages = ParentPageAdapter;
-            while (pages != null)
+            var parent = ParentPageAdapter;
+            while (parent != null)
             {
-                pages.NeedsReloadData = true;
-                pages = pages.ParentPageAdapter;
+                parent.NeedsReloadData = true;
+                parent = parent.ParentPageAdapter;
             }
         }
 
@@ -798,8 +798,8 @@ namespace FENDANIA
             buttons.Children.Add(cancelButton, 1, 0);
             buttons.ColumnSpacing = 8;
 
-            var pg = new ContentPage();
-            pg.Title = Localization.GetText("SignatureActionButton");
+            var signaturePage = new ContentPage();
+            signaturePage.Title = Localization.GetText("SignatureActionButton");
 
             var content = new Grid();
             content.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
@@ -811,8 +811,8 @@ namespace FENDANIA
             content.Padding = 8;
             content.RowSpacing = 8;
 
-            pg.Content = content;
-            await parentPage.Navigation.PushModalAsync(pg);
+            signaturePage.Content = content;
+            await parentPage.Navigation.PushModalAsync(signaturePage);
             return await tcs.Task;
         }
 

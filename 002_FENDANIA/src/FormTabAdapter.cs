@@ -26,7 +26,7 @@ namespace FENDANIA
 
             if (containers.Exists(c => c.Items.ToList().Exists(i => i.GetType() == typeof(FENDANIA.DataModel.Grid))))
             {
-                page.Icon = page.Icon = Device.OnPlatform("Images/tab_list.png", null, null);
+                page.Icon = Device.OnPlatform("Images/tab_list.png", null, null);
 
                 if (page.Title == null)
                 {
@@ -35,7 +35,7 @@ namespace FENDANIA
             }
             else
             {
-                page.Icon = page.Icon = Device.OnPlatform("Images/tab_detail.png", null, null);
+                page.Icon = Device.OnPlatform("Images/tab_detail.png", null, null);
 
                 if (page.Title == null)
                 {

@@ -108,9 +108,9 @@ namespace FENDANIA
                 double latitude = double.Parse(locationCordinates[0], CultureInfo.InvariantCulture);
                 double longitude = double.Parse(locationCordinates[1], CultureInfo.InvariantCulture);
 
-                var address = await Geocoding.GetPlacemarksAsync(latitude, longitude);
+                var placemarks = await Geocoding.GetPlacemarksAsync(latitude, longitude);
 
-                var placemark = address?.FirstOrDefault();
+                var placemark = placemarks?.FirstOrDefault();
 
                 if (placemark != null)
                 {

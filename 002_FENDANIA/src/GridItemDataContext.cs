@@ -81,8 +81,8 @@ namespace FENDANIA
                 if (f != null)
                 {
                     string fid = f.GetRecordMasterId(this.Record);
-                    bool HasFormData = await ((App)Application.Current).QISession.FormCache.HasFormData(f.PFPFID, fid);
-                    Opacity = HasFormData ? 1 : 0.1f;
+                    bool hasFormData = await ((App)Application.Current).QISession.FormCache.HasFormData(f.PFPFID, fid);
+                    Opacity = hasFormData ? 1 : 0.1f;
                 }
             }
         }

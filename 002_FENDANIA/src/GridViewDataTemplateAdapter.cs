@@ -17,16 +17,16 @@ namespace FENDANIA
         public Cell CreateDataTemplate(object parentContext)
         {
             var outer = new Grid() { Padding = new Thickness(0, 0, 0, 0) };
-            var iLabels = new List<IViewAdapter>();
+            var cellAdapters = new List<IViewAdapter>();
             outer.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Auto) });
             outer.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Auto) });
             outer.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
             outer.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Auto) });
 
-            var isl = new StackLayout() { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Center };
-            viewAdapters.FindAll(v => v.Position == GridColumnAdapter.ViewPosition.Left).ForEach(i => isl.Children.Add(i.CreateCellView(0, GridColumnAdapter.ViewPosition.Left, iLabels)));
-            var rsl = new StackLayout() { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Center };
-            viewAdapters.FindAll(v => v.Position == GridColumnAdapter.ViewPosition.Right).ForEach(i => rsl.Children.Add(i.CreateCellView(0, GridColumnAdapter.ViewPosition.Left, iLabels)));
+            var leftStack = new StackLayout() { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Center };
+            viewAdapters.FindAll(v => v.Position == GridColumnAdapter.ViewPosition.Left).ForEach(i => leftStack.Children.Add(i.CreateCellView(0, GridColumnAdapter.ViewPosition.Left, cellAdapters)));
+            var rightStack = new StackLayout() { Orientation = StackOrientation.Horizontal, VerticalOptions = LayoutOptions.Center };
+            viewAdapters.FindAll(v => v.Position == GridColumnAdapter.ViewPosition.Right).ForEach(i => rightStack.Children.Add(i.CreateCellView(0, GridColumnAdapter.ViewPosition.Left, cellAdapters)));
 
             var center = new Grid() { RowSpacing = 4 };
             center.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
@@ -36,7 +36,7 @@ namespace FENDANIA
             {
                 center.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
 
-                center.Children.Add(centerList[0].CreateCellView(0, GridColumnAdapter.ViewPosition.Left, iLabels), 0, center.RowDefinitions.Count - 1);
+                center.Children.Add(centerList[0].CreateCellView(0, GridColumnAdapter.ViewPosition.Left, cellAdapters), 0, center.RowDefinitions.Count - 1);
             }
 
             Grid centerRow = null;
@@ -49,7 +49,7 @@ namespace FENDANIA
                 }
 
                 centerRow.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, centerRow.Children.Count == 0 ? GridUnitType.Star : GridUnitType.Auto) });
-                centerRow.Children.Add(centerList[index].CreateCellView(index, centerRow.Children.Count == 0 ? GridColumnAdapter.ViewPosition.Left : GridColumnAdapter.ViewPosition.Right, iLabels), centerRow.Children.Count, 0);
+                centerRow.Children.Add(centerList[index].CreateCellView(index, centerRow.Children.Count == 0 ? GridColumnAdapter.ViewPosition.Left : GridColumnAdapter.ViewPosition.Right, cellAdapters), centerRow.Children.Count, 0);
                 if ((centerRow.Children.Count == 2) || (index + 2 < centerList.Count && centerList[index + 2].GridColumn.RelatePrevious == 1) || (index == centerList.Count - 1))
                 {
                     center.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Auto) });
@@ -58,11 +58,11 @@ namespace FENDANIA
                 }
             }
            
-            outer.Children.Add(isl, 0, 0);
+            outer.Children.Add(leftStack, 0, 0);
             outer.Children.Add(center, 1, 0);
-            outer.Children.Add(rsl, 2, 0);
+            outer.Children.Add(rightStack, 2, 0);
 
-            var output = new GridCell(iLabels);
+            var output = new GridCell(cellAdapters);
 
             outer.SetBinding(View.OpacityProperty, new Binding("Opacity"));
             output.View = new ContentView()

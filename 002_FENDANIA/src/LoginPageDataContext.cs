@@ -28,9 +28,9 @@ namespace FENDANIA
 
         private bool mPageIsBusy;
 
-        public LoginPageDataContext(LoginTabAdapter loginPage, Page page)
+        public LoginPageDataContext(LoginTabAdapter loginTabAdapter, Page page)
         {
-            loginTabAdapter = loginPage;
+            this.loginTabAdapter = loginTabAdapter;
             this.page = page;
 
             // The connection marked current is preferred; the embedded one is the fallback. When

@@ -40,8 +40,8 @@ namespace FENDANIA
                 VerticalOptions = LayoutOptions.FillAndExpand,
             };
 
-            var grid = new StackLayout() { Orientation = StackOrientation.Vertical, HorizontalOptions = LayoutOptions.Fill, VerticalOptions = LayoutOptions.Start };
-            grid.Children.Add(new ContentView()
+            var layout = new StackLayout() { Orientation = StackOrientation.Vertical, HorizontalOptions = LayoutOptions.Fill, VerticalOptions = LayoutOptions.Start };
+            layout.Children.Add(new ContentView()
             {
                 Content = new Image()
                  {
@@ -52,7 +52,7 @@ namespace FENDANIA
                 Padding = new Thickness(0, 30, 0, 30),
             });
 
-            grid.Children.Add(new StackLayout
+            layout.Children.Add(new StackLayout
             {
                 Padding = new Thickness(20),
                 WidthRequest = 320,
@@ -106,7 +106,7 @@ namespace FENDANIA
 
                 }
             });
-            container.Content = grid;
+            container.Content = layout;
 
             loginButton.HorizontalOptions = LayoutOptions.FillAndExpand;
             loginByScanButton.HorizontalOptions = LayoutOptions.FillAndExpand;

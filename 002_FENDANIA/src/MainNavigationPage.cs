@@ -248,7 +248,7 @@ namespace FENDANIA
             }
             if (loaded)
             {
-                Page page = await ((App)App.Current).PostForegroundAction<Page>(async () => 
+                await ((App)App.Current).PostForegroundAction<Page>(async () => 
                 {
                     NavigationPage navigationPage;
                     Detail = navigationPage = CurrentNavigationPage = new QINavigationPage(adapter.Page);

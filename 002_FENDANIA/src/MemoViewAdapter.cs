@@ -79,13 +79,13 @@ namespace FENDANIA
 
                 grid.Children.Add(editor, 0, 0);
 
-                var copyCurlButtonsGrid = new StackLayout
+                var buttonsLayout = new StackLayout
                 {
                     Orientation = StackOrientation.Vertical,
                 };
-                grid.Children.Add(copyCurlButtonsGrid, 1, 0);
+                grid.Children.Add(buttonsLayout, 1, 0);
 
-                copyCurlButtonsGrid.Children.Add(CreateCopyToClipboardButton());
+                buttonsLayout.Children.Add(CreateCopyToClipboardButton());
                 return grid;
             }
         }

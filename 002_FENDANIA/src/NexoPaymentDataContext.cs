@@ -19,13 +19,13 @@ namespace FENDANIA
 
         public Command PaymentCommand => new Command(async () =>
         {
-            var url = this.Text;
+            var request = this.Text;
 
             CorePCL.Log.WriteLine("ProcessPayment: request received");
 
-            if (!string.IsNullOrEmpty(url))
+            if (!string.IsNullOrEmpty(request))
             {
-                var splittedData = url.Split('|');
+                var splittedData = request.Split('|');
 
                 if (splittedData.Length == 7 && splittedData[0] == "REQUEST")
                 {

@@ -8,7 +8,7 @@ namespace FENDANIA
 
 		public QINavigationPage(Page root) : base(root)
 		{
-			this.Popped += HandleEventHandler;
+			this.Popped += OnPopped;
 	
 		    if (Device.RuntimePlatform != "UWP")
 		    {
@@ -18,13 +18,12 @@ namespace FENDANIA
 
 		}
 
-        private async void HandleEventHandler(object sender, NavigationEventArgs e)
+        private async void OnPopped(object sender, NavigationEventArgs e)
         {
         	var adapter = e.Page as IFormAdapter;
         	if (adapter != null && adapter.PageAdapter != null && adapter.PageAdapter.EditMode && DataModel.FormHelper.IsChanged(adapter.PageAdapter.Form))
         	{
-        		var leave = await DisplayAlert(Localization.GetText("AppName"), Localization.GetText("UnsavedFormQuestion"), Localization.GetText("UnsavedBack"), Localization.GetText("UnsavedDiscard"));
-        		if (leave)
+        		if (await DisplayAlert(Localization.GetText("AppName"), Localization.GetText("UnsavedFormQuestion"), Localization.GetText("UnsavedBack"), Localization.GetText("UnsavedDiscard")))
         		{
 		        	await this.PushAsync(e.Page);          		
         		}

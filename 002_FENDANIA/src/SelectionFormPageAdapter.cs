@@ -39,7 +39,7 @@ namespace FENDANIA
 			MainNavigationPage.BeginLongOperation(OperationProgress,
 				Localization.GetText("SelectionInProgressText"));
 
-			QISession.ResultStatusActionEnum error = QISession.ResultStatusActionEnum.Cancel;
+			QISession.ResultStatusActionEnum action = QISession.ResultStatusActionEnum.Cancel;
 			QISession.FormResult resultData;
 			do
 			{
@@ -56,13 +56,13 @@ namespace FENDANIA
 					ParentPageAdapter.Form,
 					Form,
 					DSPFID, record, selectionFormProvider.OriginalRecord);
-				error = await MainNavigationPage.CheckResult(resultData, OperationProgress);
+				action = await MainNavigationPage.CheckResult(resultData, OperationProgress);
 
-			} while (error == QISession.ResultStatusActionEnum.Retry);
+			} while (action == QISession.ResultStatusActionEnum.Retry);
 
 			MainNavigationPage.EndLongOperation(OperationProgress);
 
-			if (error == QISession.ResultStatusActionEnum.Cancel)
+			if (action == QISession.ResultStatusActionEnum.Cancel)
 				return;
 
 			DataModel.FormHelper.MergeDataModules(ParentPageAdapter.Form.DataModule, resultData.Form.DataModule, true);

@@ -24,7 +24,7 @@ namespace FENDANIA
 
         protected override StackLayout CreateView()
         {
-            var w = new StackLayout
+            var layout = new StackLayout
             {
                 Padding = new Thickness(10,0),
             };
@@ -39,9 +39,9 @@ namespace FENDANIA
                 var switchControl = new Switch();
                 switchControl.SetBinding(Switch.IsToggledProperty, new Binding("Value", BindingMode.TwoWay, new SetDataContext.SetValueConverter(int.Parse(values[i]))));
                 switchControl.SetBinding(VisualElement.IsEnabledProperty, new Binding("Enabled"));
-                w.Children.Add(WrapToStackLayout(StackOrientation.Horizontal, lbl, switchControl));
+                layout.Children.Add(WrapToStackLayout(StackOrientation.Horizontal, lbl, switchControl));
             }
-            return w;
+            return layout;
         }
     }
 }

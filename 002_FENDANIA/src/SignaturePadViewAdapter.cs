@@ -41,12 +41,11 @@ namespace FENDANIA
         {
             if (signaturePad != null)
             {
-                var d = dataContext;
-                if (d != null)
+                if (dataContext != null)
                 {
-                    var v = string.IsNullOrEmpty(d.Text) ? null : SignatureData.SignaturePadDataFromBase64String(d.Text, signaturePad.Width, signaturePad.Height);
-                    signaturePad.Strokes = v ?? new System.Collections.Generic.List<List<Point>>();
-                    signatureHolder.IsVisible = v != null;
+                    var strokes = string.IsNullOrEmpty(dataContext.Text) ? null : SignatureData.SignaturePadDataFromBase64String(dataContext.Text, signaturePad.Width, signaturePad.Height);
+                    signaturePad.Strokes = strokes ?? new System.Collections.Generic.List<List<Point>>();
+                    signatureHolder.IsVisible = strokes != null;
                 }
             }
         }
@@ -74,9 +73,9 @@ namespace FENDANIA
             button.VerticalOptions = LayoutOptions.Fill;
             signatureHolder = new SquareHolderView(signaturePad, 1);
             signatureHolder.HorizontalOptions = LayoutOptions.FillAndExpand;
-            var w = FormFactory.WrapToStackLayout(StackOrientation.Vertical, signatureHolder, button);
-            w.HorizontalOptions = LayoutOptions.FillAndExpand;
-            return w;
+            var layout = FormFactory.WrapToStackLayout(StackOrientation.Vertical, signatureHolder, button);
+            layout.HorizontalOptions = LayoutOptions.FillAndExpand;
+            return layout;
         }
     }
 

@@ -42,7 +42,7 @@ namespace FENDANIA
                     { Label.TextProperty, new Binding("UploadLog") },
                 }, style: FormFactory.LabelStyle.Subtle)
             );
-            ((StackLayout)content).Spacing = 24;
+            content.Spacing = 24;
             content.BindingContext = new UploadAttachmentsDataContext();
             page.Title = Localization.GetText("UploadAttachments");
             return new ScrollView

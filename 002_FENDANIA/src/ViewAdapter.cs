@@ -125,20 +125,20 @@ namespace FENDANIA
                 // The GetType() comparisons match the exact class only, so a subclass of Edit,
                 // Label, Button, Grid, Image or Memo falls through to null. For Edit items the
                 // field definition is looked up directly, the same way GetFieldDef does.
-                var FieldDef = pageAdapter.Form.DataModule?.Datasets
+                var fieldDef = pageAdapter.Form.DataModule?.Datasets
                     .Find(d => d.DSPFID == dataItem.DSPFID)
                     ?.Header.FieldDefs
                     .Find(fd => fd.Name == dataItem.FieldName);
 
                 // An Edit without a data module or dataset, or whose field name is absent from the
                 // dataset header, gets no adapter.
-                if (FieldDef == null)
+                if (fieldDef == null)
                     return null;
 
                 // The field type picks the Bit, picker, set and date/time adapters. Any other type
                 // falls to the default branch, where the Action string chooses between attachment,
                 // location and plain edit adapters.
-                switch (FieldDef.Type)
+                switch (fieldDef.Type)
                 {
                     case FieldType.Bit:
                         return new BitViewAdapter(pageAdapter, (Edit)dataItem);
@@ -265,8 +265,7 @@ namespace FENDANIA
             if (content != null)
                 return content;
 
-            // The cast to View always holds, because U is constrained to View.
-            content = (View)CreateView();
+            content = CreateView();
             if (content != null)
             {
                 content.SetBinding(View.IsVisibleProperty, new Binding(nameof(IViewDataContext.IsVisible)));

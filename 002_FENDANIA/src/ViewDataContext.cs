@@ -42,9 +42,9 @@ namespace FENDANIA
             if (PageAdapter.Form.DataModule == null || string.IsNullOrEmpty(DataItem.DSPFID))
                 return null;
 
-            var db = PageAdapter.Form.DataModule.Datasets.Find(i => i.DSPFID == DataItem.DSPFID);
+            var dataset = PageAdapter.Form.DataModule.Datasets.Find(i => i.DSPFID == DataItem.DSPFID);
 
-            return db?.Header.FieldDefs.Find(fd => fd.Name == DataItem.FieldName);
+            return dataset?.Header.FieldDefs.Find(fd => fd.Name == DataItem.FieldName);
         }
 
         /// <summary>

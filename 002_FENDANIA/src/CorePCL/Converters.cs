@@ -34,8 +34,8 @@ namespace CorePCL
 
         object Apply(object value)
         {
-            var flag = value is bool b && b;
-            return invert ? !flag : flag;
+            var isTrue = value is bool b && b;
+            return invert ? !isTrue : isTrue;
         }
     }
 

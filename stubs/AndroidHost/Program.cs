@@ -1,6 +1,6 @@
 /*
  * The phone host: `dotnet run --project stubs/AndroidHost [--intent URL]` starts the phone app
- * (FENDANIA.Core + 002 + 003, built against the phone stand-in stubs/Android) without a phone. The host plays
+ * (FENDANIA.Core + FENDANIA + 003, built against the phone stand-in stubs/Android) without a phone. The host plays
  * Android's part: it creates 003's MainActivity on a UI thread of its own (with an ACTION_VIEW intent
  * for URL when --intent is given) and calls OnCreate, OnStart and OnResume; it raises the pages'
  * Appearing and Disappearing and lays them out as renderers would, shows alerts and action sheets,

@@ -67,7 +67,7 @@ namespace AndroidHost
         Entry,
         /// <summary>An editor.</summary>
         Editor,
-        /// <summary>002's CustomEditor (a multi-line text field).</summary>
+        /// <summary>The phone UI's CustomEditor (a multi-line text field).</summary>
         CustomEditor,
         /// <summary>A search bar.</summary>
         SearchBar,

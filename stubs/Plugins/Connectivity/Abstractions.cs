@@ -1,6 +1,6 @@
 /*
  * Stands in for the Plugin.Connectivity.Abstractions types (package Xam.Plugin.Connectivity, not
- * served here) that 002's FormPage uses: the IConnectivity behind CrossConnectivity.Current, and
+ * served here) that the phone UI's FormPage uses: the IConnectivity behind CrossConnectivity.Current, and
  * the ConnectivityChanged event with its arguments.
  */
 using System;

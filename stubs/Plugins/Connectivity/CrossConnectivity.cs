@@ -1,6 +1,6 @@
 /*
  * Stands in for Plugin.Connectivity's entry point CrossConnectivity (package
- * Xam.Plugin.Connectivity, not served here). 002's FormPage reads Current.IsConnected and listens
+ * Xam.Plugin.Connectivity, not served here). The phone UI's FormPage reads Current.IsConnected and listens
  * to Current.ConnectivityChanged to show its "no internet" banner. The answers come from the
  * phone host's Stubs.Phone.IsConnected.
  */

@@ -1,5 +1,5 @@
 /*
- * Stands in for the exceptions of Xamarin.Essentials that 002's GetCurrentLocationDataContext
+ * Stands in for the exceptions of Xamarin.Essentials that the phone UI's GetCurrentLocationDataContext
  * catches: a feature the phone lacks, a feature switched off, a permission refused.
  */
 using System;

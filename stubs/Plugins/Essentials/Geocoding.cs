@@ -1,6 +1,6 @@
 /*
  * Stands in for the reverse geocoding of Xamarin.Essentials (Geocoding, Placemark); the served
- * 1.8.1 reference build throws off a phone. 002's GetCurrentLocationDataContext turns a position
+ * 1.8.1 reference build throws off a phone. The phone UI's GetCurrentLocationDataContext turns a position
  * into an address with it. The phone host supplies no addresses, so the answer is always an empty
  * list, as a phone without a geocoding service gives.
  */

@@ -1,6 +1,6 @@
 /*
  * Stands in for FFImageLoading.Work.ITransformation (package Xamarin.FFImageLoading): the type of
- * what TaskParameter.Transform takes. 002 calls no member of it; the stand-in's transformations do
+ * what TaskParameter.Transform takes. The phone UI calls no member of it; the stand-in's transformations do
  * their work through the internal IBitmapTransformation.
  */
 using SkiaSharp;

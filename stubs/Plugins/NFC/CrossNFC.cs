@@ -1,5 +1,5 @@
 /*
- * Stands in for Plugin.NFC's entry point CrossNFC (package Plugin.NFC, not served here). 002's
+ * Stands in for Plugin.NFC's entry point CrossNFC (package Plugin.NFC, not served here). The phone UI's
  * NFCManager checks IsSupported and works through Current. The phone of this project always has
  * NFC, switched on and able to write. As on Android, Current cannot be used before the activity
  * called CrossNFC.Init(this) in its OnCreate; Init, OnResume and OnNewIntent, which take Android's

@@ -1,6 +1,6 @@
 /*
  * Stands in for Plugin.NFC's INFC interface and the delegates of its events (package Plugin.NFC,
- * not served here), with the members 002's NFCManager calls: the availability flags, the reading
+ * not served here), with the members the phone UI's NFCManager calls: the availability flags, the reading
  * and publishing switches, PublishMessage and the events it subscribes to.
  */
 using System;

@@ -1,6 +1,6 @@
 /*
  * Stands in for Plugin.NFC's NFCNdefRecord and NFCNdefTypeFormat (package Plugin.NFC, not served
- * here). 002's EditDataContext writes a Mime "text/plain" record and reads the payload back. The
+ * here). The phone UI's EditDataContext writes a Mime "text/plain" record and reads the payload back. The
  * enum values are the NDEF type name formats (TNF).
  */
 namespace Plugin.NFC

@@ -1,6 +1,6 @@
 /*
  * Stands in for SignaturePad.Forms' SignaturePadView (package Xamarin.Controls.SignaturePad.Forms,
- * not served here). 002 shows one to sign on (FormPageAdapter.ShowSignaturePage) and a disabled one
+ * not served here). The phone UI shows one to sign on (FormPageAdapter.ShowSignaturePage) and a disabled one
  * as a preview (SignaturePadViewAdapter), sets its caption, clear text, colours and strokes, and
  * reads the strokes back. There is no touch screen: the phone host draws with Draw("x,y x,y;x,y"),
  * which replaces the strokes as a finger would. The view shows the signature line, the caption and

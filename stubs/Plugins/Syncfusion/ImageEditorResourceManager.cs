@@ -1,6 +1,6 @@
 /*
  * Stands in for Syncfusion's ImageEditorResourceManager (package Syncfusion.Xamarin.SfImageEditor,
- * not served here), through which an app hands the editor its localized texts. 002's
+ * not served here), through which an app hands the editor its localized texts. The phone UI's
  * ImageEditorPage sets Manager; the stand-in editor shows no text that it would look up, so the
  * value is only kept.
  */

@@ -1,6 +1,6 @@
 /*
  * Stands in for Syncfusion's ImageSavingEventArgs (package Syncfusion.Xamarin.SfImageEditor, not
- * served here): what SfImageEditor.ImageSaving hands its handlers. 002's ImageDataContext sets
+ * served here): what SfImageEditor.ImageSaving hands its handlers. The phone UI's ImageDataContext sets
  * Cancel and reads Stream.
  */
 using System.ComponentModel;

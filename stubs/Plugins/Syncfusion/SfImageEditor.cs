@@ -1,6 +1,6 @@
 /*
  * Stands in for Syncfusion's SfImageEditor control (package Syncfusion.Xamarin.SfImageEditor,
- * commercial and not served here). 002's ImageEditorPage shows one and ImageDataContext gives it the
+ * commercial and not served here). The phone UI's ImageEditorPage shows one and ImageDataContext gives it the
  * image (Source) and takes the saved image from its ImageSaving event. Of the editing this
  * stand-in offers rotation only: it shows the image, a "Rotate" button that turns it a quarter
  * clockwise (through the SkiaSharp helpers of the FFImageLoading stand-in) and a "Save" button;

@@ -7,6 +7,7 @@ using Android.Net;
 using Android.OS;
 using Android.Webkit;
 using Core.PCL;
+using FolkerKinzel.VCards;
 using Java.IO;
 using Uri = Android.Net.Uri;
 
@@ -45,19 +46,22 @@ namespace Core.Android
 
 		public void ImportVCard(string vCard)
 		{
-            var contact = Pelridex.VCard.VCardReader.ParseText(vCard);
+            var card = Vcf.Parse(vCard ?? string.Empty).FirstOrDefault();
+            var name = card?.NameViews?.FirstOrDefault(n => n != null)?.Value;
+            var phone = card?.Phones?.FirstOrDefault(p => p != null);
+            var email = card?.EMails?.FirstOrDefault(e => e != null);
 
             Intent intent = new Intent(Intent.ActionInsert);
             intent.SetType("vnd.android.cursor.dir/contact");
-            intent.PutExtra("name", contact.FormattedName ?? contact.GivenName ?? contact.Surname ?? string.Empty);
-            if (contact.Phones.Count > 0)
+            intent.PutExtra("name", card?.DisplayNames?.FirstOrDefault(n => n != null)?.Value ?? name?.Given.FirstOrDefault() ?? name?.Surnames.FirstOrDefault() ?? string.Empty);
+            if (phone != null)
             {
-                intent.PutExtra("phone", contact.Phones[0].Number);
+                intent.PutExtra("phone", phone.Value);
             }
 
-            if (contact.Emails.Count > 0)
+            if (email != null)
             {
-                intent.PutExtra("email", contact.Emails[0].Address);
+                intent.PutExtra("email", email.Value);
             }
 
             coreActivity.StartActivity(intent);

@@ -35,7 +35,7 @@ namespace FENDANIA.Android
         {
             // Notification channels exist only from API 26; below that the builder is made without
             // a channel id.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt < 26)
+            if (global::Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.O)
             {
                 return;
             }
@@ -52,7 +52,7 @@ namespace FENDANIA.Android
         private void RegisterForegroundService()
         {
             CreateNotificationChannel();
-            var notification = ((int)global::Android.OS.Build.VERSION.SdkInt < 26 ? new Notification.Builder(this) : new Notification.Builder(this, "qimobile"))
+            var notification = (global::Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.O ? new Notification.Builder(this) : new Notification.Builder(this, "qimobile"))
                                     .SetContentTitle(Localization.GetText("AppName"))
                                     .SetContentText(Localization.GetText("AboutText"))
                                     .SetSmallIcon(Resource.Drawable.icon)
@@ -60,8 +60,8 @@ namespace FENDANIA.Android
                                     .SetOngoing(true)
                                     .Build();
             // StartForeground must follow building a notification on the "qimobile" channel; on
-            // API 26+ that channel has to exist first, which is why line 50 runs before the
-            // builder.
+            // API 26+ that channel has to exist first, which is why CreateNotificationChannel runs
+            // before the builder.
             StartForeground(1000, notification);
         }
 

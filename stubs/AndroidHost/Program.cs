@@ -1,7 +1,7 @@
 /*
  * The phone host: `dotnet run --project stubs/AndroidHost [--intent URL]` starts the phone app
- * (FENDANIA.Core + FENDANIA + 003, built against the phone stand-in stubs/Android) without a phone. The host plays
- * Android's part: it creates 003's MainActivity on a UI thread of its own (with an ACTION_VIEW intent
+ * (FENDANIA.Core + FENDANIA + Core.Android, built against the phone stand-in stubs/Android) without a phone. The host plays
+ * Android's part: it creates the Android head's MainActivity on a UI thread of its own (with an ACTION_VIEW intent
  * for URL when --intent is given) and calls OnCreate, OnStart and OnResume; it raises the pages'
  * Appearing and Disappearing and lays them out as renderers would, shows alerts and action sheets,
  * and prints the screen as text once the app is idle. It also plays the user's part: it reads

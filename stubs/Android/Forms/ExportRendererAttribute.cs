@@ -1,6 +1,6 @@
 /*
  * Stands in for Xamarin.Forms.ExportRendererAttribute, which the Android platform assembly of
- * Xamarin.Forms defines: 003 registers its renderers with it at assembly level. Forms.Init reads
+ * Xamarin.Forms defines: the Android head registers its renderers with it at assembly level. Forms.Init reads
  * these registrations into Xamarin.Forms' Registrar, as the platform does.
  */
 using System;

@@ -1,6 +1,6 @@
 /*
  * Stands in for Xamarin.Forms.Forms of Xamarin.Forms.Platform.Android (the class lives in that
- * assembly, in namespace Xamarin.Forms): MainActivity calls Forms.Init first, and 003's services
+ * assembly, in namespace Xamarin.Forms): MainActivity calls Forms.Init first, and the Android head's services
  * and renderers reach the activity through Forms.Context. Init installs the headless platform
  * services (HeadlessPlatformServices: UI thread, timers, sizes, storage), the device information of
  * a 360x640 phone at scale 2, the phone idiom, and the system styles and property store that

@@ -1,5 +1,5 @@
 /*
- * Stands in for Java.IO.File of Mono.Android: 003 wraps a path in it to hand it to FileProvider
+ * Stands in for Java.IO.File of Mono.Android: the Android head wraps a path in it to hand it to FileProvider
  * and Uri.FromFile, and reads ExternalCacheDir.Path. It is only a path; nothing is opened.
  */
 namespace Java.IO

@@ -1,5 +1,5 @@
 /*
- * Stands in for ZXing.Mobile.BarcodeWriter of ZXing.Net.Mobile on Android: 003's BarcodeRenderer
+ * Stands in for ZXing.Mobile.BarcodeWriter of ZXing.Net.Mobile on Android: the Android head's BarcodeRenderer
  * draws a barcode or QR code into an Android Bitmap with it. It hands the work to ZXing.Net's
  * BarcodeWriterPixelData and keeps the pixels in the Bitmap.
  */

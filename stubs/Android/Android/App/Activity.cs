@@ -1,5 +1,5 @@
 /*
- * Stands in for Android.App.Activity of Mono.Android: one screen of the app. 003's MainActivity
+ * Stands in for Android.App.Activity of Mono.Android: one screen of the app. The Android head's MainActivity
  * (through FormsAppCompatActivity and CoreActivity) overrides its lifecycle methods, reads its
  * intent, window and package manager, sets its theme, starts other activities (some for a result)
  * and handles key events and permission results. On a phone Android calls the lifecycle methods; here the phone
@@ -241,7 +241,7 @@ namespace Android.App
     }
 
     /// <summary>
-    /// A dialog box with a title, message and buttons. 003 only names it in a using alias.
+    /// A dialog box with a title, message and buttons. The Android head only names it in a using alias.
     /// </summary>
     public class AlertDialog : Java.Lang.Object
     {

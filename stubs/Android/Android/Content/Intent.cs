@@ -4,7 +4,7 @@
  * calendar event, open MainActivity from a notification). It keeps its action, type, data, package,
  * target class, flags and extras (in a dictionary), and writes them as one line of text, which the
  * phone shows the host when the intent is started. The host builds result intents with it too. The constants are compile-time constants, as
- * 003 puts some of them in attribute arguments.
+ * The Android head puts some of them in attribute arguments.
  */
 using System;
 using System.Collections.Generic;

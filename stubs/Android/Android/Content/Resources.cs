@@ -1,5 +1,5 @@
 /*
- * Stands in for Android.Content.Res.Resources of Mono.Android: 003 reads colours (its palette
+ * Stands in for Android.Content.Res.Resources of Mono.Android: the Android head reads colours (its palette
  * AndroidTheme and the text colours of its renderers) and a drawable by resource id. The app's
  * colours are those its Resources/values/colors.xml gives (copied beside the app by its build) to
  * the names of its resource ids (the class its ResourceDesigner attribute names); of the

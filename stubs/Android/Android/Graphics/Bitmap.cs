@@ -1,6 +1,6 @@
 /*
  * Stands in for Android.Graphics.Bitmap and Android.Graphics.Drawables.Drawable of Mono.Android:
- * 003 shows a barcode bitmap (drawn by ZXing.Mobile's BarcodeWriter) and a drawable resource in
+ * The Android head shows a barcode bitmap (drawn by ZXing.Mobile's BarcodeWriter) and a drawable resource in
  * image views. A bitmap keeps its size and its pixels (32-bit BGRA, row by row); a drawable only
  * knows its resource id.
  */

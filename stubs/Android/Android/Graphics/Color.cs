@@ -1,5 +1,5 @@
 /*
- * Stands in for Android.Graphics.Color and PorterDuff of Mono.Android: 003's palette
+ * Stands in for Android.Graphics.Color and PorterDuff of Mono.Android: the Android head's palette
  * (AndroidTheme) builds colours from RGB values, and its renderers set text, background and tint
  * colours (the tint with PorterDuff.Mode.SrcAtop). A colour is a 32-bit ARGB value.
  */

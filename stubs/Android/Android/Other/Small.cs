@@ -1,9 +1,9 @@
 /*
- * Stands in for the small pieces of Mono.Android that 003 names: Android.Runtime.GeneratedEnum
+ * Stands in for the small pieces of Mono.Android that the Android head names: Android.Runtime.GeneratedEnum
  * (marks a parameter bound from Java ints) and ResourceDesigner (names the app's resource ids
  * in Resource.designer.cs), Android.Text.InputTypes (the keyboard of an edit
  * field), Android.Webkit.MimeTypeMap (MIME types by file extension), Android.Provider.MediaStore and
- * Android.Util (only imported by 003), the framework's resource ids Android.Resource.Color, and
+ * Android.Util (only imported by the Android head), the framework's resource ids Android.Resource.Color, and
  * the names of the intent by which Android hands an NFC tag to the activity (Android.Nfc).
  */
 using System;
@@ -114,7 +114,7 @@ namespace Android.Webkit
 namespace Android.Provider
 {
     /// <summary>
-    /// The phone's media store. 003 only imports it.
+    /// The phone's media store. The Android head only imports it.
     /// </summary>
     public sealed class MediaStore : Java.Lang.Object
     {

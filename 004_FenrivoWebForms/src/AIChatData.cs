@@ -79,7 +79,7 @@ namespace Fenrivo.WebForms
                         foreach (var toolItem in toolResult)
                         {
                             sb.Append("<p>");
-                            sb.Append(dc(toolItem));
+                            sb.Append(ToolResultToLink(toolItem));
                             sb.Append("</p>");
                         }
                     }
@@ -136,8 +136,7 @@ namespace Fenrivo.WebForms
                 string masterId = Uri.UnescapeDataString(match.Groups[2].Value);
                 if (!string.IsNullOrEmpty(functionId) && !string.IsNullOrEmpty(masterId))
                 {
-                    string link = GenerateRecordLink(functionId, masterId);
-                    return link;
+                    return GenerateRecordLink(functionId, masterId);
                 }
                 return match.Value;
             });
@@ -158,7 +157,7 @@ namespace Fenrivo.WebForms
             return $"javascript:Fenrivo.WebForms.WebApp.WebFormsApp.GetForm('{encodedFunctionId}', {(string.IsNullOrEmpty(masterId) ? "null" : $"'{encodedMasterId}'")}, Fenrivo.WebForms.WebApp.WebFormsApp.CurrentForm)";
         }
 
-        internal static string dc(string toolItem)
+        internal static string ToolResultToLink(string toolItem)
         {
             string result = "";
             if (toolItem.StartsWith("#mailto:"))

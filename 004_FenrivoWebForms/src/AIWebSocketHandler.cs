@@ -76,8 +76,7 @@ namespace Fenrivo.WebForms
 
         private void HandleClearChat()
         {
-            AIChatData aiChatData = Controller.AIChatData;
-            aiChatData.ClearChat();
+            Controller.AIChatData.ClearChat();
         }
 
         protected override async Task OnBinaryReceived(byte[] data)

@@ -107,8 +107,7 @@ namespace Fenrivo.WebForms
             {
                 _toolResult.Add("#tel:" + to);
             }
-            var result = JsonSerializer.Serialize(new { success = true });
-            return result;
+            return JsonSerializer.Serialize(new { success = true });
         }
         public Task<bool> ConfirmWriteAsync(WriteConfirmationRequest request)
         {           

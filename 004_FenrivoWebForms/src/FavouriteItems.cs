@@ -32,15 +32,14 @@ namespace Fenrivo.WebForms
             var dir = Controller.RootDir + "FavouriteItems/";
             var dirInfo = new DirectoryInfo(HostingEnvironment.MapPath(dir));
             if (!dirInfo.Exists) dirInfo.Create();
-            var fileName = dirInfo.FullName + userId + ".config";
-            return fileName;
+            return dirInfo.FullName + userId + ".config";
         }
 
         public static FavouriteItems LoadFromFile(string userId)
         {
-            FavouriteItems k = null;
+            FavouriteItems favouriteItems = null;
             var fileName = GetFileName(userId);
-            // A missing file, or one that fails to open or deserialize, leaves k null and falls
+            // A missing file, or one that fails to open or deserialize, leaves favouriteItems null and falls
             // through to an empty list instead of raising an error.
             if (File.Exists(fileName))
             {
@@ -51,7 +50,7 @@ namespace Fenrivo.WebForms
                     {
                         fs.Seek(0, SeekOrigin.Begin);
                         var sr = new StreamReader(fs, Encoding.UTF8);
-                        k = serializer.Deserialize(sr) as FavouriteItems;
+                        favouriteItems = serializer.Deserialize(sr) as FavouriteItems;
                     }
                 }
                 catch (Exception)
@@ -59,9 +58,9 @@ namespace Fenrivo.WebForms
                 }
             }
 
-            if (k == null)
+            if (favouriteItems == null)
             {
-                k = new FavouriteItems
+                favouriteItems = new FavouriteItems
                 {
                     Items = new List<FavouriteItem>()
                 };
@@ -69,8 +68,8 @@ namespace Fenrivo.WebForms
 
             // Set after deserializing because the private field is never part of the XML, and Save
             // has no other way to know where to write.
-            k._fileName = fileName;
-            return k;
+            favouriteItems._fileName = fileName;
+            return favouriteItems;
         }
 
         public void Save()

@@ -86,14 +86,14 @@ namespace Fenrivo.WebForms
         {
             get
             {
-                var str = Family;
-                if (string.IsNullOrEmpty(str)) return null;
+                var family = Family;
+                if (string.IsNullOrEmpty(family)) return null;
                 // Empty entries from doubled commas are dropped and each name is trimmed, so
                 // "Arial,, Verdana " yields two names.
-                var strArray = str.Split(new string[1] {","}, StringSplitOptions.RemoveEmptyEntries);
-                for (var index = 0; index < strArray.Length; ++index)
-                    strArray[index] = strArray[index].Trim();
-                return strArray;
+                var families = family.Split(new string[1] {","}, StringSplitOptions.RemoveEmptyEntries);
+                for (var index = 0; index < families.Length; ++index)
+                    families[index] = families[index].Trim();
+                return families;
             }
         }
 
@@ -108,12 +108,12 @@ namespace Fenrivo.WebForms
             if (fontsFamilies == null) return;
             // Names are compared without surrounding quotes and ignoring case, so "'Times New
             // Roman'" matches "times new roman".
-            var str1 = _fontFamilyRegex.Match(name).Groups[1].Value.Trim();
+            var family = _fontFamilyRegex.Match(name).Groups[1].Value.Trim();
             var list = new System.Collections.Generic.List<string>(fontsFamilies);
             for (var index = list.Count - 1; index >= 0; --index)
             {
-                var str2 = _fontFamilyRegex.Match(list[index]).Groups[1].Value.Trim();
-                if (str2.Equals(str1, _invComp))
+                var listedFamily = _fontFamilyRegex.Match(list[index]).Groups[1].Value.Trim();
+                if (listedFamily.Equals(family, _invComp))
                     list.RemoveAt(index);
             }
 
@@ -127,12 +127,12 @@ namespace Fenrivo.WebForms
         {
             var fontsFamilies = FontsFamilies;
             if (fontsFamilies == null) return false;
-            var str1 = _fontFamilyRegex.Match(name).Groups[1].Value.Trim();
+            var family = _fontFamilyRegex.Match(name).Groups[1].Value.Trim();
             var list = new System.Collections.Generic.List<string>(fontsFamilies);
             for (var index = list.Count - 1; index >= 0; --index)
             {
-                var str2 = _fontFamilyRegex.Match(list[index]).Groups[1].Value.Trim();
-                if (str2.Equals(str1, _invComp))
+                var listedFamily = _fontFamilyRegex.Match(list[index]).Groups[1].Value.Trim();
+                if (listedFamily.Equals(family, _invComp))
                     return true;
             }
 
@@ -161,12 +161,12 @@ namespace Fenrivo.WebForms
             {
                 for (var index = 0; index < _names.Length; ++index)
                 {
-                    var num = Array.IndexOf(_names, name);
-                    if (num > -1)
+                    var nameIndex = Array.IndexOf(_names, name);
+                    if (nameIndex > -1)
                         if (value.Length > 1 && (value[0] == '\'' || value[0] == '"') && value[value.Length - 1] == value[0])
-                            _values[num] = value.Substring(1, value.Length - 2);
+                            _values[nameIndex] = value.Substring(1, value.Length - 2);
                         else
-                            _values[num] = value;
+                            _values[nameIndex] = value;
                 }
             }
         }
@@ -210,11 +210,11 @@ namespace Fenrivo.WebForms
             for (var index = 0; index < _names.Length; ++index)
             {
                 var name = _names[index];
-                var str = _values[index];
-                if (!string.IsNullOrEmpty(str))
+                var value = _values[index];
+                if (!string.IsNullOrEmpty(value))
                     stringBuilder.Append(asSingleFontStyle
-                        ? string.Format(" {0}", str)
-                        : string.Format("{0}: {1};", name, str));
+                        ? string.Format(" {0}", value)
+                        : string.Format("{0}: {1};", name, value));
             }
 
             if (asSingleFontStyle)

@@ -99,12 +99,12 @@ namespace Fenrivo.WebForms
         [Serializable]
         private class ExceptionInfo
         {
-            private string ClassNeme;
+            private string ClassName;
             private string Message;
 
             public ExceptionInfo(System.Exception ex)
             {
-                ClassNeme = ex.GetType().ToString();
+                ClassName = ex.GetType().ToString();
                 Message = ex.Message;
             }
         }
@@ -226,8 +226,7 @@ namespace Fenrivo.WebForms
                                 }
                                 var loginInfo = JsonConvert.DeserializeObject<string[]>(data);
 
-                                bool isValid = CheckPasswordComplexity(loginInfo[1]);
-                                if (!isValid)
+                                if (!CheckPasswordComplexity(loginInfo[1]))
                                 {
                                     throw new FormValidationException("", "Heslo nesplňuje bezpečnostní požadavky.");
                                 }
@@ -443,16 +442,16 @@ namespace Fenrivo.WebForms
                                 if (par == null)
                                     break;
                                 string dataFilter = par.DTOParams?.FirstOrDefault(x => x.Name == "DataFilter")?.Value;
-                                string ds = par.DTOParams?.FirstOrDefault(x => x.Name == "ActiveFilter")?.Value;
+                                string activeFilter = par.DTOParams?.FirstOrDefault(x => x.Name == "ActiveFilter")?.Value;
                                 string dspfid = Decrypt(par.DTOParams?.FirstOrDefault(x => x.Name == "DSPFID")?.Value);
                                 string fieldName = par.DTOParams?.FirstOrDefault(x => x.Name == "FieldName")?.Value;
-                                Form f = await controller.GetSelectFunctionAsync(dspfid, fieldName, par.FormData, par.Record, dataFilter, ds);
+                                Form f = await controller.GetSelectFunctionAsync(dspfid, fieldName, par.FormData, par.Record, dataFilter, activeFilter);
                                 HttpContext.Current = ctx;
                                 if (f == null)
                                 {
                                     if (par.Record != null && par.Record.RecNo == -1)
                                     {
-                                        f = await controller.GetSelectFunctionAsync(dspfid, fieldName, par.FormData, null, dataFilter, ds);
+                                        f = await controller.GetSelectFunctionAsync(dspfid, fieldName, par.FormData, null, dataFilter, activeFilter);
                                         HttpContext.Current = ctx;
                                     }
                                 }
@@ -476,11 +475,11 @@ namespace Fenrivo.WebForms
                         case "ExecuteSelectFunction":
                             {
                                 await CheckHeader(ctx);
-                                var fd = ParsePostedContent(ctx);
-                                if (fd == null)
+                                var qiDto = ParsePostedContent(ctx);
+                                if (qiDto == null)
                                     break;
 
-                                SelectionParams p = fd.SelectionParams;
+                                SelectionParams p = qiDto.SelectionParams;
                                 Form res = await controller.ExecuteSelectFunctionAsync(Decrypt(p.DSPFID), p.FieldName, p.DataForm, p.SelectionForm, Decrypt(p.CurrentDSPFID), p.CurrentRecord, p.OriginalRecord);
                                 HttpContext.Current = ctx;
                                 if (res != null)
@@ -499,11 +498,11 @@ namespace Fenrivo.WebForms
                         case "ExecuteFunction":
                             {
                                 await CheckHeader(ctx);
-                                var fd = ParsePostedContent(ctx);
-                                if (fd == null)
+                                var qiDto = ParsePostedContent(ctx);
+                                if (qiDto == null)
                                     break;
 
-                                SelectionParams p = fd.SelectionParams;
+                                SelectionParams p = qiDto.SelectionParams;
                                 Form res = await controller.ExecuteFunctionAsync(p.PFPFID, p.DataForm, p.DSPFID, p.CurrentRecord);
                                 HttpContext.Current = ctx;
                                 if (res != null)
@@ -522,11 +521,11 @@ namespace Fenrivo.WebForms
                         case "SetData":
                             {
                                 await CheckHeader(ctx);
-                                var fd = ParsePostedContent(ctx);
-                                if (fd == null)
+                                var qiDto = ParsePostedContent(ctx);
+                                if (qiDto == null)
                                     break;
 
-                                Form res = await controller.SetData(fd.FormData, fd.Silent);
+                                Form res = await controller.SetData(qiDto.FormData, qiDto.Silent);
                                 HttpContext.Current = ctx;
                                 if (res != null)
                                 {
@@ -543,11 +542,11 @@ namespace Fenrivo.WebForms
                         case "ProcessData":
                             {
                                 await CheckHeader(ctx);
-                                var fd = ParsePostedContent(ctx);
-                                if (fd == null)
+                                var qiDto = ParsePostedContent(ctx);
+                                if (qiDto == null)
                                     break;
 
-                                Form res = await controller.ProcessData(fd.FormData);
+                                Form res = await controller.ProcessData(qiDto.FormData);
                                 HttpContext.Current = ctx;
                                 if (res != null)
                                 {
@@ -658,7 +657,7 @@ namespace Fenrivo.WebForms
                                     }
                                     else
                                     {
-                                        HashAlgorithm ha = controller.NiaAuthentication == null ? (HashAlgorithm)new SHA512Managed() : new SHA256Managed();
+                                        HashAlgorithm ha = controller.NiaAuthentication == null ? new SHA512Managed() : new SHA256Managed();
                                         if (contentType.StartsWith("text/", StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             resultData = await response.Content.ReadAsStringAsync();
@@ -1074,8 +1073,7 @@ namespace Fenrivo.WebForms
                 {
                     NullValueHandling = NullValueHandling.Ignore
                 };
-                string res = JsonConvert.SerializeObject(dto, jsonSerializerSettings);
-                context.Response.Write(res);
+                context.Response.Write(JsonConvert.SerializeObject(dto, jsonSerializerSettings));
             }
         }
 
@@ -1128,12 +1126,12 @@ namespace Fenrivo.WebForms
                 if (Controller.Current != null)
                 {
                     if (Controller.Current.IsLogged())
-                        return new ValueTuple<bool, Exception>(true, null);
+                        return (true, null);
                     string login = Controller.Current.PortalLogin;
                     string pwd = Controller.Current.PortalPwd;
                     return await Controller.Current.Login(login, pwd).ConfigureAwait(true);
                 }
-                return new ValueTuple<bool, Exception>(false, null);
+                return (false, null);
             }
             finally
             {
@@ -1171,8 +1169,7 @@ namespace Fenrivo.WebForms
             }
             if (formData.TryGetValue("regPassword", out string password))
             {
-                bool isValid = CheckPasswordComplexity(password);
-                if (!isValid)
+                if (!CheckPasswordComplexity(password))
                 {
                     throw new FormValidationException("regPassword", "Heslo nesplňuje bezpečnostní požadavky.");
                 }

@@ -40,8 +40,7 @@ namespace Fenrivo.WebForms
                 // Drops the query string: "svc/qi?sid=9" becomes "svc/qi", and an address with no
                 // '?' is used whole.
                 if (i > -1) qiUrl = qiUrl.Substring(0, i);
-                var c = new HttpUtils(Controller.Current.SessionTicket);
-                c.ForwardRequest(ctx, qiUrl);
+                new HttpUtils(Controller.Current.SessionTicket).ForwardRequest(ctx, qiUrl);
             }
             finally
             {

@@ -189,15 +189,15 @@ namespace Fenrivo.WebForms
 
         private void removeNodes(HtmlDocument doc)
         {
-            foreach (var node in _nodesToRemove)
+            foreach (var nodeToRemove in _nodesToRemove)
             {
-                var path = node.Item1;
-                var deep = node.Item2;
+                var path = nodeToRemove.Item1;
+                var deep = nodeToRemove.Item2;
                 var nodes = doc.DocumentNode.SelectNodes(path);
                 if (nodes != null)
                 {
-                    foreach (var node2 in nodes)
-                        HtmlFilter.RemoveChild(node2.ParentNode, node2, !deep);
+                    foreach (var node in nodes)
+                        HtmlFilter.RemoveChild(node.ParentNode, node, !deep);
                 }
             }
         }

@@ -136,7 +136,7 @@ namespace Fenrivo.WebForms
                 if (encryptor != null) encryptor.Dispose();
                 // Closing the writer also closes the CryptoStream and MemoryStream beneath it; the
                 // later Dispose calls on those are harmless.
-                if (bwEncrypt != null) { bwEncrypt.Close(); ((IDisposable)bwEncrypt).Dispose(); }
+                if (bwEncrypt != null) { bwEncrypt.Close(); bwEncrypt.Dispose(); }
                 if (csStream != null)
                     csStream.Dispose();
                 if (msEncrypt != null) msEncrypt.Dispose();
@@ -155,8 +155,7 @@ namespace Fenrivo.WebForms
         {
             // The ciphertext is copied into a memory stream through the callback, then decrypted
             // from the start of that stream.
-            byte[] ret = DecryptData(aesAlg, bw => bw.Write(cipherText));
-            return ret;
+            return DecryptData(aesAlg, bw => bw.Write(cipherText));
         }
 
         public static byte[] DecryptData(SymmetricAlgorithm aesAlg, EncryptDataCallback encryptedDataWriteCallback)
@@ -197,7 +196,7 @@ namespace Fenrivo.WebForms
                 if (bwDecrypt != null)
                 {
                     bwDecrypt.Close();
-                    ((IDisposable)bwDecrypt).Dispose();
+                    bwDecrypt.Dispose();
                 }
 
                 if(csData != null)

@@ -38,11 +38,11 @@ namespace Fenrivo.WebForms
 			}
 
 			// Start NIA 'Active documet signing'
-			ADUStartResponse aduSigningUrl = null;
+			ADUStartResponse aduStart = null;
 
 			try
 			{
-				aduSigningUrl = Nia.ADUStart(eHash, "Podpis žádosti", "Ověření autenticity podpisu žádosti.",
+				aduStart = Nia.ADUStart(eHash, "Podpis žádosti", "Ověření autenticity podpisu žádosti.",
 					NiaAuth.NiaAuthResult, out var actAsToken);
 				QI.Controller.Current.NiaActAsToken = actAsToken;
 			}
@@ -53,7 +53,7 @@ namespace Fenrivo.WebForms
 			}
 
 			// URL for NIA to post results (included in the document).
-			var regUrl = $"https://portal.eldelin.cz/nia/ADU.aspx?regId={aduSigningUrl.IdUkonu}&rdr={HttpUtility.UrlEncode(this.Request.Url.AbsoluteUri.Replace("Signature.aspx", "SignatureResult.aspx"))}";
+			var regUrl = $"https://portal.eldelin.cz/nia/ADU.aspx?regId={aduStart.IdUkonu}&rdr={HttpUtility.UrlEncode(this.Request.Url.AbsoluteUri.Replace("Signature.aspx", "SignatureResult.aspx"))}";
 
 			using (var client = new System.Net.Http.HttpClient())
 			{
@@ -80,7 +80,7 @@ namespace Fenrivo.WebForms
 			}
 
 			var address_to_NIA = "https://portal.eldelin.cz/nia/ADU.aspx";
-			Nia.ADUSubmissionRedirect(aduSigningUrl.IdUkonu, address_to_NIA);
+			Nia.ADUSubmissionRedirect(aduStart.IdUkonu, address_to_NIA);
 			base.OnLoad(e);
 		}
 	}

@@ -135,8 +135,8 @@ namespace Fenrivo.WebForms.QI {
 
 		public static Config LoadConfig() {
 			Config config;
-			string cfgf = string.IsNullOrEmpty(Controller.ConfigFile) ? "~/WebForms.config" : Controller.ConfigFile;
-			string filePath = HostingEnvironment.MapPath(cfgf);
+			string configVirtualPath = string.IsNullOrEmpty(Controller.ConfigFile) ? "~/WebForms.config" : Controller.ConfigFile;
+			string filePath = HostingEnvironment.MapPath(configVirtualPath);
 			if (File.Exists(filePath)) {
 				config = Config.LoadFromFile(filePath, true);
 				if(string.IsNullOrEmpty(config.Server) && Controller.RunningInPortal) {
@@ -291,7 +291,7 @@ namespace Fenrivo.WebForms.QI {
 					}
 					return loginResult;
 				} else {
-					return (false, ((QISession.Result)result).Exception);
+					return (false, result.Exception);
 				}
 			} finally {
 				SetCurrentContext(ctx);
@@ -644,10 +644,10 @@ namespace Fenrivo.WebForms.QI {
 			while (ex != null) {
 				var controller = GetCurrentController(null, false);
 				sb.AppendLine("Exception " + ex.GetType().Name + ". Url: " + url + Environment.NewLine + ". User: " + (controller?.SessionUserName ?? controller?.PortalLogin));
-				if (ex is SoapException sex) {
-					sb.AppendLine("MainMSG: " + sex.MainMsg);
-					sb.AppendLine("DetailMSG: " + sex.DetailMsg);
-					sb.AppendLine("FaultString: " + sex.FaultString);
+				if (ex is SoapException soapEx) {
+					sb.AppendLine("MainMSG: " + soapEx.MainMsg);
+					sb.AppendLine("DetailMSG: " + soapEx.DetailMsg);
+					sb.AppendLine("FaultString: " + soapEx.FaultString);
 				} else {
 					sb.AppendLine(ex.Message);
 				}

@@ -184,7 +184,7 @@ namespace Fenrivo.WebForms.QI
                 _controllers.Remove(instance);
 
                 // Clean up SSID map entries for this controller
-                var keysToRemove = _ssidMap.Where(kvp => (object)kvp.Value == (object)instance).Select(kvp => kvp.Key).ToList();
+                var keysToRemove = _ssidMap.Where(kvp => kvp.Value == instance).Select(kvp => kvp.Key).ToList();
                 foreach (var key in keysToRemove)
                     _ssidMap.TryRemove(key, out _);
 
@@ -226,17 +226,17 @@ namespace Fenrivo.WebForms.QI
                 if (dir.Exists)
                 {
                     var sessionFiles = dir.EnumerateFiles("*.sav");
-                    foreach (var fr in sessionFiles)
+                    foreach (var sessionFile in sessionFiles)
                     {
                         try
                         {
                             // A file that cannot be read or decrypted is logged and left in place.
-                            var d = Controller.GetDecryptor(null, isEncrypted: false)
+                            var decryptor = Controller.GetDecryptor(null, isEncrypted: false)
                                 ?? Controller.GetDecryptor(Controller.LoadConfig(), isEncrypted: false);
 
-                            var data = ControllerPersistenceData.LoadFromFile(fr.FullName, d);
+                            var data = ControllerPersistenceData.LoadFromFile(sessionFile.FullName, decryptor);
                             if ((DateTime.UtcNow - data.LastAccess).TotalMinutes > timeout)
-                                fr.Delete();
+                                sessionFile.Delete();
                         }
                         catch (Exception ex)
                         {

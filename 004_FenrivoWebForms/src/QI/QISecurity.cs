@@ -40,16 +40,16 @@ namespace Fenrivo.WebForms.QI
         {
             if (input == null || input.Length == 0) return (input);
 
-            var block_size = input.Length + 1;
-            var pad_len = 0;
-            while ((block_size + pad_len) % 16 != 0) pad_len++;
+            var firstPaddingPos = input.Length + 1;
+            var paddingLength = 0;
+            while ((firstPaddingPos + paddingLength) % 16 != 0) paddingLength++;
 
-            Array.Resize(ref input, block_size + pad_len);
-            input[block_size - 1] = 0x80;
+            Array.Resize(ref input, firstPaddingPos + paddingLength);
+            input[firstPaddingPos - 1] = 0x80;
 
-            for(int i =0; i < pad_len; i++)
+            for(int i =0; i < paddingLength; i++)
             {
-                input[block_size + i] = 0;
+                input[firstPaddingPos + i] = 0;
             }
 
             return (input);

@@ -1,12 +1,13 @@
 /*
  * The phone host: `dotnet run --project stubs/AndroidHost [--intent URL]` starts the phone app
- * (FENDANIA.Core + FENDANIA + Core.Android, built against the phone stand-in stubs/Android) without a phone. The host plays
- * Android's part: it creates the Android head's MainActivity on a UI thread of its own (with an ACTION_VIEW intent
- * for URL when --intent is given) and calls OnCreate, OnStart and OnResume; it raises the pages'
- * Appearing and Disappearing and lays them out as renderers would, shows alerts and action sheets,
- * and prints the screen as text once the app is idle. It also plays the user's part: it reads
- * commands from standard input, one a line (see Commands.cs), and prints the screen after each.
- * End of input or "quit" pauses, stops and destroys the activity and ends with exit code 0.
+ * (FENDANIA.Core + FENDANIA + Core.Android, built against the phone stand-in stubs/Android) without
+ * a phone. The host plays Android's part: it creates the Android head's MainActivity on a UI thread
+ * of its own (with an ACTION_VIEW intent for URL when --intent is given) and calls OnCreate,
+ * OnStart and OnResume; it raises the pages' Appearing and Disappearing and lays them out as
+ * renderers would, shows alerts and action sheets, and prints the screen as text once the app is
+ * idle. It also plays the user's part: it reads commands from standard input, one a line (see
+ * Commands.cs), and prints the screen after each. End of input or "quit" pauses, stops and destroys
+ * the activity and ends with exit code 0.
  *
  * Options: --intent URL; --quiet MS (idle means no UI work for this long, default 300);
  * --busy-quiet MS (the same while async handlers still run, default 1000); --max-wait S (upper

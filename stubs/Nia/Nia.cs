@@ -1,6 +1,6 @@
 /*
  * Stand-in for Dingo.Authentication.Nia, the third-party client library of NIA (the Czech national
- * eID SAML2 sign-in service), which cannot be had: only what 004_FenrivoWebForms calls. It does not
+ * eID SAML2 sign-in service), which cannot be had: only what Fenrivo.WebForms calls. It does not
  * talk to NIA: it gives the sign-in and sign-out redirection URLs to AuthServiceUrl, reads the
  * request id, person and session a posted SAML2 Response names (nothing is checked), keeps started
  * ADU signings in memory and answers their status from there, and appends its log to

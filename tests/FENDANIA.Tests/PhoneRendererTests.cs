@@ -4,8 +4,9 @@ using Xunit;
 namespace FENDANIA.Tests
 {
     /// <summary>
-    /// The renderers the Android head registers, created by the phone host as Android's platform creates them:
-    /// their own code sets the stand-in native views, which the screen and the element tree show.
+    /// The renderers the Android head registers, created by the phone host as Android's platform
+    /// creates them: their own code sets the stand-in native views, which the screen and the
+    /// element tree show.
     /// </summary>
     public class PhoneRendererTests : IDisposable
     {

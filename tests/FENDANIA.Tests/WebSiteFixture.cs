@@ -7,8 +7,8 @@ using Xunit;
 namespace FENDANIA.Tests
 {
     /// <summary>
-    /// The QI server replacement and a copy of the web site, served by 004's start.sh (Mono's
-    /// fastcgi server behind nginx), each on a free loopback port.
+    /// The QI server replacement and a copy of the web site, served by the web front end's start.sh
+    /// (Mono's fastcgi server behind nginx), each on a free loopback port.
     /// </summary>
     public sealed class WebSiteFixture : IDisposable
     {
@@ -20,7 +20,7 @@ namespace FENDANIA.Tests
         {
             Server = new QIServerFixture();
             Port = QIServerFixture.FreePort();
-            var source = Path.Combine(QIServerFixture.RepositoryRoot, "004_FenrivoWebForms");
+            var source = Path.Combine(QIServerFixture.RepositoryRoot, "Fenrivo.WebForms");
             SiteDir = Directory.CreateTempSubdirectory("website").FullName;
             foreach (var file in siteFiles.Concat(Directory.GetFiles(source, "*.aspx").Select(Path.GetFileName)))
             {

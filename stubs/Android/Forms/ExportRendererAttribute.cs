@@ -1,7 +1,7 @@
 /*
  * Stands in for Xamarin.Forms.ExportRendererAttribute, which the Android platform assembly of
- * Xamarin.Forms defines: the Android head registers its renderers with it at assembly level. Forms.Init reads
- * these registrations into Xamarin.Forms' Registrar, as the platform does.
+ * Xamarin.Forms defines: the Android head registers its renderers with it at assembly level.
+ * Forms.Init reads these registrations into Xamarin.Forms' Registrar, as the platform does.
  */
 using System;
 

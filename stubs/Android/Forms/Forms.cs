@@ -1,12 +1,12 @@
 /*
  * Stands in for Xamarin.Forms.Forms of Xamarin.Forms.Platform.Android (the class lives in that
- * assembly, in namespace Xamarin.Forms): MainActivity calls Forms.Init first, and the Android head's services
- * and renderers reach the activity through Forms.Context. Init installs the headless platform
- * services (HeadlessPlatformServices: UI thread, timers, sizes, storage), the device information of
- * a 360x640 phone at scale 2, the phone idiom, and the system styles and property store that
- * Xamarin.Forms asks the platform for; then, as the platform does, it registers the renderers
- * named by ExportRenderer attributes in the loaded assemblies with Xamarin.Forms' Registrar (from
- * which the phone host creates them).
+ * assembly, in namespace Xamarin.Forms): MainActivity calls Forms.Init first, and the Android
+ * head's services and renderers reach the activity through Forms.Context. Init installs the
+ * headless platform services (HeadlessPlatformServices: UI thread, timers, sizes, storage), the
+ * device information of a 360x640 phone at scale 2, the phone idiom, and the system styles and
+ * property store that Xamarin.Forms asks the platform for; then, as the platform does, it registers
+ * the renderers named by ExportRenderer attributes in the loaded assemblies with Xamarin.Forms'
+ * Registrar (from which the phone host creates them).
  */
 using System;
 using System.Threading;

@@ -1,9 +1,9 @@
 /*
  * Stands in for Xamarin.Forms.Platform.Android.FormsAppCompatActivity: the activity a Xamarin.Forms
- * app derives from (the Android head's CoreActivity does). LoadApplication keeps the application, which the
- * phone host reads as LoadedApplication to show its pages; there is no native screen. As on
- * Android, the first OnStart starts the application (Application.OnStart), OnPause puts it to sleep
- * and the OnResume after a pause resumes it.
+ * app derives from (the Android head's CoreActivity does). LoadApplication keeps the application,
+ * which the phone host reads as LoadedApplication to show its pages; there is no native screen. As
+ * on Android, the first OnStart starts the application (Application.OnStart), OnPause puts it to
+ * sleep and the OnResume after a pause resumes it.
  */
 using AndroidX.AppCompat.App;
 

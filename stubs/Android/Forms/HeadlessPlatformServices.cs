@@ -314,8 +314,8 @@ namespace Xamarin.Forms.Platform.Android
 
     /// <summary>
     /// The app's user store: files under ".config/.isolated-storage" in the personal folder (the
-    /// folder the Android head's AndroidIsolatedStorage uses; .NET gives an empty path when it does not exist,
-    /// and then the store is under the current directory).
+    /// folder the Android head's AndroidIsolatedStorage uses; .NET gives an empty path when it does
+    /// not exist, and then the store is under the current directory).
     /// </summary>
     internal sealed class HeadlessIsolatedStorage : IIsolatedStorageFile
     {

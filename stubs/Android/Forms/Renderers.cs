@@ -1,13 +1,14 @@
 /*
- * Stands in for the renderer bases of Xamarin.Forms.Platform.Android that the Android head's renderers derive
- * from (VisualElementRenderer, ViewRenderer, ImageRenderer, BoxRenderer, EditorRenderer,
- * EntryRenderer, SearchBarRenderer), their native control FormsEditText, ElementChangedEventArgs,
- * ColorExtensions.ToAndroid and ResourceManager.GetDrawableByName, and IVisualElementRenderer, as
- * which the platform creates renderers. A renderer is a native view group that follows one
- * Xamarin.Forms element (SetElement). Forms.Init registers the Android head's renderers with Xamarin.Forms'
- * Registrar; the phone host creates the registered renderer of each element of the page it shows
- * and still prints the Xamarin.Forms page tree itself. The bases create their native control and
- * leave it as it is: they do not copy the element's own properties to it.
+ * Stands in for the renderer bases of Xamarin.Forms.Platform.Android that the Android head's
+ * renderers derive from (VisualElementRenderer, ViewRenderer, ImageRenderer, BoxRenderer,
+ * EditorRenderer, EntryRenderer, SearchBarRenderer), their native control FormsEditText,
+ * ElementChangedEventArgs, ColorExtensions.ToAndroid and ResourceManager.GetDrawableByName, and
+ * IVisualElementRenderer, as which the platform creates renderers. A renderer is a native view
+ * group that follows one Xamarin.Forms element (SetElement). Forms.Init registers the Android
+ * head's renderers with Xamarin.Forms' Registrar; the phone host creates the registered renderer of
+ * each element of the page it shows and still prints the Xamarin.Forms page tree itself. The bases
+ * create their native control and leave it as it is: they do not copy the element's own properties
+ * to it.
  */
 using System;
 using System.ComponentModel;

@@ -1,6 +1,7 @@
 /*
- * Stands in for Java.IO.File of Mono.Android: the Android head wraps a path in it to hand it to FileProvider
- * and Uri.FromFile, and reads ExternalCacheDir.Path. It is only a path; nothing is opened.
+ * Stands in for Java.IO.File of Mono.Android: the Android head wraps a path in it to hand it to
+ * FileProvider and Uri.FromFile, and reads ExternalCacheDir.Path. It is only a path; nothing is
+ * opened.
  */
 namespace Java.IO
 {

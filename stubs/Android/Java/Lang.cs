@@ -1,8 +1,9 @@
 /*
- * Stands in for the Java.Lang part of Mono.Android that the Android head touches: Java.Lang.Object (the base of
- * every bound Android class; the Android head disposes a Drawable through it) and Java.Lang.Throwable (the base
- * of Java exceptions; the Android head calls PrintStackTrace on ActivityNotFoundException). There is no Java VM
- * behind them: an Object is a plain .NET object and a Throwable a plain .NET exception.
+ * Stands in for the Java.Lang part of Mono.Android that the Android head touches: Java.Lang.Object
+ * (the base of every bound Android class; the Android head disposes a Drawable through it) and
+ * Java.Lang.Throwable (the base of Java exceptions; the Android head calls PrintStackTrace on
+ * ActivityNotFoundException). There is no Java VM behind them: an Object is a plain .NET object and
+ * a Throwable a plain .NET exception.
  */
 using System;
 

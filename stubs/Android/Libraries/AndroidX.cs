@@ -1,7 +1,8 @@
 /*
- * Stands in for the AndroidX and Material classes the Android head uses: AppCompatActivity (the base of
- * FormsAppCompatActivity), FileProvider.GetUriForFile (the content: address of a shared image) and
- * Material's FloatingActionButton (an image view, drawn by the Android head's CustomImageButtonRenderer).
+ * Stands in for the AndroidX and Material classes the Android head uses: AppCompatActivity (the
+ * base of FormsAppCompatActivity), FileProvider.GetUriForFile (the content: address of a shared
+ * image) and Material's FloatingActionButton (an image view, drawn by the Android head's
+ * CustomImageButtonRenderer).
  */
 using Android.App;
 using Android.Content;

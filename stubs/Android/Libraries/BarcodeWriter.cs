@@ -1,7 +1,7 @@
 /*
- * Stands in for ZXing.Mobile.BarcodeWriter of ZXing.Net.Mobile on Android: the Android head's BarcodeRenderer
- * draws a barcode or QR code into an Android Bitmap with it. It hands the work to ZXing.Net's
- * BarcodeWriterPixelData and keeps the pixels in the Bitmap.
+ * Stands in for ZXing.Mobile.BarcodeWriter of ZXing.Net.Mobile on Android: the Android head's
+ * BarcodeRenderer draws a barcode or QR code into an Android Bitmap with it. It hands the work to
+ * ZXing.Net's BarcodeWriterPixelData and keeps the pixels in the Bitmap.
  */
 using ZXing.Common;
 

@@ -1,7 +1,7 @@
 /*
  * Stands in for the Plugin.Connectivity.Abstractions types (package Xam.Plugin.Connectivity, not
- * served here) that the phone UI's FormPage uses: the IConnectivity behind CrossConnectivity.Current, and
- * the ConnectivityChanged event with its arguments.
+ * served here) that the phone UI's FormPage uses: the IConnectivity behind
+ * CrossConnectivity.Current, and the ConnectivityChanged event with its arguments.
  */
 using System;
 

@@ -1,8 +1,8 @@
 /*
  * Stands in for Plugin.Connectivity's entry point CrossConnectivity (package
- * Xam.Plugin.Connectivity, not served here). The phone UI's FormPage reads Current.IsConnected and listens
- * to Current.ConnectivityChanged to show its "no internet" banner. The answers come from the
- * phone host's Stubs.Phone.IsConnected.
+ * Xam.Plugin.Connectivity, not served here). The phone UI's FormPage reads Current.IsConnected and
+ * listens to Current.ConnectivityChanged to show its "no internet" banner. The answers come from
+ * the phone host's Stubs.Phone.IsConnected.
  */
 using Plugin.Connectivity.Abstractions;
 using Stubs;

@@ -1,6 +1,7 @@
 /*
- * Stands in for the exceptions of Xamarin.Essentials that the phone UI's GetCurrentLocationDataContext
- * catches: a feature the phone lacks, a feature switched off, a permission refused.
+ * Stands in for the exceptions of Xamarin.Essentials that the phone UI's
+ * GetCurrentLocationDataContext catches: a feature the phone lacks, a feature switched off, a
+ * permission refused.
  */
 using System;
 

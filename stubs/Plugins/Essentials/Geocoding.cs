@@ -1,8 +1,8 @@
 /*
  * Stands in for the reverse geocoding of Xamarin.Essentials (Geocoding, Placemark); the served
- * 1.8.1 reference build throws off a phone. The phone UI's GetCurrentLocationDataContext turns a position
- * into an address with it. The phone host supplies no addresses, so the answer is always an empty
- * list, as a phone without a geocoding service gives.
+ * 1.8.1 reference build throws off a phone. The phone UI's GetCurrentLocationDataContext turns a
+ * position into an address with it. The phone host supplies no addresses, so the answer is always
+ * an empty list, as a phone without a geocoding service gives.
  */
 using System.Collections.Generic;
 using System.Linq;

@@ -1,10 +1,10 @@
 /*
  * Stands in for the location part of Xamarin.Essentials (Geolocation, GeolocationRequest,
  * GeolocationAccuracy, Location). The served Xamarin.Essentials 1.8.1 is a reference build whose
- * device members throw NotImplementedInReferenceAssemblyException off a phone, so the phone UI builds
- * against this instead. The phone UI's GetCurrentLocationDataContext asks for the current position; the
- * answer is the phone host's Stubs.Phone.Location, and FeatureNotEnabledException is thrown when
- * the host gave none (location switched off).
+ * device members throw NotImplementedInReferenceAssemblyException off a phone, so the phone UI
+ * builds against this instead. The phone UI's GetCurrentLocationDataContext asks for the current
+ * position; the answer is the phone host's Stubs.Phone.Location, and FeatureNotEnabledException is
+ * thrown when the host gave none (location switched off).
  */
 using System;
 using System.Threading;

@@ -1,9 +1,10 @@
 /*
- * Stands in for the pickers of Xamarin.Essentials (MediaPicker, FilePicker, FileResult); the
- * served 1.8.1 reference build throws off a phone. The phone UI's ImageDataContext and AttachmentDataContext
- * take photos, videos and files with them. There is no camera or gallery: each picker asks the
- * phone host (Stubs.Phone, kinds "photo", "video", "file", with a prompt saying camera or gallery)
- * and returns the answered file, or null when the host cancels or answers nothing.
+ * Stands in for the pickers of Xamarin.Essentials (MediaPicker, FilePicker, FileResult); the served
+ * 1.8.1 reference build throws off a phone. The phone UI's ImageDataContext and
+ * AttachmentDataContext take photos, videos and files with them. There is no camera or gallery:
+ * each picker asks the phone host (Stubs.Phone, kinds "photo", "video", "file", with a prompt
+ * saying camera or gallery) and returns the answered file, or null when the host cancels or answers
+ * nothing.
  */
 using System;
 using System.IO;

@@ -1,8 +1,8 @@
 /*
  * Stands in for the runtime permissions of Xamarin.Essentials (Permissions, PermissionStatus); the
- * served 1.8.1 reference build throws off a phone. The phone UI's FormPageAdapter.ScanBarcode checks and
- * requests the camera permission. A permission is denied until it is requested; the user of this
- * phone grants every permission asked for, and the phone shows "permission NAME granted".
+ * served 1.8.1 reference build throws off a phone. The phone UI's FormPageAdapter.ScanBarcode
+ * checks and requests the camera permission. A permission is denied until it is requested; the user
+ * of this phone grants every permission asked for, and the phone shows "permission NAME granted".
  */
 using System;
 using System.Collections.Generic;

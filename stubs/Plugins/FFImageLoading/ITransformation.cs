@@ -1,7 +1,7 @@
 /*
  * Stands in for FFImageLoading.Work.ITransformation (package Xamarin.FFImageLoading): the type of
- * what TaskParameter.Transform takes. The phone UI calls no member of it; the stand-in's transformations do
- * their work through the internal IBitmapTransformation.
+ * what TaskParameter.Transform takes. The phone UI calls no member of it; the stand-in's
+ * transformations do their work through the internal IBitmapTransformation.
  */
 using SkiaSharp;
 

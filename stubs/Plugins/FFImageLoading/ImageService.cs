@@ -1,8 +1,8 @@
 /*
  * Stands in for FFImageLoading's ImageService (package Xamarin.FFImageLoading), which no registry
- * serves here. The phone UI uses it only to load a picked or captured photo from a stream, rotate and
- * downsample it and get it back as PNG (ImageDataContext, AttachmentDataContext); the work is done
- * with SkiaSharp in TaskParameter.
+ * serves here. The phone UI uses it only to load a picked or captured photo from a stream, rotate
+ * and downsample it and get it back as PNG (ImageDataContext, AttachmentDataContext); the work is
+ * done with SkiaSharp in TaskParameter.
  */
 using System;
 using System.IO;

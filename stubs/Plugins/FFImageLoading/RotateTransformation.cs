@@ -1,9 +1,9 @@
 /*
  * Stands in for FFImageLoading.Transformations.RotateTransformation (package
- * Xamarin.FFImageLoading.Transformations). The phone UI rotates iOS photos by 90 degrees with it. Positive
- * degrees turn clockwise. Quarter turns give the exact turned image (width and height swap); other
- * angles turn the picture about its centre inside the same size, as the original does without
- * resizing.
+ * Xamarin.FFImageLoading.Transformations). The phone UI rotates iOS photos by 90 degrees with it.
+ * Positive degrees turn clockwise. Quarter turns give the exact turned image (width and height
+ * swap); other angles turn the picture about its centre inside the same size, as the original does
+ * without resizing.
  */
 using FFImageLoading.Work;
 using SkiaSharp;

@@ -1,7 +1,7 @@
 /*
- * Stands in for Plugin.NFC's entry point CrossNFC (package Plugin.NFC, not served here). The phone UI's
- * NFCManager checks IsSupported and works through Current. The phone of this project always has
- * NFC, switched on and able to write. As on Android, Current cannot be used before the activity
+ * Stands in for Plugin.NFC's entry point CrossNFC (package Plugin.NFC, not served here). The phone
+ * UI's NFCManager checks IsSupported and works through Current. The phone of this project always
+ * has NFC, switched on and able to write. As on Android, Current cannot be used before the activity
  * called CrossNFC.Init(this) in its OnCreate; Init, OnResume and OnNewIntent, which take Android's
  * types, are added to this class by the phone stand-in (stubs/Android/Libraries/Plugins.cs).
  */

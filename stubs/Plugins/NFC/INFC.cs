@@ -1,7 +1,7 @@
 /*
  * Stands in for Plugin.NFC's INFC interface and the delegates of its events (package Plugin.NFC,
- * not served here), with the members the phone UI's NFCManager calls: the availability flags, the reading
- * and publishing switches, PublishMessage and the events it subscribes to.
+ * not served here), with the members the phone UI's NFCManager calls: the availability flags, the
+ * reading and publishing switches, PublishMessage and the events it subscribes to.
  */
 using System;
 

@@ -1,7 +1,7 @@
 /*
  * Stands in for Plugin.NFC's ITagInfo (package Plugin.NFC, not served here): a tag near the phone
- * and its NDEF records. The phone UI reads Records[0].Payload (EditDataContext) and sets Records before
- * publishing (NFCManager).
+ * and its NDEF records. The phone UI reads Records[0].Payload (EditDataContext) and sets Records
+ * before publishing (NFCManager).
  */
 namespace Plugin.NFC
 {

@@ -1,7 +1,7 @@
 /*
  * Stands in for Plugin.NFC's NFCNdefRecord and NFCNdefTypeFormat (package Plugin.NFC, not served
- * here). The phone UI's EditDataContext writes a Mime "text/plain" record and reads the payload back. The
- * enum values are the NDEF type name formats (TNF).
+ * here). The phone UI's EditDataContext writes a Mime "text/plain" record and reads the payload
+ * back. The enum values are the NDEF type name formats (TNF).
  */
 namespace Plugin.NFC
 {

@@ -1,10 +1,11 @@
 /*
  * Stands in for SignaturePad.Forms' SignaturePadView (package Xamarin.Controls.SignaturePad.Forms,
- * not served here). The phone UI shows one to sign on (FormPageAdapter.ShowSignaturePage) and a disabled one
- * as a preview (SignaturePadViewAdapter), sets its caption, clear text, colours and strokes, and
- * reads the strokes back. There is no touch screen: the phone host draws with Draw("x,y x,y;x,y"),
- * which replaces the strokes as a finger would. The view shows the signature line, the caption and
- * a clear button (a Button here, so the host can tap it) while there is something to clear.
+ * not served here). The phone UI shows one to sign on (FormPageAdapter.ShowSignaturePage) and a
+ * disabled one as a preview (SignaturePadViewAdapter), sets its caption, clear text, colours and
+ * strokes, and reads the strokes back. There is no touch screen: the phone host draws with
+ * Draw("x,y x,y;x,y"), which replaces the strokes as a finger would. The view shows the signature
+ * line, the caption and a clear button (a Button here, so the host can tap it) while there is
+ * something to clear.
  */
 using System;
 using System.Collections.Generic;

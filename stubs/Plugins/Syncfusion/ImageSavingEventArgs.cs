@@ -1,7 +1,7 @@
 /*
  * Stands in for Syncfusion's ImageSavingEventArgs (package Syncfusion.Xamarin.SfImageEditor, not
- * served here): what SfImageEditor.ImageSaving hands its handlers. The phone UI's ImageDataContext sets
- * Cancel and reads Stream.
+ * served here): what SfImageEditor.ImageSaving hands its handlers. The phone UI's ImageDataContext
+ * sets Cancel and reads Stream.
  */
 using System.ComponentModel;
 using System.IO;

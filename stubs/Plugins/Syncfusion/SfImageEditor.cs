@@ -1,8 +1,8 @@
 /*
  * Stands in for Syncfusion's SfImageEditor control (package Syncfusion.Xamarin.SfImageEditor,
- * commercial and not served here). The phone UI's ImageEditorPage shows one and ImageDataContext gives it the
- * image (Source) and takes the saved image from its ImageSaving event. Of the editing this
- * stand-in offers rotation only: it shows the image, a "Rotate" button that turns it a quarter
+ * commercial and not served here). The phone UI's ImageEditorPage shows one and ImageDataContext
+ * gives it the image (Source) and takes the saved image from its ImageSaving event. Of the editing
+ * this stand-in offers rotation only: it shows the image, a "Rotate" button that turns it a quarter
  * clockwise (through the SkiaSharp helpers of the FFImageLoading stand-in) and a "Save" button;
  * tapping Save reads the image bytes from the source (a stream or a file) and raises ImageSaving
  * with them. When no handler cancels, the real control would store the image in the phone's

@@ -1,7 +1,7 @@
 /*
  * Stands in for ZXing.Net.Mobile.Forms' ZXingScannerPage (package ZXing.Net.Mobile.Forms, not
- * served here; only plain ZXing.Net is). The phone UI's FormPageAdapter.ScanBarcode pushes one with its own
- * overlay (torch button and scan line), toggles the torch, asks for autofocus and waits for
+ * served here; only plain ZXing.Net is). The phone UI's FormPageAdapter.ScanBarcode pushes one with
+ * its own overlay (torch button and scan line), toggles the torch, asks for autofocus and waits for
  * OnScanResult. There is no camera: when the page appears it asks the phone (Stubs.Phone, kind
  * "scan") for a code, and the answered text is raised as a QR code result. Leaving the page
  * withdraws a question not yet answered. Torch and focus only change what the real camera would do.

@@ -1,10 +1,10 @@
 /*
- * Stands in for Android.App.Activity of Mono.Android: one screen of the app. The Android head's MainActivity
- * (through FormsAppCompatActivity and CoreActivity) overrides its lifecycle methods, reads its
- * intent, window and package manager, sets its theme, starts other activities (some for a result)
- * and handles key events and permission results. On a phone Android calls the lifecycle methods; here the phone
- * host (stubs/AndroidHost) does, through the public Perform* methods, which call the protected
- * On* methods as Android would.
+ * Stands in for Android.App.Activity of Mono.Android: one screen of the app. The Android head's
+ * MainActivity (through FormsAppCompatActivity and CoreActivity) overrides its lifecycle methods,
+ * reads its intent, window and package manager, sets its theme, starts other activities (some for a
+ * result) and handles key events and permission results. On a phone Android calls the lifecycle
+ * methods; here the phone host (stubs/AndroidHost) does, through the public Perform* methods, which
+ * call the protected On* methods as Android would.
  */
 using Android.Content;
 using Android.Content.PM;
@@ -241,7 +241,8 @@ namespace Android.App
     }
 
     /// <summary>
-    /// A dialog box with a title, message and buttons. The Android head only names it in a using alias.
+    /// A dialog box with a title, message and buttons. The Android head only names it in a using
+    /// alias.
     /// </summary>
     public class AlertDialog : Java.Lang.Object
     {

@@ -1,9 +1,10 @@
 /*
- * Stands in for the notification part of Android.App of Mono.Android (Notification and its
- * Builder, NotificationChannel, NotificationManager, NotificationImportance, PendingIntent and
- * PendingIntentFlags): only what the Android head's ForegroundService calls. The builder keeps what it is given
- * in the notification it builds, the manager keeps the channels created on it and a pending intent
- * keeps its intent, so that Service.StartForeground can tell the host the whole notification.
+ * Stands in for the notification part of Android.App of Mono.Android (Notification and its Builder,
+ * NotificationChannel, NotificationManager, NotificationImportance, PendingIntent and
+ * PendingIntentFlags): only what the Android head's ForegroundService calls. The builder keeps what
+ * it is given in the notification it builds, the manager keeps the channels created on it and a
+ * pending intent keeps its intent, so that Service.StartForeground can tell the host the whole
+ * notification.
  */
 using System;
 using System.Collections.Generic;

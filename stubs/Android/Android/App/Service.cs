@@ -1,7 +1,8 @@
 /*
- * Stands in for Android.App.Service and its enums of Mono.Android: only what the Android head's ForegroundService
- * calls. The phone host starts an exported service as Android does (its command "service NAME");
- * StartForeground tells the host the service's notification through Stubs.Phone.Show.
+ * Stands in for Android.App.Service and its enums of Mono.Android: only what the Android head's
+ * ForegroundService calls. The phone host starts an exported service as Android does (its command
+ * "service NAME"); StartForeground tells the host the service's notification through
+ * Stubs.Phone.Show.
  */
 using Android.Content;
 using Android.OS;

@@ -1,7 +1,8 @@
 /*
  * Stands in for Android.Content.ClipboardManager and ClipData of Mono.Android: the phone's
- * clipboard, which the Android head's ClipboardService fills and reads with plain text. It keeps the clip; when
- * the app fills it, the host is told "clipboard: " and the text through Stubs.Phone.Show.
+ * clipboard, which the Android head's ClipboardService fills and reads with plain text. It keeps
+ * the clip; when the app fills it, the host is told "clipboard: " and the text through
+ * Stubs.Phone.Show.
  */
 using Stubs;
 

@@ -1,10 +1,10 @@
 /*
  * Stands in for Android.Content.Context and ContextWrapper of Mono.Android: the app's view of the
- * phone. The Android head starts other apps' activities through it (dial, SMS, e-mail, maps, calendar, share
- * choosers), asks for system services (clipboard, power, notifications), reads the package manager,
- * package name, resources and external cache folder. There is one phone: the system services,
- * package manager and resources are shared by every context, as on a device. Starting an activity
- * tells the host what was started through Stubs.Phone.Show.
+ * phone. The Android head starts other apps' activities through it (dial, SMS, e-mail, maps,
+ * calendar, share choosers), asks for system services (clipboard, power, notifications), reads the
+ * package manager, package name, resources and external cache folder. There is one phone: the
+ * system services, package manager and resources are shared by every context, as on a device.
+ * Starting an activity tells the host what was started through Stubs.Phone.Show.
  */
 using System;
 using System.IO;

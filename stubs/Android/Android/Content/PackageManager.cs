@@ -1,8 +1,9 @@
 /*
- * Stands in for Android.Content.PM of Mono.Android: the package manager that the Android head asks whether the
- * phone has a camera or telephony (it has both), which activities handle an intent (none are
- * listed) and the app's version (1.0, code 1); and the enums the Android head puts in its [Activity] attribute
- * (ConfigChanges, LaunchMode) and receives with permission results (Permission).
+ * Stands in for Android.Content.PM of Mono.Android: the package manager that the Android head asks
+ * whether the phone has a camera or telephony (it has both), which activities handle an intent
+ * (none are listed) and the app's version (1.0, code 1); and the enums the Android head puts in its
+ * [Activity] attribute (ConfigChanges, LaunchMode) and receives with permission results
+ * (Permission).
  */
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,10 @@
 /*
- * Stands in for Android.Content.Res.Resources of Mono.Android: the Android head reads colours (its palette
- * AndroidTheme and the text colours of its renderers) and a drawable by resource id. The app's
- * colours are those its Resources/values/colors.xml gives (copied beside the app by its build) to
- * the names of its resource ids (the class its ResourceDesigner attribute names); of the
- * framework's colours, the secondary text colour is grey and the others are black. A drawable
- * only knows its id.
+ * Stands in for Android.Content.Res.Resources of Mono.Android: the Android head reads colours (its
+ * palette AndroidTheme and the text colours of its renderers) and a drawable by resource id. The
+ * app's colours are those its Resources/values/colors.xml gives (copied beside the app by its
+ * build) to the names of its resource ids (the class its ResourceDesigner attribute names); of the
+ * framework's colours, the secondary text colour is grey and the others are black. A drawable only
+ * knows its id.
  */
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,8 @@
 /*
  * Stands in for Android.Graphics.Bitmap and Android.Graphics.Drawables.Drawable of Mono.Android:
- * The Android head shows a barcode bitmap (drawn by ZXing.Mobile's BarcodeWriter) and a drawable resource in
- * image views. A bitmap keeps its size and its pixels (32-bit BGRA, row by row); a drawable only
- * knows its resource id.
+ * The Android head shows a barcode bitmap (drawn by ZXing.Mobile's BarcodeWriter) and a drawable
+ * resource in image views. A bitmap keeps its size and its pixels (32-bit BGRA, row by row); a
+ * drawable only knows its resource id.
  */
 namespace Android.Graphics
 {

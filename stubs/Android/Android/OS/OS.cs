@@ -1,8 +1,8 @@
 /*
- * Stands in for the Android.OS part of Mono.Android that the Android head uses: Bundle (saved state, always
- * empty here), IBinder (a service's interface), IParcelable (what an intent extra may carry),
- * Build.VERSION.SdkInt (the phone runs API 33, Android 13) and PowerManager with its wake locks,
- * which tell the host "wake lock acquired" and "wake lock released".
+ * Stands in for the Android.OS part of Mono.Android that the Android head uses: Bundle (saved
+ * state, always empty here), IBinder (a service's interface), IParcelable (what an intent extra may
+ * carry), Build.VERSION.SdkInt (the phone runs API 33, Android 13) and PowerManager with its wake
+ * locks, which tell the host "wake lock acquired" and "wake lock released".
  */
 using System;
 using Stubs;

@@ -1,10 +1,11 @@
 /*
- * Stands in for the small pieces of Mono.Android that the Android head names: Android.Runtime.GeneratedEnum
- * (marks a parameter bound from Java ints) and ResourceDesigner (names the app's resource ids
- * in Resource.designer.cs), Android.Text.InputTypes (the keyboard of an edit
- * field), Android.Webkit.MimeTypeMap (MIME types by file extension), Android.Provider.MediaStore and
- * Android.Util (only imported by the Android head), the framework's resource ids Android.Resource.Color, and
- * the names of the intent by which Android hands an NFC tag to the activity (Android.Nfc).
+ * Stands in for the small pieces of Mono.Android that the Android head names:
+ * Android.Runtime.GeneratedEnum (marks a parameter bound from Java ints) and ResourceDesigner
+ * (names the app's resource ids in Resource.designer.cs), Android.Text.InputTypes (the keyboard of
+ * an edit field), Android.Webkit.MimeTypeMap (MIME types by file extension),
+ * Android.Provider.MediaStore and Android.Util (only imported by the Android head), the framework's
+ * resource ids Android.Resource.Color, and the names of the intent by which Android hands an NFC
+ * tag to the activity (Android.Nfc).
  */
 using System;
 using System.Collections.Generic;

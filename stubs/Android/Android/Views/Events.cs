@@ -2,8 +2,8 @@
  * Stands in for Android.Views.KeyEvent, MotionEvent and Window of Mono.Android. The phone host
  * makes a KeyEvent with the Android constructor for a run of characters (ACTION_MULTIPLE), as a
  * hardware barcode scanner (keyboard wedge) delivers its text; MainActivity reads its action and
- * characters. MotionEvent is what the Android head's editor renderer receives as a touch listener. Window is the
- * activity's window, whose background and soft-keyboard mode MainActivity sets.
+ * characters. MotionEvent is what the Android head's editor renderer receives as a touch listener.
+ * Window is the activity's window, whose background and soft-keyboard mode MainActivity sets.
  */
 using System;
 using Android.Graphics.Drawables;

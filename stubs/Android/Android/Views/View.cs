@@ -1,8 +1,8 @@
 /*
- * Stands in for Android.Views.View, ViewGroup and IViewParent of Mono.Android: the native views
- * The Android head's renderers build and adjust (enable, focus, colour, visibility, layout parameters, touch
- * listener, click). Nothing draws or lays them out: they keep what they are told (the phone host
- * reads it back to show what the renderers did) and a group keeps its children.
+ * Stands in for Android.Views.View, ViewGroup and IViewParent of Mono.Android: the native views The
+ * Android head's renderers build and adjust (enable, focus, colour, visibility, layout parameters,
+ * touch listener, click). Nothing draws or lays them out: they keep what they are told (the phone
+ * host reads it back to show what the renderers did) and a group keeps its children.
  */
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,8 @@
 /*
- * Stands in for the Android.Widget views of Mono.Android that the Android head's renderers create or adjust:
- * ImageView (barcode, tint, floating button), FrameLayout (the floating button's box), TextView and
- * EditText (the entry and editor), SearchView (the search bar). They keep what they are told; none
- * is drawn.
+ * Stands in for the Android.Widget views of Mono.Android that the Android head's renderers create
+ * or adjust: ImageView (barcode, tint, floating button), FrameLayout (the floating button's box),
+ * TextView and EditText (the entry and editor), SearchView (the search bar). They keep what they
+ * are told; none is drawn.
  */
 using Android.Content;
 using Android.Graphics;

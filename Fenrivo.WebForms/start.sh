@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds the web front end, then serves it with Debian's fastcgi-mono-server4 behind nginx.
-#   bash 004_FenrivoWebForms/start.sh [--port 8080] [--site DIR] [--no-build]
+#   bash Fenrivo.WebForms/start.sh [--port 8080] [--site DIR] [--no-build]
 # --site serves a copy of the site (its bin/, pages and WebForms.config) from another folder.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
